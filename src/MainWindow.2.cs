@@ -24,7 +24,6 @@ using ICSharpCode.SharpZipLib.Zip.Compression;
 using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using System.Windows.Media.Media3D;
 using NiceExplorer.Controls;
-using NiceExplorer.Helpers;
 using NiceExplorer.Models;
 using NiceExplorer.Services;
 

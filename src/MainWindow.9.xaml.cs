@@ -33,7 +33,6 @@ using Microsoft.Web.WebView2.Wpf;
 using Microsoft.Web.WebView2.Core;
 using System.Windows.Interop;
 using System.Security;
-using NiceExplorer.Assets;
 
 namespace NiceExplorer
 {

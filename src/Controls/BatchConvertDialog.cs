@@ -9,6 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.VisualBasic.FileIO;
 using NiceExplorer.Services;
+using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Processing;
 using UiRes = NiceExplorer.Controls.DlgUi;  // stili della finestra

@@ -282,9 +282,12 @@ internal sealed class ExifDialog : Window
     {
         try
         {
-            var info = ImageSharp.Identify(path);
+            var info = ImageSharp.Identify(path, out var format);
             var meta = info.Metadata;
-            var fmt = meta.DecodedImageFormat?.Name ?? "";
+            var fmt = format?.Name ?? "";
+            // Only a GIF is decoded, to count its frames.
+            int frameCount = 1;
+            if (fmt == "GIF") { using var all = ImageSharp.Load(path); frameCount = all.Frames.Count; }
             // The resolution is shown only when the header sets one. Units other than per
             // centimetre and per metre are labelled DPI.
             var dpi = meta.HorizontalResolution > 0
@@ -293,7 +296,7 @@ internal sealed class ExifDialog : Window
                    : meta.ResolutionUnits == SixLabors.ImageSharp.Metadata.PixelResolutionUnit.PixelsPerMeter ? "px/m"
                    : "DPI") : "";
             return $"{info.Width} x {info.Height} pixel, {fmt}, {info.PixelType.BitsPerPixel} bit per pixel{dpi}"
-                + (info.FrameMetadataCollection.Count > 1 ? $", {info.FrameMetadataCollection.Count} fotogrammi" : "");
+                + (frameCount > 1 ? $", {frameCount} fotogrammi" : "");
         }
         catch { return null; }
     }

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using NiceExplorer.Models;
 using NiceExplorer.Services;
-using NiceExplorer.Views;
 using WpfUser = System.Windows.Controls.UserControl;
 using WpfMessageBox = System.Windows.MessageBox;
 using WpfButton = System.Windows.Controls.Button;

@@ -16,8 +16,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using NiceExplorer.Models;
 using NiceExplorer.Services;
-using NiceExplorer.Views;
-using NiceExplorer.Windows;
 
 namespace NiceExplorer.Controls
 {

@@ -601,11 +601,6 @@ public partial class FullPreviewOverlay
         PeSetSelection(l);
     }
 
-    /// <summary>Oggetti negli appunti interni.</summary>
-    private List<PdfClip>? peClips;
-    private int peClipN;                // quante copie consecutive ha gia' prodotto questa "copia"
-    private int peClipSeq;              // numero di sequenza degli appunti di sistema all'ultima copia
-
     /// <summary>Cattura gli oggetti selezionati per gli appunti interni; null se
     /// nessuno si puo' copiare.</summary>
     private List<PdfClip>? PeCapture()

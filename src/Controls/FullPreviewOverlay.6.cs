@@ -11,10 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using NiceExplorer.FileOps;
 using NiceExplorer.Services;
-using NiceExplorer.ViewModels;
-using NiceExplorer.Windows;
 
 namespace NiceExplorer.Controls;
 

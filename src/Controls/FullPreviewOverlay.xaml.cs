@@ -3,7 +3,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using NiceExplorer.Models;
 using NiceExplorer.Services;
-using NiceExplorer.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -284,8 +283,6 @@ document.addEventListener('DOMContentLoaded',function(){
     /// class=x&gt;"; closing tags like "&lt;/p&gt;" are not matched.
     /// </summary>
     private static readonly Regex PlainBlockTag = new(@"<(br|p|div|li|tr|h[1-6]|dt|dd)\b[^>]*/?>", RegexOptions.IgnoreCase);
-    private BitmapSource imgWork;
-    private bool imgDirty;
     private bool cropMode;
     private bool cropDragging;
     private Rect cropHost;

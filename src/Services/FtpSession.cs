@@ -148,7 +148,7 @@ public class FtpSession : IRemoteSession, IDisposable
     {
         // DereferenceLinks: a symlink is a plain file here — removing it through the link would
         // delete (or wander into) the *target*, and then the dir isn't empty => 550 escalation
-        foreach (var item in await Client.GetListing(path, FtpListOption.DerefLinks).ConfigureAwait(false))
+        foreach (var item in await Client.GetListing(path).ConfigureAwait(false))
         {
             // Skipped so the walk never recurses into the same directory or its parent.
             if (item.Name is "." or "..") continue;
@@ -157,7 +157,7 @@ public class FtpSession : IRemoteSession, IDisposable
             else
                 await Client.DeleteFile(item.FullName).ConfigureAwait(false);
         }
-        await Client.DeleteDirectory(path, FtpListOption.DerefLinks).ConfigureAwait(false);
+        await Client.DeleteDirectory(path).ConfigureAwait(false);
     }
 
     public async Task<bool> DirectoryExistsAsync(string remotePath, CancellationToken ct)

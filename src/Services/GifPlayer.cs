@@ -33,6 +33,15 @@ public static class GifPlayer
         return bmp;
     }
 
+    // a decoding configuration whose GIF decoder stops after the first max frames
+    static Configuration Frames(uint max)
+    {
+        var c = Configuration.Default.Clone();
+        c.ImageFormatsManager.SetDecoder(SixLabors.ImageSharp.Formats.Gif.GifFormat.Instance,
+            new SixLabors.ImageSharp.Formats.Gif.GifDecoder { MaxFrames = max });
+        return c;
+    }
+
     // still of frame 0 only (MaxFrames = 1); the animation itself is loaded separately
     public static async Task<BitmapSource?> FirstFrameAsync(string path, int maxDim, CancellationToken ct)
     {
@@ -43,7 +52,7 @@ public static class GifPlayer
             try
             {
                 using var img = await Image.LoadAsync<SixLabors.ImageSharp.PixelFormats.Bgra32>(
-                    new DecoderOptions { MaxFrames = 1 }, path, ct);
+                    Frames(1), path, ct);
                 Shrink(img, maxDim, frames: 1);
                 return ToBitmap(img, 0);
             }
@@ -59,19 +68,17 @@ public static class GifPlayer
             try
             {
                 var info = await Image.IdentifyAsync(path, ct);
-                // Identify reads metadata only, so still GIFs are rejected before any pixels are
-                // decoded.
-                if (info == null || info.FrameMetadataCollection.Count < 2) return null;
+                // Identify reads the size only; still images are rejected once decoded (n < 2).
+                if (info == null) return null;
 
-                int all = info.FrameMetadataCollection.Count;
                 long src = (long)info.Width * info.Height * 4;                    // bytes per source frame
                 // Example: a 1000×1000 frame needs 4,000,000 bytes, so at most 314 frames are kept
                 // (1,258,291,200 / 4,000,000). At least 2 are always requested, even for very
                 // large frames.
-                int keep = (int)Math.Max(2, Math.Min(all, SourceBudgetBytes / Math.Max(1, src)));
+                int keep = (int)Math.Max(2, Math.Min(int.MaxValue, SourceBudgetBytes / Math.Max(1, src)));
                 ct.ThrowIfCancellationRequested();
                 using var img = await Image.LoadAsync<SixLabors.ImageSharp.PixelFormats.Bgra32>(
-                    new DecoderOptions { MaxFrames = (uint)keep }, path, ct);
+                    Frames((uint)keep), path, ct);
                 // The decoded count can be lower than the identified count, so n is taken from the
                 // image.
                 int n = img.Frames.Count;

@@ -17,7 +17,6 @@ namespace NiceExplorer.Services;
 // found there are left untouched.
 public static partial class LanguageManager
 {
-    public const string System = "system";
 
     private static bool initialized;
     private static DispatcherTimer? timer;

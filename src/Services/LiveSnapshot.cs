@@ -16,11 +16,11 @@ public sealed class LiveSnapshot
     public long RamTotal, RamUsed;
 
     /// <summary>(Nome, impegno %, memoria usata dedicata) per ogni adattatore video.</summary>
-    public List<(string Name, double Busy, long UsedBytes)> Gpus = new();
+    public List<(string Name, double Usage, long Mem)> Gpus = new();
     public bool GpuAvailable;
 
     /// <summary>(Etichetta, RPM) delle ventole; vuota se il sensore non risponde o non c'è.</summary>
-    public List<(string Label, int Rpm)> Fans = new();
+    public List<(string Name, int Rpm)> Fans = new();
     /// <summary>
     /// FanNote starts empty rather than null.
     /// </summary>

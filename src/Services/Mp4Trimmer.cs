@@ -79,7 +79,7 @@ public static class Mp4Trimmer {
         // Cancellation stops the render; errors from Cancel are swallowed.
         using var _ = ct.Register(() => {
             try {
-                ((Windows.Foundation.IAsyncInfo)op).Cancel();
+                ((global::Windows.Foundation.IAsyncInfo)op).Cancel();
             } catch { }
         });
         double basePct = 0;

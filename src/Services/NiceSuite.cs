@@ -40,7 +40,7 @@ public static class NiceSuiteLauncher
         if (VideoExt.Contains(ext)) return Video;
         // Any exception from the image check is treated as not an image, so the method returns
         // null.
-        try { if (PreviewService.KindFor(path) == FileKind.Image) return Photo; } catch { }
+        try { if (PreviewService.KindFor(path) == PreviewKind.Image) return Photo; } catch { }
         return null;
     }
 

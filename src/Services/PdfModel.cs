@@ -43,10 +43,10 @@ public sealed class PdfClip
     public uint Color;               // 0xRRGGBB
     public BitmapSource? Image;      // image kind
     /// <summary>
-    /// Path outline as drawing operations, each with its end point and whether that segment is
-    /// filled.
+    /// Path outline as drawing operations, each with its end point and whether that segment
+    /// closes the figure.
     /// </summary>
-    public List<(int Op, double X, double Y, bool Fill)>? Segments;   // path kind
+    public List<(int type, double x, double y, bool cl)>? Segments;   // path kind
     public uint? Fill, Stroke;
     public double StrokeWidth;
 }

@@ -110,7 +110,7 @@ internal static class PdfRender
     }
 
     /// <summary>Renderizza una pagina (0-based) in BitmapSource alla larghezza indicata.</summary>
-    public static BitmapSource Page(byte[] bytes, int page, int maxWidth, out int pages, CancellationToken ct)
+    public static BitmapSource Page(byte[] bytes, int page, int maxWidth, out int pages, CancellationToken ct = default)
     {
         lock (PreviewService.pdfiumLock)
         {

@@ -152,7 +152,7 @@ namespace NiceExplorer.Services
                     var dur = box.IsImage ? TimeSpan.FromSeconds(Math.Max(0.05, Math.Min(box.End, s1) - Math.Max(box.Start, s0))) : frameLen;
                     var clip = await MediaClip.CreateFromImageFileAsync(file2, dur);
                     // Delay is relative to the composition start s0, not to the source video.
-                    var ov = new MediaOverlay(clip, new Windows.Foundation.Rect(rect.X, rect.Y, rect.Width, rect.Height), 1.0) { Delay = TimeSpan.FromSeconds(Math.Max(0, t - s0)) };
+                    var ov = new MediaOverlay(clip, new global::Windows.Foundation.Rect(rect.X, rect.Y, rect.Width, rect.Height), 1.0) { Delay = TimeSpan.FromSeconds(Math.Max(0, t - s0)) };
                     made[idx] = (ov, region);
                     progress((Interlocked.Increment(ref done) * 100.0 / jobs.Count), $"Preparo il mosaico... {done}/{jobs.Count}");
                 }).ToList();

@@ -56,7 +56,8 @@ public static class VideoMerger
         var first = await StorageFile.GetFileFromPathAsync(files[0]);
         var clip = await MediaClip.CreateFromFileAsync(first);
         // The output size comes only from the first clip. Later clips are fitted to it.
-        int outW = clip.OriginalWidth, outH = clip.OriginalHeight;
+        var vp = clip.GetVideoEncodingProperties();
+        int outW = (int)vp.Width, outH = (int)vp.Height;
         TimeSpan total = TimeSpan.Zero;
 
         var comp = new MediaComposition();
