@@ -43,7 +43,7 @@ public partial class FilePane : UserControl
         {
             Width = 40, Height = 40,
             VerticalAlignment = VerticalAlignment.Top,
-            Source = IconCache.GetDriveIcon(t.Path) ?? IconCache.GetIcon("", isDir: true),
+            Source = IconCache.GetDriveIcon(t.Path) ?? IconCache.GetIcon("", directory: true),
         };
         RenderOptions.SetBitmapScalingMode(img, BitmapScalingMode.HighQuality);
         grid.Children.Add(img);
