@@ -31,31 +31,11 @@ namespace NiceExplorer.Services
         {
             using var zip = ZipFile.OpenRead(path);
 
-            // GetEntry is case-sensitive; the case-insensitive scan accepts archives whose names
-            // differ only in case. The same two-step lookup is used for every entry.
-            var cEnt = zip.GetEntry("META-INF/container.xml") ?? zip.Entries.FirstOrDefault(e => string.Equals(e.FullName, "META-INF/container.xml", StringComparison.OrdinalIgnoreCase))
-                      ?? throw new InvalidDataException("Il file EPUB non e' valido.");
-            string opf;
-            using (var cs = cEnt.Open())
-                opf = XDocument.Load(cs).Descendants().FirstOrDefault(e => e.Name.LocalName == "rootfile")?.Attribute("full-path")?.Value
-                      ?? throw new InvalidDataException("Il file EPUB non e' valido.");
-
-            var opfEnt = zip.GetEntry(opf) ?? zip.Entries.FirstOrDefault(e => string.Equals(e.FullName, opf, StringComparison.OrdinalIgnoreCase))
-                      ?? throw new InvalidDataException("Il file EPUB non e' valido.");
-            XDocument opfDoc;
-            using (var os = opfEnt.Open())
-                opfDoc = XDocument.Load(os);
-            // The OPF folder without a trailing slash; "" when the OPF is at the archive root.
-            // Example: "OEBPS/content.opf" gives "OEBPS".
-            string baseDir = opf.Contains('/') ? opf[..opf.LastIndexOf('/')] : "";
-
-            // Duplicate ids keep the first item, so ToDictionary does not throw on a malformed
-            // manifest.
-            var manifest = opfDoc.Descendants().Where(e => e.Name.LocalName == "item" && e.Attribute("id") != null && e.Attribute("href") != null)
-                                 .GroupBy(e => e.Attribute("id")!.Value).ToDictionary(g => g.Key, g => g.First());
-            // itemref elements without idref are dropped; the spine order is the reading order.
-            var spine = opfDoc.Descendants().Where(e => e.Name.LocalName == "itemref")
-                              .Select(e => e.Attribute("idref")?.Value).Where(x => x != null).Select(x => x!).ToList();
+            var pkg = EpubPackage.Open(zip);
+            var opfDoc = pkg.Opf;
+            string baseDir = pkg.BaseDir;
+            var manifest = pkg.Manifest;
+            var spine = pkg.Spine;
 
             var doc = new FlowDocument
             {
@@ -76,12 +56,12 @@ namespace NiceExplorer.Services
             var coverId = opfDoc.Descendants().FirstOrDefault(e => e.Name.LocalName == "meta" && (string?)e.Attribute("name") == "cover")?.Attribute("content")?.Value;
             if (coverId != null && manifest.TryGetValue(coverId, out var coverItem))
             {
-                var cover = Image(zip, ResolveEntry(baseDir, coverItem.Attribute("href")!.Value), 640);
+                var cover = Image(zip, EpubPackage.ResolveEntry(baseDir, coverItem.Attribute("href")!.Value), 640);
                 // The cover is added only when the first spine chapter has no <img> or <image>
                 // tag; many books already show the cover there, and adding it here would show it
                 // twice. A missing first chapter reads as "", so the cover is kept.
                 if (cover != null && !Regex.IsMatch((spine.FirstOrDefault() is { } s0 && manifest.TryGetValue(s0, out var c0)
-                    ? ReadText(zip, ResolveEntry(baseDir, c0.Attribute("href")!.Value)) : ""), "<img|<image", RegexOptions.IgnoreCase))
+                    ? EpubPackage.ReadText(zip, EpubPackage.ResolveEntry(baseDir, c0.Attribute("href")!.Value)) : ""), "<img|<image", RegexOptions.IgnoreCase))
                     doc.Blocks.Add(new BlockUIContainer(cover) { TextAlignment = TextAlignment.Center });
             }
             if (!string.IsNullOrWhiteSpace(title))
@@ -96,8 +76,8 @@ namespace NiceExplorer.Services
             foreach (var idref in spine)
             {
                 if (!manifest.TryGetValue(idref, out var item)) continue;
-                var path2 = ResolveEntry(baseDir, item.Attribute("href")!.Value);
-                var body = ReadText(zip, path2);
+                var path2 = EpubPackage.ResolveEntry(baseDir, item.Attribute("href")!.Value);
+                var body = EpubPackage.ReadText(zip, path2);
                 if (body.Length == 0) continue;
 
                 int before = doc.Blocks.Count;
@@ -127,39 +107,6 @@ namespace NiceExplorer.Services
         }
 
         // ---- Percorsi -------------------------------------------------------------------
-
-        private static string ResolveEntry(string baseDir, string href)
-        {
-            // Gli href dell'opf sono relativi alla sua cartella, con frammenti (#...) e URL-encode.
-            href = Uri.UnescapeDataString(href.Split('#')[0]);
-            // A leading "/" means an archive-root path, so baseDir is skipped. Example: baseDir
-            // "OEBPS", href "../Images/a%20b.jpg#x" gives "OEBPS/../Images/a b.jpg" and then
-            // "Images/a b.jpg".
-            string path = (href.StartsWith('/') ? "" : baseDir) + "/" + href;
-            var parts = new List<string>();
-            foreach (var p in path.Split('/', StringSplitOptions.RemoveEmptyEntries))
-            {
-                if (p == ".")
-                    continue;
-                if (p == "..")
-                {
-                    // ".." above the archive root is ignored, not an error, so the result never
-                    // starts with "..".
-                    if (parts.Count > 0) parts.RemoveAt(parts.Count - 1);
-                }
-                else
-                    parts.Add(p);
-            }
-            return string.Join("/", parts);
-        }
-
-        private static string ReadText(ZipArchive zip, string name)
-        {
-            var ent = zip.GetEntry(name) ?? zip.Entries.FirstOrDefault(e => string.Equals(e.FullName, name, StringComparison.OrdinalIgnoreCase));
-            if (ent == null) return "";
-            using var sr = new StreamReader(ent.Open(), Encoding.UTF8, true);
-            return sr.ReadToEnd();
-        }
 
         private static Image? Image(ZipArchive zip, string name, int maxHeight = 640)
         {
@@ -230,7 +177,7 @@ namespace NiceExplorer.Services
                         // Image paths inside a chapter are relative to that chapter's folder, not
                         // to the OPF folder.
                         string dir = chapterPath.Contains('/') ? chapterPath[..chapterPath.LastIndexOf('/')] : "";
-                        var auto = NiceExplorer.Services.EpubFlow.Image(zip, ResolveEntry(dir, src));
+                        var auto = NiceExplorer.Services.EpubFlow.Image(zip, EpubPackage.ResolveEntry(dir, src));
                         if (auto != null) blocks.Add(new BlockUIContainer(auto) { TextAlignment = TextAlignment.Center });
                     }
                     continue;
@@ -359,7 +306,7 @@ namespace NiceExplorer.Services
                 if (src != null)
                 {
                     string dir = chapterPath.Contains('/') ? chapterPath[..chapterPath.LastIndexOf('/')] : "";
-                    var im = NiceExplorer.Services.EpubFlow.Image(zip, ResolveEntry(dir, src), 200);
+                    var im = NiceExplorer.Services.EpubFlow.Image(zip, EpubPackage.ResolveEntry(dir, src), 200);
                     if (im != null) into.Add(new InlineUIContainer(im));
                 }
                 return;
