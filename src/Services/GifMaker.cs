@@ -74,7 +74,7 @@ public static class GifMaker {
     }
 
     public static async Task<long> EstimateBytesAsync(IReadOnlyList<IReadOnlyList<byte[]>> groups, int totalFrames,
-                                           int quality, CancellationToken ct) {
+                                           int quality, CancellationToken ct = default) {
         // Each group is a run of sampled frames; the first encoded frame is its base size and the
         // rest give the per-frame growth.
         groups = groups.Where(g => g.Count > 0).ToList();

@@ -95,7 +95,7 @@ public static class JpgSequence
 
     /// <summary>Pesa i JPG di un campione di fotogrammi (codificati come verranno salvati)
     /// e moltiplica per quanti ne usciranno.</summary>
-    public static Task<long> EstimateBytesAsync(IReadOnlyList<byte[]> samples, int count, int jpegQuality, CancellationToken ct)
+    public static Task<long> EstimateBytesAsync(IReadOnlyList<byte[]> samples, int count, int jpegQuality, CancellationToken ct = default)
     {
         // With no samples the estimate is 0 and nothing is encoded.
         if (samples.Count == 0) return Task.FromResult(0L);
