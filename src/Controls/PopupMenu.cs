@@ -10,6 +10,16 @@ namespace NiceExplorer.Controls;
 /// <summary>Popup leggero per i menù contestuali: niente finestra di sistema, niente frame.</summary>
 internal static class PopupMenu
 {
+    /// <summary>Adds an item that runs act; with sep a separator goes before it.</summary>
+    public static MenuItem AddItem(ContextMenu cm, string header, Action act, bool sep = false)
+    {
+        if (sep && cm.Items.Count > 0) cm.Items.Add(new Separator());
+        var mi = new MenuItem { Header = header };
+        mi.Click += (_, _) => act();
+        cm.Items.Add(mi);
+        return mi;
+    }
+
     public static void Show(ContextMenu cm, UIElement? target = null, PlacementMode? mode = null)
     {
         // Falls back to the menu's own target, then the main window.
