@@ -78,7 +78,7 @@ public static class TesseractOcr
 
     // minimum confidence of a word and of a line: below these limits the result is noise
     private const double MinWordConf = 45, MinLineConf = 60;
-    private static readonly Regex CjkGap = new("", RegexOptions.Compiled);
+    private static readonly Regex CjkGap = new(@"(?<=\S) +(?=\S)", RegexOptions.Compiled);
 
     /// <summary>
     /// The directory with the engine and the language files: %LocalAppData%\NiceExplorer\ocr.
@@ -302,13 +302,15 @@ public static class TesseractOcr
             if (h < 6 || w < 6) continue;
             result.Add(ln);
         }
-        return result.Select(g => new OcrLine(Join(g), new Rect(g.X1, g.Y1, g.X2 - g.X1, g.Y2 - g.Y1), 1)).ToList();
+        return result.Select(g => new OcrLine(Join(g.Words), new Rect(g.X1, g.Y1, g.X2 - g.X1, g.Y2 - g.Y1), 1)).ToList();
     }
 
-    private static string Join(Ln g)
+    internal static string Join(IEnumerable<string> words)
     {
-        // the words are joined with spaces, then the gaps matched by CjkGap are removed
-        return CjkGap.Replace(string.Join(" ", g.Words), "");
+        // the words are joined with spaces, then a gap matched by CjkGap is removed when the
+        // characters on both sides are CJK
+        var s = string.Join(" ", words);
+        return CjkGap.Replace(s, m => IsCjk(s[m.Index - 1]) && IsCjk(s[m.Index + m.Length]) ? "" : m.Value);
     }
 
     /// <summary>Chinese, Japanese, Korean and wide characters: scripts that put no space between words.</summary>
