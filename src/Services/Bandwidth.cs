@@ -222,8 +222,9 @@ public static class Bandwidth
 		return (long)(bytes / Math.Max(0.4, sw.Elapsed.TotalSeconds));
 	}
 
-	/// <summary>Copy <paramref name="src"/> into <paramref name="dst"/> at the current proportional speed.</summary>
-	public static async System.Threading.Tasks.Task CopyAsync(Stream src, Stream dst, CancellationToken ct)
+	/// <summary>Copy <paramref name="src"/> into <paramref name="dst"/> at the current proportional speed;
+	/// <paramref name="copied"/> is told the bytes of every chunk written.</summary>
+	public static async System.Threading.Tasks.Task CopyAsync(Stream src, Stream dst, CancellationToken ct, Action<int>? copied = null)
 	{
 		var th = new Throttler();
 		var buf = new byte[80 * 1024];
@@ -231,6 +232,7 @@ public static class Bandwidth
 		while ((n = await src.ReadAsync(buf.AsMemory(0, buf.Length), ct)) > 0)
 		{
 			await dst.WriteAsync(buf.AsMemory(0, n), ct);
+			copied?.Invoke(n);
 			// The wait comes after the write, so each chunk goes out at once and the delay keeps
 			// the average down.
 			await th.WaitAsync(n, ct);
@@ -238,15 +240,15 @@ public static class Bandwidth
 	}
 
 	/// <summary>Throttle: waits so that the bytes passed through stay within the current
-	/// per-transfer share of the limit.</summary>
-	public sealed class Throttler
+	/// per-transfer share of the limit (or the rate <paramref name="rate"/> gives).</summary>
+	public sealed class Throttler(Func<long>? rate = null)
 	{
 		private readonly Stopwatch sw = Stopwatch.StartNew();
 		private long bytes;
 
 		public async System.Threading.Tasks.Task WaitAsync(int n, CancellationToken ct)
 		{
-			var cap = PerShareBps();
+			var cap = rate?.Invoke() ?? PerShareBps();
 			// With no limit, history is cleared so a limit set later starts from zero instead of
 			// sleeping off earlier bytes.
 			if (cap <= 0) { sw.Restart(); bytes = 0; return; }

@@ -17,7 +17,7 @@ public static class YoutubeDownloader
     /// Replaces every character Windows forbids in file names, trims trailing dots, caps the name
     /// at 120 characters and falls back to "video" when nothing is left.
     /// </summary>
-    static string SafeName(string s)
+    internal static string SafeName(string s)
     {
         foreach (var c in Path.GetInvalidFileNameChars())
             s = s.Replace(c, '_');
@@ -31,7 +31,7 @@ public static class YoutubeDownloader
     /// The check and the later write are separate steps, so another writer can still take the name
     /// in between.
     /// </summary>
-    static string UniquePath(string dir, string name, string ext)
+    internal static string UniquePath(string dir, string name, string ext)
     {
         var p = Path.Combine(dir, name + ext);
         int n = 2;
