@@ -62,7 +62,17 @@ public static class Mp4Trimmer {
         }
         profile.Audio = AudioEncodingProperties.CreateAac(48_000, 2, 192_000);
 
-        progress(0, "Preparo la codifica...");
+        // The censor boxes go over the clip as overlays, as the GIF and JPG exports draw them into
+        // their frames; preparing them takes the first 40% of the bar.
+        string? overlayDir = null;
+        double basePct = 0;
+        try {
+        if (censor != null && VideoCensor.Overlaps(censor, start.TotalSeconds, end.TotalSeconds)) {
+            overlayDir = Path.Combine(Path.GetTempPath(), "NiceExplorer", "mosaico-" + Guid.NewGuid().ToString("N"));
+            await VideoCensor.AddOverlaysAsync(comp, src, start, end, ow, oh, censor, overlayDir, (pct, m) => progress(pct * 0.4, m), ct);
+            basePct = 40;
+        }
+        progress(basePct, "Preparo la codifica...");
         string folder = Path.GetDirectoryName(destFile)!;
         var folderObj = await StorageFolder.GetFolderFromPathAsync(folder);
         string name = Path.GetFileName(destFile);
@@ -82,7 +92,6 @@ public static class Mp4Trimmer {
                 ((global::Windows.Foundation.IAsyncInfo)op).Cancel();
             } catch { }
         });
-        double basePct = 0;
         // Progress is held at 99 until the render has finished.
         op.Progress = (info, pct) => progress(Math.Min(99, basePct + pct * (100 - basePct) / 100),
             "Codifico il video MP4... " + ((int)pct) + "%");
@@ -93,5 +102,9 @@ public static class Mp4Trimmer {
             throw new InvalidOperationException("Codifica MP4 non riuscita: " + reason);
         progress(100, "Fatto");
         return destFile;
+        } finally {
+            // The overlay pictures are needed until the render ends.
+            try { if (overlayDir != null) Directory.Delete(overlayDir, true); } catch { }
+        }
     }
 }
