@@ -102,6 +102,9 @@ namespace NiceExplorer.Services
 
         /// <summary>Cartelle di cui e' gia' stato scartato il suggerimento, da non riproporre.</summary>
         public List<string>? DismissedSuggestions { get; set; }
+
+        /// <summary>Indirizzo del servizio di ricerca sul web (SearXNG o compatibile) usato da Nicy.</summary>
+        public string? WebSearchUrl { get; set; }
     }
 
     /// <summary>Punteggio d'uso di una cartella e quando e' stato aggiornato l'ultima volta.</summary>
