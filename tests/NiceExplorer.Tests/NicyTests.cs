@@ -1,0 +1,66 @@
+using NiceExplorer.Services;
+using SearchServer;
+using Xunit;
+
+namespace NiceExplorer.Tests;
+
+public class NicyTests
+{
+    private readonly List<string> ran = new();
+
+    private Func<string, Dictionary<string, string>, string> Runner(string name, string reply) => (tool, args) =>
+    {
+        ran.Add($"{name}:{tool}({string.Join(",", args.Select(a => a.Key + "=" + a.Value))})");
+        return reply;
+    };
+
+    [Fact]
+    public async Task AToolTheModelAsksForRunsThroughTheHostAndItsReplyIsTheAnswer()
+    {
+        var chat = new NicyChat();
+        var preview = Runner("preview", "Fatto: ho ruotato l'immagine.");
+        var folder = Runner("folder", "Ho creato la cartella \"Foto\".");
+        // docked in the preview, its runner wins and only its tools are offered
+        Assert.Equal("Fatto: ho ruotato l'immagine.", await chat.AskAsync("rotate degrees=180 per favore", "", "", preview, folder));
+        Assert.DoesNotContain("new_folder", await chat.AskAsync("new_folder name=Foto", "", "", preview, folder));
+        // in the main window
+        Assert.Equal("Ho creato la cartella \"Foto\".", await chat.AskAsync("new_folder name=Foto", "", "", null, folder));
+        Assert.Equal(new[] { "preview:rotate(degrees=180)", "folder:new_folder(name=Foto)" }, ran);
+        // a tool the host does not know comes back empty
+        Assert.Equal("Lo strumento \"duplicates\" qui non c'e'.", await chat.AskAsync("duplicates", "", "", null, Runner("folder", "")));
+    }
+
+    [Fact]
+    public async Task TextAssistReplacesInsideTheBlanksOfTheSelection()
+    {
+        const string selection = "  ciao  ciao mondo ,come stai?\n";
+        var proposal = await TextAssist.ProposeAsync(TextAssistKind.Fix, selection);
+        Assert.Equal("Ciao mondo, come stai?", proposal);
+        Assert.Equal("  Ciao mondo, come stai?\n", TextAssist.ForReplace(selection, proposal));
+        var diff = TextAssist.Diff("il gatto nero", "il cane nero");
+        Assert.Equal(new[] { ("il ", 0), ("gatto", -1), ("cane", 1), (" nero", 0) }, diff);
+    }
+}
+
+[Collection("search setting")]
+public class NicyWebTests
+{
+    [Fact]
+    public async Task AskWebAnswersFromTheResultsAndListsTheSources()
+    {
+        using var server = new SearchService(new Page[]
+        {
+            new("Batterie per portatili", "<p>Il modello X200 usa la batteria 42T4235. Costa poco.</p>"),
+            new("Notebook X200", "<p>Il X200 ha lo schermo da 12 pollici.</p>"),
+        });
+        Environment.SetEnvironmentVariable("NICE_SEARCH_URL", server.Url);
+        try
+        {
+            var answer = await new NicyChat().AskWebAsync("Qual e' la batteria giusta per il mio X200?", "", "X200 replacement battery");
+            var parts = answer.Split("\n\nFonti:\n");
+            Assert.Contains("Il modello X200 usa la batteria 42T4235.", parts[0]);
+            Assert.StartsWith("1. Batterie per portatili: ", parts[1]);
+        }
+        finally { Environment.SetEnvironmentVariable("NICE_SEARCH_URL", null); }
+    }
+}
