@@ -58,7 +58,7 @@ public sealed partial class NicyChat
     private readonly List<Turn> turns = new();
 
     /// <summary>
-    /// The situation told to the model: the open folder and its selection (main window), the file
+    /// The situation given to the model with the material: the open folder and its selection (main window), the file
     /// shown or selected and what it is.
     /// </summary>
     public static string Situation((string? Dir, List<string> Names)? folder, string? file, string? fileDescription)
@@ -86,18 +86,18 @@ public sealed partial class NicyChat
         var (tools, runner) = previewRunner != null ? (PreviewTools, previewRunner)
             : folderRunner != null ? (FolderTools, folderRunner) : (Array.Empty<Tool>(), null);
         if (await DravezaNews.GetAsync(question, ct) is { } news)
-            material = (material + "\n\nNotizie recenti:\n" + news).Trim();
+            material += "\n\nNotizie recenti:\n" + news;
+        material = (situation + "\n\n" + material).Trim();
         turns.Add(new Turn(true, question));
-        var instructions = (Persona + "\n" + situation).Trim();
         var offered = tools.Append(WeatherTool).ToList();
-        var reply = await Model.ChatAsync(new ChatRequest(instructions, material, turns, offered), ct);
+        var reply = await Model.ChatAsync(new ChatRequest(Persona, material, turns, offered), ct);
         string answer;
         if (reply.Tool is null) answer = reply.Text;
         else if (reply.Tool == WeatherTool.Name)
         {
             var city = reply.Args?.GetValueOrDefault("citta") ?? "";
             answer = await Weather.GetAsync(city, ct) is { } report
-                ? (await Model.ChatAsync(new ChatRequest(instructions, report, turns, Array.Empty<Tool>()), ct)).Text
+                ? (await Model.ChatAsync(new ChatRequest(Persona, report, turns, Array.Empty<Tool>()), ct)).Text
                 : $"Non sono riuscita a trovare il meteo di \"{city}\".";
         }
         else answer = runner?.Invoke(reply.Tool, reply.Args ?? new()) is { Length: > 0 } said

@@ -4,7 +4,7 @@
 //  - chat: a tool call when the message names one of the tools it is offered, with the arguments
 //    written as name=value (or name: value, in quotes when they hold spaces); otherwise the lines
 //    of the material (the request's, plus the message beyond its first paragraph) that share most
-//    words with the question; with no material, the list of the tools it is offered;
+//    words with the question; when none does, the list of the tools it is offered;
 //  - summary: the leading sentences of the text;
 //  - text assist: simple rules per style (fix, simpler, formal, friendly, shorter, expand).
 using System.Text.RegularExpressions;
@@ -53,16 +53,15 @@ public sealed class LanguageModel
         var parts = Regex.Split(message.Trim(), @"\n\s*\n");
         var lines = parts.Skip(1).Prepend(req.Material).SelectMany(p => p.Split('\n'))
                          .SelectMany(l => Regex.Split(l.Trim(), @"(?<=[.!?])\s+")).Where(l => l.Length > 0).ToList();
-        if (lines.Count == 0)
-            return new Reply(req.Tools.Count == 0 ? "Non ho niente da cui rispondere a questa domanda."
-                : "Posso usare questi strumenti (scrivi il nome e gli argomenti, per esempio " + req.Tools[0].Name
-                  + string.Concat(req.Tools[0].Args.Select(a => " " + a + "=...")) + "):\n"
-                  + string.Join("\n", req.Tools.Select(t => $"- {t.Name}" + (t.Args.Length > 0 ? $" ({string.Join(", ", t.Args)})" : "") + ": " + t.Description)));
         var asked = Stems(parts[0]).ToHashSet();
         var best = lines.Select((l, i) => (l, i, score: Stems(l).Distinct().Count(asked.Contains)))
                         .Where(x => x.score > 0).OrderByDescending(x => x.score).ThenBy(x => x.i).Take(4)
                         .OrderBy(x => x.i).Select(x => x.l).ToList();
-        return new Reply(best.Count > 0 ? string.Join("\n", best) : "Nel materiale che ho non trovo niente su questo.");
+        if (best.Count > 0) return new Reply(string.Join("\n", best));
+        return new Reply(req.Tools.Count == 0 ? "Nel materiale che ho non trovo niente su questo."
+            : "Posso usare questi strumenti (scrivi il nome e gli argomenti, per esempio " + req.Tools[0].Name
+              + string.Concat(req.Tools[0].Args.Select(a => " " + a + "=...")) + "):\n"
+              + string.Join("\n", req.Tools.Select(t => $"- {t.Name}" + (t.Args.Length > 0 ? $" ({string.Join(", ", t.Args)})" : "") + ": " + t.Description)));
     }
 
     private static readonly HashSet<string> StopWords = new(

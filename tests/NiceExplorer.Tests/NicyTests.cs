@@ -31,6 +31,14 @@ public class NicyTests
     }
 
     [Fact]
+    public async Task TheModelIsToldTheFolderAndTheFileAtHand()
+    {
+        var situation = NicyChat.Situation(("C:\\Foto", new List<string> { "mare.jpg", "neve.jpg" }), "C:/Foto/mare.jpg", "formato JPG, 800 x 600 pixel");
+        Assert.Equal("Cartella aperta: C:\\Foto\nSelezionati: mare.jpg, neve.jpg\nFile: mare.jpg (formato JPG, 800 x 600 pixel)", situation);
+        Assert.Equal("Cartella aperta: C:\\Foto", await new NicyChat().AskAsync("In che cartella sono?", situation, "", null, null));
+    }
+
+    [Fact]
     public async Task TextAssistReplacesInsideTheBlanksOfTheSelection()
     {
         const string selection = "  ciao  ciao mondo ,come stai?\n";
