@@ -58,8 +58,8 @@ public sealed partial class NicyChat
     private readonly List<Turn> turns = new();
 
     /// <summary>
-    /// The situation given to the model with the material: the open folder and its selection (main window), the file
-    /// shown or selected and what it is.
+    /// The situation given to the model with the material: the open folder and its selection
+    /// (main window), the file shown or selected and what it is.
     /// </summary>
     public static string Situation((string? Dir, List<string> Names)? folder, string? file, string? fileDescription)
     {
