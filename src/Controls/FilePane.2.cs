@@ -26,7 +26,7 @@ public partial class FilePane : UserControl
         public uint oaifInFlags;
     }
 
-    private async Task NavigateTo(string path, bool pushHistory)
+    private async Task NavigateLocalProgressiveAsync(string path, bool pushHistory)
     {
         if (NetworkBrowser.IsServerRoot(path)) { NavigateLocal(path, pushHistory); return; }
         progCts?.Cancel();
@@ -73,10 +73,7 @@ public partial class FilePane : UserControl
         bool done = false;
         _ = System.Threading.Tasks.Task.Run(() =>
         {
-            TargetedStreamScan.Run(path, null,
-                it => { if (!it.IsParent) q.Enqueue(it); },
-                k => Dispatcher.BeginInvoke(() =>
-                     { RealCount = k; try { StatusText.Text = $"{k} elementi…"; } catch { } }), null, ct);
+            foreach (var it in LocalFileSystem.EnumerateDirectory(path, ct)) q.Enqueue(it);
             Volatile.Write(ref done, true);
         });
         try
@@ -130,7 +127,7 @@ public partial class FilePane : UserControl
     }
 
     // Mostra la barra di caricamento sulla riga dell'elemento mentre `go` apre la cartella.
-    private async Task OpenWithRowStripe(FileEntry fe, Func<Task> go)
+    private async Task NavigateWithStripes(FileEntry fe, Func<Task> go)
     {
         StripeAdorner? stripe = null; AdornerLayer? stripeLayer = null;
         try
@@ -292,6 +289,15 @@ internal sealed class SearchFilterUi
             h.Children.Add(sizeRow);
             Element = h;
         }
+    }
+
+    /// <summary>Back to no filter: any type, any date, no size limits.</summary>
+    public void Clear()
+    {
+        type.SelectedIndex = 0;
+        date.SelectedIndex = 0;
+        min.Text = "";
+        max.Text = "";
     }
 
     /// <summary>

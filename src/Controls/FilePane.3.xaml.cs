@@ -126,8 +126,8 @@ namespace NiceExplorer.Controls
 
         public async Task RefreshAsync()
         {
-            if (IsFtpMode && Ftp != null) await NavigateFtpAsync(Ftp, CurrentPath, addToHistory: false);
-            else if (!IsFtpMode && CurrentPath.Length > 0) NavigateLocal(CurrentPath, addToHistory: false);
+            if (IsFtpMode && Ftp != null) await NavigateFtpAsync(Ftp, CurrentPath, pushHistory: false);
+            else if (!IsFtpMode && CurrentPath.Length > 0) NavigateLocal(CurrentPath, pushHistory: false);
             else ShowDrives();
         }
 
@@ -144,7 +144,7 @@ namespace NiceExplorer.Controls
                 // "/a".
                 parent = i <= 0 ? "/" : parent[..i];
                 pendingScrollRestore = true; cameFrom = CurrentPath;
-                return NavigateFtpAsync(Ftp!, parent, addToHistory: true);
+                return NavigateFtpAsync(Ftp!, parent, pushHistory: true);
             }
             if (CurrentPath.Length == 0) return Task.CompletedTask;
             var p = LocalFileSystem.GetParent(CurrentPath);
@@ -154,7 +154,7 @@ namespace NiceExplorer.Controls
             if (p == null) { ShowDrives(); return Task.CompletedTask; }
             pendingScrollRestore = true;
             // La cartella appare man mano che arriva.
-            return NavigateLocalProgressiveAsync(p, addToHistory: true);
+            return NavigateLocalProgressiveAsync(p, pushHistory: true);
         }
 
         private void BtnBack_Click(object sender, RoutedEventArgs e)
@@ -165,10 +165,10 @@ namespace NiceExplorer.Controls
             // its order when the navigation below is asynchronous.
             var target = backStack[^1]; backStack.RemoveAt(backStack.Count - 1);
             forwardStack.Add(IsFtpMode ? CurrentPath : CurrentPath);
-            if (IsFtpMode && Ftp != null) { _ = NavigateFtpAsync(Ftp, target, addToHistory: false); return; }
+            if (IsFtpMode && Ftp != null) { _ = NavigateFtpAsync(Ftp, target, pushHistory: false); return; }
             // An empty path in history stands for the drive list.
             if (target.Length == 0) { ShowDrives(); return; }
-            NavigateLocal(target, addToHistory: false);
+            NavigateLocal(target, pushHistory: false);
         }
 
         private void BtnForward_Click(object sender, RoutedEventArgs e)
@@ -176,9 +176,9 @@ namespace NiceExplorer.Controls
             if (forwardStack.Count == 0) return;
             var target = forwardStack[^1]; forwardStack.RemoveAt(forwardStack.Count - 1);
             backStack.Add(CurrentPath);
-            if (IsFtpMode && Ftp != null) { _ = NavigateFtpAsync(Ftp, target, addToHistory: false); return; }
+            if (IsFtpMode && Ftp != null) { _ = NavigateFtpAsync(Ftp, target, pushHistory: false); return; }
             if (target.Length == 0) { ShowDrives(); return; }
-            NavigateLocal(target, addToHistory: false);
+            NavigateLocal(target, pushHistory: false);
         }
 
         private void BtnUp_Click(object sender, RoutedEventArgs e) => GoUp();
@@ -188,7 +188,7 @@ namespace NiceExplorer.Controls
         {
             if (e.Key != Key.Enter) return;
             var target = AddressBox.Text.Trim();
-            if (!IsFtpMode && Directory.Exists(target)) NavigateLocal(target, addToHistory: true);
+            if (!IsFtpMode && Directory.Exists(target)) NavigateLocal(target, pushHistory: true);
         }
 
         public event Action<FilePane, string, bool, bool, SearchFilter>? SearchRequested;
@@ -218,7 +218,7 @@ namespace NiceExplorer.Controls
                                            IsChecked = searchSub,
                                            Margin = new Thickness(0, 0, 0, 8) };
                 // Il filtro e' incorporato nella finestra di ricerca.
-                var flt = new SearchFilterUi(null, embedded: true);
+                var flt = new SearchFilterUi(null, vertical: true);
                 var btn = new Button { Content = "Cerca", Width = 90, Height = 26,
                                        HorizontalAlignment = HorizontalAlignment.Right };
                 if (TryFindResource("FlatToolButton") is Style bs) btn.Style = bs;
@@ -356,8 +356,8 @@ namespace NiceExplorer.Controls
         public async Task RestoreStateAsync(PaneState st)
         {
             sortKey = st.Sort; sortReversed = st.SortReversed; UpdateSortHeaders();
-            if (st.IsFtp && st.Ftp != null) await NavigateFtpAsync(st.Ftp, st.Path, addToHistory: false);
-            else if (st.Path.Length == 0) ShowDrives(); else NavigateLocal(st.Path, addToHistory: false);
+            if (st.IsFtp && st.Ftp != null) await NavigateFtpAsync(st.Ftp, st.Path, pushHistory: false);
+            else if (st.Path.Length == 0) ShowDrives(); else NavigateLocal(st.Path, pushHistory: false);
             // History is restored after navigating, because the navigation calls above could
             // otherwise change backStack or forwardStack.
             backStack.Clear(); backStack.AddRange(st.Back);
@@ -398,7 +398,7 @@ namespace NiceExplorer.Controls
             UpdateSortHeaders();
             // Come Header_Click: l'elenco in memoria si riordina.
             if (!IsFtpMode && CurrentPath.Length == 0) return;
-            ReplaceItems(Items.ToList(), restoreSelection: true);
+            ReplaceItems(Items.ToList(), sort: true);
         }
 
         int CompareEntries(FileEntry a, FileEntry b)
@@ -477,7 +477,7 @@ namespace NiceExplorer.Controls
             if (!IsFtpMode && CurrentPath.Length == 0) return;
             // ReplaceItems ricrea gli elementi: la selezione si rimette dopo e si centra.
             var keep = List.SelectedItems.Cast<FileEntry>().Where(x => !x.IsParent).ToList();
-            ReplaceItems(Items.ToList(), restoreSelection: true);
+            ReplaceItems(Items.ToList(), sort: true);
             SortChanged?.Invoke(this);
             RestoreSelectionCentered(keep);
         }
@@ -510,7 +510,7 @@ namespace NiceExplorer.Controls
 
         /// <summary>Porta la mezzeria della riga a <paramref name="targetY"/> nel
         /// viewport; null = centro.</summary>
-        void PlaceItem(FileEntry fe, double? targetY)
+        void PlaceItem(FileEntry fe, double? targetY = null)
         {
             List.UpdateLayout();
             var sv = FindScrollViewer(List);

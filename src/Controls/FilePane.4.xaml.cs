@@ -31,22 +31,39 @@ public partial class FilePane : WpfUser
         // Empty when there is no parent, as for a root.
         var parent = LocalFileSystem.GetParent(folder) ?? "";
         var cm = new ContextMenu();
-        MenuItem(cm, "Apri", () => changed(fe.FullPath));
+        MenuItem(cm, "Apri", () => NavigateLocal(fe.FullPath));
         cm.Items.Add(new Separator());
         if (!isServerRoot) MenuItem(cm, "Rinomina", () => StartRename(fe));
-        MenuItem(cm, "Copia", () => OperationsMenu.Copy(new[] { fe }));
-        if (!isServerRoot) MenuItem(cm, "Taglia", () => OperationsMenu.Cut(new[] { fe }));
-        MenuItem(cm, "Copia come percorso", () => OperationsMenu.CopyPath(fe));
-        if (!isServerRoot) MenuItem(cm, "Comprimi in ZIP...", () => NewInFolder(changed, parent, fe.Name));
-        // Paste is offered only while the clipboard holds files.
-        if (ClipboardOps.HasFiles()) MenuItem(cm, "Incolla", () => PasteInFolder(fe, changed, () => Refresh()));
-        MenuItem(cm, "Nuova cartella", () => NewFolderIn(changed, fe));
+        MenuItem(cm, "Copia", () => ClipboardOps.CopyFiles(new() { fe.FullPath }));
+        if (!isServerRoot) MenuItem(cm, "Taglia", () => ClipboardOps.CutFiles(new() { fe.FullPath }));
+        MenuItem(cm, "Copia come percorso", () => ClipboardOps.CopyAsPath(new() { fe.FullPath }));
+        if (!isServerRoot) MenuItem(cm, "Comprimi in ZIP...", () => ZipRequested?.Invoke(this, new() { fe.FullPath }));
+        // Paste is offered only while the clipboard holds files; FileOps.Changed then refreshes
+        // the panes and the tree showing the folder.
+        if (ClipboardOps.HasFiles()) MenuItem(cm, "Incolla", () => _ = ClipboardOps.PasteIntoAsync(fe.FullPath));
+        MenuItem(cm, "Nuova cartella", async () => { await CreateNewAsync(true, fe.FullPath); changed(fe.FullPath); });
         if (!isServerRoot)
         {
             cm.Items.Add(new Separator());
-            MenuItem(cm, "Elimina", () => OperationsMenu.DeleteRecycleAsync(new[] { fe }, () => Refresh()));
-            MenuItem(cm, "Aggiungi ai preferiti", () => FavoritesStore.Add(fe));
+            MenuItem(cm, "Elimina", async () => { await DeleteSelectedAsync(new() { fe }, recycle: true); changed(parent); });
+            MenuItem(cm, "Aggiungi ai preferiti", () => RequestFavorite(fe));
         }
         return cm;
     }
+
+    private static void MenuItem(ContextMenu cm, string header, Action click)
+    {
+        var item = new System.Windows.Controls.MenuItem { Header = header };
+        item.Click += (_, _) => click();
+        cm.Items.Add(item);
+    }
+
+    /// <summary>Rinomina una cartella che puo' non essere nell'elenco (menu dell'albero).</summary>
+    private void StartRename(FileEntry fe) =>
+        _ = RenameEntryAsync(fe, DlgUi.Prompt(Window.GetWindow(this), "Rinomina", "Nuovo nome della cartella:", fe.Name));
+
+    /// <summary>Chiede alla finestra di aggiungere la cartella ai preferiti (locale o FTP).</summary>
+    private void RequestFavorite(FileEntry fe) => AddFavoriteRequested?.Invoke(IsFtpMode
+        ? new FavoriteEntry { Name = fe.Name, IsFtp = true, Host = Ftp?.Host ?? "", RemotePath = fe.FullPath }
+        : new FavoriteEntry { Name = fe.Name, IsFtp = false, Path = fe.FullPath });
 }

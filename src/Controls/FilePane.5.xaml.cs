@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -6,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using NiceExplorer.Models;
 using NiceExplorer.Services;
 
@@ -50,10 +52,9 @@ namespace NiceExplorer.Controls
                         {
                             Header = $"Apri con {g.Key.Name}" + (files.Count > 1 ? $" ({files.Count})" : "")
                         };
+                        var app = g.Key!;
                         openAppItem.Click += (s2, e2) =>
-                        {
-                            foreach (var fp in files) NiceSuiteLauncher.OpenWith(g.Key, fp);
-                        };
+                            NiceSuiteLauncher.Open(app, files, Window.GetWindow(this), m => StatusMessage?.Invoke(m));
                         cm.Items.Add(openAppItem);
                     }
                 }
@@ -70,10 +71,10 @@ namespace NiceExplorer.Controls
                 if (audios.Count > 0)
                 {
                     var playBg = new MenuItem { Header = "Riproduci in background" };
-                    playBg.Click += (s2, e2) => App.Player?.PlayTracks(audios);
+                    playBg.Click += (s2, e2) => AudioPlayer.Instance.PlayNow(audios);
                     cm.Items.Add(playBg);
                     var queue = new MenuItem { Header = "Aggiungi alla coda di riproduzione" };
-                    queue.Click += (s2, e2) => App.Player?.Enqueue(audios);
+                    queue.Click += (s2, e2) => AudioEnqueueRequested?.Invoke(audios);
                     cm.Items.Add(queue);
                 }
 
@@ -87,10 +88,7 @@ namespace NiceExplorer.Controls
                 // With one file the header has no count; with three it reads "Stampa (3)".
                 var print = new MenuItem { Header = openable.Count == 1 ? "Stampa" : $"Stampa ({openable.Count})" };
                 print.Click += (s2, e2) =>
-                {
-                    var paths = openable.Select(f => f.FullPath).ToList();
-                    foreach (var p in paths) PrinterService.PrintFile(p);
-                };
+                    PrintScan.Print(openable.Select(f => f.FullPath).ToList(), Window.GetWindow(this)!, m => StatusMessage?.Invoke(m));
                 cm.Items.Add(print);
             }
             // A single selection, local or remote, gets plain rename; bulk rename needs two or
@@ -112,7 +110,7 @@ namespace NiceExplorer.Controls
             // separator.
             if (cm.Items.Count > 0) cm.Items.Add(new Separator());
 
-            BuildCustomActionsMenu(cm, sel, forMenuBar);
+            BuildCustomActionsMenu(cm, sel);
 
             if (sel.Count > 0)
             {
@@ -220,7 +218,7 @@ namespace NiceExplorer.Controls
                 if (sel.Count == 1 && sel[0].IsDirectory)
                 {
                     var fav = new MenuItem { Header = "Aggiungi ai preferiti" };
-                    fav.Click += (s2, e2) => App.Bookmark(sel[0].FullPath);
+                    fav.Click += (s2, e2) => RequestFavorite(sel[0]);
                     cm.Items.Add(fav);
                 }
             }
@@ -260,7 +258,7 @@ namespace NiceExplorer.Controls
             {
                 var pf = realSel[0].FullPath;
                 var props = new MenuItem { Header = "Proprietà..." };
-                props.Click += (_, _) => PropertiesDialog.Show(pf, Window.GetWindow(this));
+                props.Click += (_, _) => new ExifDialog(pf, Window.GetWindow(this), saved => _ = RefreshAsync()).ShowDialog();
                 if (cm.Items.Count > 0) cm.Items.Add(new Separator());
                 cm.Items.Add(props);
             }
@@ -272,16 +270,122 @@ namespace NiceExplorer.Controls
                 // separator is put back between the two groups only when both are non-empty.
                 var all = cm.Items.OfType<MenuItem>().ToList();
                 cm.Items.Clear();
-                // Entries are split by header text; an entry whose header is not a string is
-                // checked with an empty header.
-                var flat = all.Where(i => !IsSubMenuHeader(i.Header as string ?? "")).ToList();
-                var subs = all.Where(i => IsSubMenuHeader(i.Header as string ?? "")).ToList();
+                // Entries are split by header text: the standard file commands first, then the
+                // tools; an entry whose header is not a string is checked with an empty header.
+                var flat = all.Where(i => IsBuiltInMenuHeader(i.Header as string ?? "")).ToList();
+                var subs = all.Where(i => !IsBuiltInMenuHeader(i.Header as string ?? "")).ToList();
                 foreach (var it in flat) cm.Items.Add(it);
                 if (flat.Count > 0 && subs.Count > 0) cm.Items.Add(new Separator());
                 foreach (var it in subs) cm.Items.Add(it);
             }
 
             return cm;
+        }
+
+        /// <summary>Voci FTP: upload qui o nella cartella selezionata e download della selezione;
+        /// su un pannello locale, upload della selezione nel pannello FTP accanto.</summary>
+        private void BuildCustomActionsMenu(ContextMenu cm, List<FileEntry> sel)
+        {
+            var realSel = sel.Where(x => !x.IsParent).ToList();
+            if (IsFtpMode && Ftp != null)
+            {
+                // With exactly one folder selected the uploads go into it, otherwise into the
+                // pane's current folder (null).
+                string? targetDir = realSel.Count == 1 && realSel[0].IsDirectory ? realSel[0].FullPath : null;
+                string where = targetDir != null ? "nella cartella " + realSel[0].Name : "qui";
+                var upFiles = new MenuItem { Header = "Upload file " + where + "..." };
+                upFiles.Click += async (s2, e2) =>
+                {
+                    var d = new OpenFileDialog { Title = LanguageManager.T("Scegli i file da caricare"), Multiselect = true };
+                    if (d.ShowDialog() == true) await UploadPathsAsync(d.FileNames, targetDir);
+                };
+                cm.Items.Add(upFiles);
+                var upDirs = new MenuItem { Header = "Upload cartella " + where + "..." };
+                upDirs.Click += async (s2, e2) =>
+                {
+                    var d = new OpenFolderDialog { Title = LanguageManager.T("Scegli le cartelle da caricare"), Multiselect = true };
+                    if (d.ShowDialog() == true) await UploadPathsAsync(d.FolderNames, targetDir);
+                };
+                cm.Items.Add(upDirs);
+                if (realSel.Count > 0)
+                {
+                    var down = new MenuItem { Header = realSel.Count == 1 ? "Download..." : $"Download ({realSel.Count})..." };
+                    // A null destination means the user cancelled the folder chooser.
+                    down.Click += async (s2, e2) =>
+                    {
+                        if (ChooseLocalDestination() is string destDir) await DownloadEntriesAsync(realSel, destDir);
+                    };
+                    cm.Items.Add(down);
+                }
+                cm.Items.Add(new Separator());
+            }
+            else if (!IsFtpMode && realSel.Count > 0 && Peer is { IsFtpMode: true, Ftp: not null } peer)
+            {
+                // Local items go to the current folder of the FTP pane beside this one.
+                var up = new MenuItem { Header = $"Upload su FTP ({peer.CurrentPath})" };
+                up.Click += async (s2, e2) => await peer.UploadPathsAsync(realSel.Select(x => x.FullPath), null);
+                cm.Items.Add(up);
+                cm.Items.Add(new Separator());
+            }
+        }
+
+        // ---- voci del menu: agiscono sulla selezione del momento, che il menu aperto non cambia ----
+        private List<FileEntry> OpenableSelection() => SelectedEntries.Where(x => !x.IsDirectory && !x.IsFtp).ToList();
+        private List<string> SelectedPaths() => SelectedEntries.Select(x => x.FullPath).ToList();
+
+        private void OpenExternal_Click(object sender, RoutedEventArgs e)
+        {
+            // Each file is opened on its own, so one failure is reported and the rest still open.
+            foreach (var file in OpenableSelection())
+            {
+                try { Process.Start(new ProcessStartInfo(file.FullPath) { UseShellExecute = true }); }
+                catch (Exception ex) { StatusMessage?.Invoke("Impossibile aprire il file: " + ex.Message); }
+            }
+        }
+
+        private void Pick_Click(object sender, RoutedEventArgs e) => OpenWithDialog(OpenableSelection()[0].FullPath);
+        private void ReadFile_Click(object sender, RoutedEventArgs e) => ReadAloudDialog.Show(OpenableSelection()[0].FullPath, Window.GetWindow(this)!);
+        private void Rename_Click(object sender, RoutedEventArgs e) => _ = RenameSelectedAsync();
+        private void BulkRename_Click(object sender, RoutedEventArgs e) => BatchRenameRequested?.Invoke(this);
+        private void Copy_Click(object sender, RoutedEventArgs e) => ClipboardOps.CopyFiles(SelectedPaths());
+        private void Cut_Click(object sender, RoutedEventArgs e) => ClipboardOps.CutFiles(SelectedPaths());
+        private void CopyPath_Click(object sender, RoutedEventArgs e) => ClipboardOps.CopyAsPath(SelectedPaths());
+        private void Compress_Click(object sender, RoutedEventArgs e) => ZipRequested?.Invoke(this, SelectedPaths());
+        private void GifResize_Click(List<string> gifs, double factor) => GifResizeRequested?.Invoke(this, gifs, factor);
+        private void PdfExport_Click(List<string> pdfs) => PdfImagesRequested?.Invoke(this, pdfs, false);
+        private void PdfAllPages_Click(List<string> pdfs) => PdfImagesRequested?.Invoke(this, pdfs, true);
+        private void VideoFrame_Click(List<string> vids, bool last) => VideoFrameRequested?.Invoke(this, vids, last);
+        private void ConcatVideos_Click(List<string> vids) => VideoMergeRequested?.Invoke(this, vids);
+        private void VideoCut_Click(object sender, RoutedEventArgs e) => VideoGifRequested?.Invoke(this, SelectedEntries[0].FullPath);
+        private void Transcribe_Click(object sender, RoutedEventArgs e) => new TranscribeDialog(SelectedEntries[0].FullPath, Window.GetWindow(this)).Show();
+        private void Delete_Click(object sender, RoutedEventArgs e) => _ = DeleteSelectedAsync(SelectedEntries);
+        private void Paste_Click(object sender, RoutedEventArgs e) => _ = PasteHereAsync();
+        private void NewFolder_Click(object sender, RoutedEventArgs e) => _ = CreateNewAsync(true);
+        private void NewTextFile_Click(object sender, RoutedEventArgs e) => _ = CreateNewAsync(false);
+        private void Refresh_Click(object sender, RoutedEventArgs e) => _ = RefreshAsync();
+
+        /// <summary>Converte le immagini una alla volta; le copie finiscono accanto agli originali.</summary>
+        private async void ConvertImages_Click(List<FileEntry> imgs, string fmt)
+        {
+            int done = 0;
+            string? error = null;
+            foreach (var fe in imgs)
+            {
+                StatusMessage?.Invoke($"Converto in {fmt}: {fe.Name}");
+                try { await Task.Run(() => BatchConvertDialog.ConvertFile(fe.FullPath, fmt, 85, 0)); done++; }
+                catch (Exception ex) { error ??= fe.Name + ": " + ex.Message; }
+            }
+            StatusMessage?.Invoke(error == null ? $"Convertite {done} immagini in {fmt}."
+                : $"Convertite {done} immagini in {fmt}, {imgs.Count - done} non riuscite ({error}).");
+            await RefreshBackgroundAsync();
+        }
+
+        private void CropImage_Click(object sender, RoutedEventArgs e)
+        {
+            var img = SelectedEntries.First(x => !x.IsDirectory && PreviewService.KindFor(x.FullPath) == PreviewKind.Image);
+            // Only a saved crop changes a file, so only then is the folder listed again.
+            if (new CropWindow(img.FullPath) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
+                _ = RefreshAsync();
         }
     }
 }

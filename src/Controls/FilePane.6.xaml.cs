@@ -60,7 +60,7 @@ public partial class FilePane
         PopupMenu.Show(menu);
     }
 
-    private async Task CreateNewAsync(bool isFolder)
+    private async Task CreateNewAsync(bool isFolder, string? folder = null)
     {
         // Per un file nuovo si puo' dare direttamente un'estensione (es. pagina.php): il prompt
         // evita che l'estensione proposta venga selezionata di default.
@@ -97,7 +97,7 @@ public partial class FilePane
             }
             else
             {
-                target = Path.Combine(CurrentPath, name);
+                target = Path.Combine(folder ?? CurrentPath, name);
                 if (File.Exists(target) || Directory.Exists(target))
                     throw new IOException("Esiste gia' un elemento con questo nome.");
                 if (isFolder) Directory.CreateDirectory(target);
@@ -277,7 +277,7 @@ public partial class FilePane
             var paste = ClipboardOps.Read();
             // On FTP, a cut on the clipboard is uploaded the same way as a copy. The source files
             // are not removed.
-            if (paste.HasValue) await UploadPathsAsync(paste.Value.Paths, null);
+            if (paste.HasValue) await UploadPathsAsync(paste.Value.paths, null);
             return;
         }
         // With no folder open, or no files on the clipboard, paste does nothing and shows no
@@ -361,7 +361,7 @@ public partial class FilePane
 
     public event Action<List<string>>? FilesReleasing;
 
-    private async Task DeleteSelectedAsync(List<FileEntry> sel)
+    private async Task DeleteSelectedAsync(List<FileEntry> sel, bool recycle = false)
     {
         // Deletion is confirmed once for the whole selection. Failures do not stop the loop. They
         // are collected and at most 8 are shown.
@@ -387,6 +387,8 @@ public partial class FilePane
                     if (fe.IsDirectory) await Ftp.DeleteDirectoryAsync(fe.FullPath);
                     else await Ftp.DeleteFileAsync(fe.FullPath);
                 }
+                else if (fe.IsDirectory && recycle)
+                    Microsoft.VisualBasic.FileIO.FileSystem.DeleteDirectory(fe.FullPath, Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs, Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
                 else if (fe.IsDirectory) Directory.Delete(fe.FullPath, true);
                 else { var p = fe.FullPath; await Task.Run(() => FileLock.Retry(p, () => File.Delete(p), 8, 400)); }
             }

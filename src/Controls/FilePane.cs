@@ -268,17 +268,17 @@ public partial class FilePane
     public List<FileEntry> SelectedEntries =>
         List.SelectedItems.Cast<FileEntry>().Where(x => !x.IsParent).ToList();
 
-    public void SelectByPath(string fullPath, bool center = false)
+    public void SelectByPath(string fullPath, bool reveal = false)
     {
-        // With center false only files match, so a folder of the same name is not picked; trailing
+        // With reveal false only files match, so a folder of the same name is not picked; trailing
         // separators and letter case are ignored in the comparison.
         var fe = Items.FirstOrDefault(x =>
-            (center || !x.IsDirectory) && !x.IsParent &&
+            (reveal || !x.IsDirectory) && !x.IsParent &&
             string.Equals(x.FullPath.TrimEnd(Path.DirectorySeparatorChar), fullPath.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase));
         if (fe == null) return;
         List.SelectedItem = fe;
         List.ScrollIntoView(fe);
-        if (center)
+        if (reveal)
             Dispatcher.BeginInvoke(new Action(() => CenterItem(fe)), DispatcherPriority.Loaded);
     }
 

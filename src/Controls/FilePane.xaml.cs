@@ -234,7 +234,7 @@ namespace NiceExplorer.Controls
         private string? lastCountStatus;
 
         // ---- scroll ricordato per cartella + scroll-spy sidebar ----
-        private readonly Dictionary<string, (double offset, bool atBottom)> scrollMemory =
+        private readonly Dictionary<string, (double off, bool cs)> scrollMemory =
             new(StringComparer.OrdinalIgnoreCase);
         private bool pendingScrollRestore;
         private string? cameFrom;
