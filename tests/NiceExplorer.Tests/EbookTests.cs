@@ -63,4 +63,18 @@ public class EbookTests : IDisposable
         Assert.Equal("Racconti\nLev Tolstoj\n\nUno\nPrimo paragrafo.\nSecondo.", EbookReader.Read(path, 1000).text);
         Assert.Equal((".jpg", "JPG"), (EbookReader.Cover(path)!.Value.ext, System.Text.Encoding.ASCII.GetString(EbookReader.Cover(path)!.Value.data)));
     }
+
+    [Fact]
+    public async Task ContentSearchFindsTextInsideABookAndThenReadsItFromTheIndex()
+    {
+        string path = Epub();
+        var hits = new List<ContentHit>();
+
+        await ContentSearch.RunAsync(dir, "notte & buia", false, hits.Add, _ => { }, CancellationToken.None);
+        int firstFromIndex = ContentSearch.FromIndex;
+        await ContentSearch.RunAsync(dir, "notte & buia", false, hits.Add, _ => { }, CancellationToken.None);
+
+        Assert.Equal(new[] { path, path }, hits.Select(h => h.Path));
+        Assert.Equal((0, 1), (firstFromIndex, ContentSearch.FromIndex));
+    }
 }
