@@ -609,7 +609,7 @@ public partial class MainWindow
         foreach (var j in jobs)
             if (!System.IO.Directory.Exists(j.Dest))
                 TorrentJobs.Remove(j.Url, j.Dest);
-            else { RunTorrentAsync(j.Url, j.Dest, resume: true); n++; }
+            else { RunTorrentAsync(j.Url, j.Dest, resumed: true); n++; }
         if (n > 0) SetStatus(n == 1
             ? "Ripreso 1 torrent rimasto in sospeso."
             : $"Ripresi {n} torrent rimasti in sospeso.");

@@ -50,10 +50,16 @@ public sealed class DownloadTests : IDisposable
     }
 
     [Fact]
-    public async Task FailedDownloadLeavesNoFile()
+    public async Task BrokenDownloadLeavesNoFile()
     {
-        await Assert.ThrowsAsync<HttpRequestException>(() => DirectDownloader.DownloadFileAsync(
-            new Uri(server.Root + "missing.bin"), dest, _ => { }, _ => { }, CancellationToken.None));
+        server.Map("/cut.bin", (_, resp) =>
+        {
+            resp.ContentLength64 = 100_000;
+            resp.OutputStream.Write(new byte[1000]);
+            resp.Abort();
+        });
+        await Assert.ThrowsAnyAsync<IOException>(() => DirectDownloader.DownloadFileAsync(
+            new Uri(server.Root + "cut.bin"), dest, _ => { }, _ => { }, CancellationToken.None));
         Assert.Empty(Directory.GetFiles(dest));
     }
 
