@@ -3,7 +3,7 @@ using Xunit;
 
 namespace NiceExplorer.Tests;
 
-public class SvgRenderTests : IDisposable
+public class PreviewTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("ne-svg").FullName;
 
@@ -24,5 +24,15 @@ public class SvgRenderTests : IDisposable
         Assert.True(SvgRender.IsAnimated(Svg("<style>@keyframes spin { to { transform: rotate(1turn) } }</style>")));
         Assert.False(SvgRender.IsAnimated(Svg("<rect width='5' height='5' fill='red'/><setting/>")));
         Assert.False(SvgRender.IsAnimated(Path.Combine(dir, "manca.svg")));
+    }
+
+    [Fact]
+    public void TextPreviewLanguageComesFromTheExtension()
+    {
+        Assert.Equal("C#", EditorHighlighting.ForExtension(".CS")?.Name);
+        Assert.Equal("JSON", EditorHighlighting.ForExtension("json")?.Name);
+        Assert.Equal("HTML", EditorHighlighting.ForExtension(".htm")?.Name);
+        Assert.Null(EditorHighlighting.ForExtension(".txt"));
+        Assert.Null(EditorHighlighting.ForExtension(""));
     }
 }
