@@ -34,6 +34,7 @@ internal sealed class LineNumberMargin : FrameworkElement
 
     protected override void OnRender(DrawingContext dc)
     {
+        dc.DrawRectangle(Brushes.Transparent, null, new Rect(RenderSize));   // a click here goes to the text area
         var brush = view.Font.Foreground.Clone();
         brush.Opacity *= 0.5;
         double right = ActualWidth - view.Font.EmSize / 2;

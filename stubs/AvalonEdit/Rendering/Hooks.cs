@@ -111,7 +111,8 @@ public static class BackgroundGeometryBuilder
             int lineEnd = line.EndOffset + line.DelimiterLength;
             if (segment.EndOffset < line.Offset || segment.Offset > lineEnd) continue;
             if (segment.Offset == lineEnd && line.DelimiterLength > 0) continue;   // starts on the next line
-            Rect r = vl.GetTextBounds(Math.Max(segment.Offset, line.Offset), Math.Min(segment.EndOffset, line.EndOffset));
+            int from = Math.Min(Math.Max(segment.Offset, line.Offset), line.EndOffset);
+            Rect r = vl.GetTextBounds(from, Math.Max(from, Math.Min(segment.EndOffset, line.EndOffset)));
             r.Offset(-textView.HorizontalOffset, vl.Top - textView.VerticalOffset);
             if (extendToFullWidthAtLineEnd && segment.EndOffset > line.EndOffset)
                 r.Width = Math.Max(r.Width, textView.ActualWidth - r.Left);

@@ -275,7 +275,8 @@ public sealed class TextView : FrameworkElement, IScrollInfo
         }
         if (area.CaretShown)
         {
-            var vl = visualLines.FirstOrDefault(v => v.FirstDocumentLine.LineNumber == area.Caret.Line);
+            int caretLine = area.Caret.Line;
+            var vl = visualLines.FirstOrDefault(v => v.FirstDocumentLine.LineNumber == caretLine);
             if (vl != null)
             {
                 var c = vl.GetCaretRect(area.Caret.Offset);
