@@ -46,10 +46,10 @@ public static class ImageEdit
     public static void Save(string path, BitmapSource bmp)
     {
         var src = ToBgra(bmp);
-        Save(path, Pixels(src), src.PixelWidth, src.PixelHeight);
+        SavePx(path, Pixels(src), src.PixelWidth, src.PixelHeight);
     }
 
-    internal static void Save(string path, byte[] px, int w, int h)
+    internal static void SavePx(string path, byte[] px, int w, int h)
     {
         var fmt = FormatOf(path) ?? throw new NotSupportedException(
             "Il formato " + Path.GetExtension(path) + " non si puo' salvare.");
@@ -64,19 +64,19 @@ public static class ImageEdit
         Configuration.Default.ImageFormatsManager.FindFormatByFileExtension(Path.GetExtension(path).TrimStart('.'));
 
     public static BitmapSource Crop(BitmapSource bmp, Int32Rect r) =>
-        Edit(bmp, (px, w, h) => (Crop(px, w, r.X, r.Y, r.Width, r.Height), r.Width, r.Height));
+        Edit(bmp, (px, w, h) => (CropPx(px, w, r.X, r.Y, r.Width, r.Height), r.Width, r.Height));
 
     public static BitmapSource Resize(BitmapSource bmp, int width, int height) =>
-        Edit(bmp, (px, w, h) => (Resize(px, w, h, width, height), width, height));
+        Edit(bmp, (px, w, h) => (ResizePx(px, w, h, width, height), width, height));
 
     public static BitmapSource Rotate90(BitmapSource bmp, bool cw) =>
-        Edit(bmp, (px, w, h) => (Rotate90(px, w, h, cw), h, w));
+        Edit(bmp, (px, w, h) => (Rotate90Px(px, w, h, cw), h, w));
 
-    public static BitmapSource Rotate180(BitmapSource bmp) => Edit(bmp, (px, w, h) => (Rotate180(px), w, h));
+    public static BitmapSource Rotate180(BitmapSource bmp) => Edit(bmp, (px, w, h) => (Rotate180Px(px), w, h));
 
-    public static BitmapSource FlipH(BitmapSource bmp) => Edit(bmp, (px, w, h) => (FlipH(px, w, h), w, h));
+    public static BitmapSource FlipH(BitmapSource bmp) => Edit(bmp, (px, w, h) => (FlipHPx(px, w, h), w, h));
 
-    public static BitmapSource FlipV(BitmapSource bmp) => Edit(bmp, (px, w, h) => (FlipV(px, w, h), w, h));
+    public static BitmapSource FlipV(BitmapSource bmp) => Edit(bmp, (px, w, h) => (FlipVPx(px, w, h), w, h));
 
     private static BitmapSource Edit(BitmapSource bmp, Func<byte[], int, int, (byte[] px, int w, int h)> edit)
     {
@@ -85,7 +85,7 @@ public static class ImageEdit
         return FromPixels(px, w, h);
     }
 
-    internal static byte[] Crop(byte[] px, int w, int x, int y, int cw, int ch)
+    internal static byte[] CropPx(byte[] px, int w, int x, int y, int cw, int ch)
     {
         var dst = new byte[cw * ch * 4];
         for (int row = 0; row < ch; row++)
@@ -94,7 +94,7 @@ public static class ImageEdit
     }
 
     /// <summary>Bicubic through ImageSharp, with alpha premultiplied while resampling.</summary>
-    internal static byte[] Resize(byte[] px, int w, int h, int nw, int nh)
+    internal static byte[] ResizePx(byte[] px, int w, int h, int nw, int nh)
     {
         using var img = Image.LoadPixelData<Bgra32>(px, w, h);
         img.Mutate(c => c.Resize(nw, nh));
@@ -104,7 +104,7 @@ public static class ImageEdit
     }
 
     /// <summary>The result is h wide and w high.</summary>
-    internal static byte[] Rotate90(byte[] px, int w, int h, bool cw)
+    internal static byte[] Rotate90Px(byte[] px, int w, int h, bool cw)
     {
         var dst = new int[w * h];
         var src = Ints(px);
@@ -116,21 +116,21 @@ public static class ImageEdit
         return Bytes(dst);
     }
 
-    internal static byte[] Rotate180(byte[] px)
+    internal static byte[] Rotate180Px(byte[] px)
     {
         var p = Ints(px);
         Array.Reverse(p);
         return Bytes(p);
     }
 
-    internal static byte[] FlipH(byte[] px, int w, int h)
+    internal static byte[] FlipHPx(byte[] px, int w, int h)
     {
         var p = Ints(px);
         for (int y = 0; y < h; y++) Array.Reverse(p, y * w, w);
         return Bytes(p);
     }
 
-    internal static byte[] FlipV(byte[] px, int w, int h)
+    internal static byte[] FlipVPx(byte[] px, int w, int h)
     {
         var dst = new byte[px.Length];
         for (int y = 0; y < h; y++)

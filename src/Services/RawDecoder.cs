@@ -122,7 +122,7 @@ public static class RawDecoder
                 {
                     double k = (double)maxSide / Math.Max(W, H);
                     int w = Math.Max(1, (int)Math.Round(W * k)), h = Math.Max(1, (int)Math.Round(H * k));
-                    s = (maxSide, ImageEdit.Resize(full, W, H, w, h), w, h);
+                    s = (maxSide, ImageEdit.ResizePx(full, W, H, w, h), w, h);
                     scaled = s;
                 }
                 return (s.px, s.w, s.h);
