@@ -36,7 +36,8 @@ public static class ImageCache
         lock (loading)
         {
             if (loading.TryGetValue(path, out var running)) return running;
-            var task = Task.Run(async () =>
+            Task<BitmapSource?>? task = null;
+            task = Task.Run(async () =>
             {
                 try
                 {
@@ -49,10 +50,14 @@ public static class ImageCache
                     if (img != null) cache.Put(path, img, stamp);
                     return img;
                 }
-                finally { lock (loading) loading.Remove(path); }
+                finally
+                {
+                    // Only this decode leaves the table: after a Remove another may have taken its place.
+                    lock (loading) if (loading.TryGetValue(path, out var t) && t == task) loading.Remove(path);
+                }
             });
-            // A task that finished inline has already left the table.
-            if (!task.IsCompleted) loading[path] = task;
+            // The task's finally waits for this lock, so it can't finish before it is in the table.
+            loading[path] = task;
             return task;
         }
     }
