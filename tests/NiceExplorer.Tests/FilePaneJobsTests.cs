@@ -96,4 +96,24 @@ public class FilePaneJobsTests : IDisposable
             Assert.Contains(src, changed);
         }
     }
+
+    [Fact]
+    public void StreamedListingGivesEveryEntryAndStopsQuietlyWhenCancelled()
+    {
+        Write(src, "a.txt", "12345");
+        Directory.CreateDirectory(Path.Combine(src, "Sotto"));
+
+        var list = LocalFileSystem.EnumerateDirectory(src, CancellationToken.None).OrderBy(e => e.Name, StringComparer.Ordinal).ToList();
+
+        Assert.Equal(new[] { ("Sotto", true, 0L), ("a.txt", false, 5L) }, list.Select(e => (e.Name, e.IsDirectory, e.Size)));
+        Assert.Equal(".txt", list[1].Extension);
+        Assert.Empty(LocalFileSystem.EnumerateDirectory(src, new CancellationToken(true)));
+        Assert.Empty(LocalFileSystem.EnumerateDirectory(Path.Combine(dir, "manca"), CancellationToken.None));
+    }
+
+    [Theory]
+    [InlineData(@"\\server\share\", @"\\server")]
+    [InlineData(@"\\server", null)]
+    public void UpFromANetworkShareGoesToTheServerAndThenToTheDrives(string path, string? parent) =>
+        Assert.Equal(parent, LocalFileSystem.GetParent(path));
 }
