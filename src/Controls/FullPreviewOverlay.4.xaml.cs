@@ -423,10 +423,9 @@ public partial class FullPreviewOverlay : UserControl
                 int factor = args.Get("factor") == "4" ? 4 : 2;
                 // Work is posted back to the dispatcher after an empty task, so the reply text is
                 // returned before the upscale starts.
-                _ = Task.Run(() => { }).ContinueWith(_ => Dispatcher.InvokeAsync(() =>
+                _ = Task.Run(() => { }).ContinueWith(_ => Dispatcher.InvokeAsync(async () =>
                 {
-                    Img.Opacity = 0.5;
-                    RunOnWork("Ingrandimento", () => UpscalerService.Upscale(p, UpscalerService.ModelDir, factor), true);
+                    if (await GetWorkAsync() != null) await RunUpscaleAsync(factor);
                 }), TaskScheduler.Default);
                 return $"Ok, ingrandisco l'immagine {factor} volte con l'intelligenza artificiale (se e' la prima volta ti chiedo di scaricare il modello).";
             }
@@ -452,9 +451,9 @@ public partial class FullPreviewOverlay : UserControl
                 int q = int.TryParse(args.Get("quality"), out int qq) ? qq : 85;
                 int mx = int.TryParse(args.Get("max_size"), out int ms) ? ms : 0;
                 string to = args.Get("to");
-                _ = Task.Run(() => ConvertService.Apply(p, to, q, mx)).ContinueWith(t => Dispatcher.InvokeAsync(() =>
+                _ = Task.Run(() => BatchConvertDialog.ConvertFile(p, to, q, mx)).ContinueWith(t => Dispatcher.InvokeAsync(() =>
                 {
-                    // Reads the result inside the continuation. A faulted ConvertService.Apply
+                    // Reads the result inside the continuation. A faulted ConvertFile
                     // throws here, on the dispatcher.
                     string? outPath = t.Result;
                     if (string.IsNullOrEmpty(outPath))

@@ -477,7 +477,7 @@ public partial class FullPreviewOverlay
         E("Rinomina   [R]", () => ShowRename());
         E("Elimina   [Canc]", () => DeleteCurrent());
         menu.Items.Add(new Separator());
-        E("Ritaglia   [X]", () => EnterCrop(rotate: false));
+        E("Ritaglia   [X]", () => EnterCrop());
         E("Ridimensiona...", () => OpenResize());
         var rot = new MenuItem { Header = "Ruota / rifletti" };
         FillRotateItems(rot);
@@ -498,7 +498,7 @@ public partial class FullPreviewOverlay
         ocr.ToolTip = "Legge il testo dell'immagine e lo salva in un file di testo (.txt) accanto all'immagine: scegli la lingua";
         FillLangItems(ocr, () => RunOcrAsync(), false);
         menu.Items.Add(ocr);
-        E("Rimuovi oggetto...", () => EnterInpaint(erase: true),
+        E("Rimuovi oggetto...", () => EnterInpaint(),
             "Seleziona un oggetto (rettangolo o a mano libera) e lo cancella riempiendo con lo sfondo");
         E("Fumetti (balloon)...", () => EnterBalloon(),
             "Aggiunge fumetti con il testo: si spostano, si cambia carattere e dimensione e si trascina la linguetta dove si vuole");

@@ -64,6 +64,9 @@ internal static class PopupMenu
             if (e.OriginalSource is MenuItem mi && mi.HasItems) return;
             popup.IsOpen = false;
         }));
+        // The items now live in the popup, so the context menu itself never opens: its Closed
+        // event, which callers wait for to learn the menu went away, is raised when the popup closes.
+        popup.Closed += (_, _) => cm.RaiseEvent(new RoutedEventArgs(ContextMenu.ClosedEvent, cm));
         container.PreviewKeyDown += (s, e) =>
         {
             // Escape is handled here because a bare Popup has no built-in key to close it.
