@@ -100,7 +100,7 @@ public sealed class LanguageModel
     {
         var indent = line[..(line.Length - line.TrimStart().Length)];
         var s = Regex.Replace(line.Trim(), @"[ \t]{2,}", " ");
-        s = Regex.Replace(s, @"[ \t]+([,.;:!?])", "$1");
+        s = Regex.Replace(s, @"[ \t]+([,.;:!?])(?=\s|\p{L}|$)", "$1");
         s = Regex.Replace(s, @"([,;:])(?=\p{L})", "$1 ");
         s = Regex.Replace(s, @"([.!?])(?=\p{Lu})", "$1 ");
         s = Regex.Replace(s, @"\b(\p{L}+)(\s+\1\b)+", "$1", RegexOptions.IgnoreCase);
