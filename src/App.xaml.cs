@@ -23,6 +23,23 @@ namespace NiceExplorer
                 ThemeManager.Apply(AppSettingsStore.Load().ThemeMode);
             }
             catch { }
+
+            // Started with a file (Open with, or a file dropped on the program): the viewer opens
+            // instead of the main window; its folder button brings the main window up on that file.
+            if (e.Args.Length > 0 && File.Exists(e.Args[0]))
+            {
+                StartupUri = null;
+                var viewer = new ViewerWindow(e.Args[0]);
+                viewer.OpenFolderRequested += path =>
+                {
+                    var main = Windows.OfType<MainWindow>().FirstOrDefault() ?? new MainWindow();
+                    MainWindow = main;
+                    main.Show();
+                    main.Activate();
+                    main.ShowFolder(Path.GetDirectoryName(path)!, path);
+                };
+                viewer.Show();
+            }
         }
     }
 }

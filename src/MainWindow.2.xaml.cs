@@ -87,8 +87,8 @@ public partial class MainWindow : Window
         PaneRight.AddFavoriteRequested += en => AddFavorite(en, PaneRight);
         PaneLeft.StatusMessage += SetStatus;
         PaneRight.StatusMessage += SetStatus;
-        PaneLeft.PathOrTitleChanged += SyncTreeToPane;
-        PaneRight.PathOrTitleChanged += SyncTreeToPane;
+        PaneLeft.PathOrTitleChanged += p => SyncTreeToPane(p);
+        PaneRight.PathOrTitleChanged += p => SyncTreeToPane(p);
         PaneLeft.PathOrTitleChanged += _ => BtnResumeNavigation.Visibility = Visibility.Collapsed;
         PaneLeft.PathOrTitleChanged += TrySyncRemoteToLocal;
         PaneRight.PathOrTitleChanged += TrySyncLocalToRemote;
@@ -154,6 +154,8 @@ public partial class MainWindow : Window
             // Refresh the source pane's listing after a save.
             fullPreviewSourcePane?.RefreshAsync();
         };
+        // The overlay's 📖 button shows the file in the active pane, after closing the overlay.
+        FullPreview.OpenFolderRequested += path => { FullPreview.RequestClose(); ShowFolder(Path.GetDirectoryName(path)!, path); };
         FullPreview.CloseRequested += () =>
         {
             // When discarding is refused the preview stays open; fullscreen is left before
@@ -194,13 +196,14 @@ public partial class MainWindow : Window
         FtpList.ItemsSource = ftpList;
         LoadFavorites();
         InitTabs();
+        if (AppSettingsStore.Load().DualPane) SetDualPane(true);
         PopulateDriveNodes();
         SetupResumeNavigation();
         Closing += (_, _) => SaveWindowState();
         // A zero caption height while the full preview is shown frees the top strip from window
         // dragging; the saved chrome is used when none is attached.
         FullPreview.IsVisibleChanged += (_, _) => { var ch = System.Windows.Shell.WindowChrome.GetWindowChrome(this) ?? normalChrome; if (ch != null) ch.CaptionHeight = FullPreview.Visibility == Visibility.Visible ? 0 : 46; };
-        PreviewMouseLeftButtonDown += ArkRowClick;
+        PreviewMouseLeftButtonDown += TopBar_MouseLeftButtonDown;
         var nicyMargin = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         nicyMargin.Tick += (_, _) =>
         {
@@ -212,7 +215,7 @@ public partial class MainWindow : Window
         };
         nicyMargin.Start();
         FullPreview.TopRightInset = 138;
-        SourceInitialized += ArkEmojiHook;
+        SourceInitialized += Window_SourceInitialized;
         // Errors while removing the clipboard listener are ignored so closing never fails.
         Closed += (_, _) => { try { RemoveClipboardFormatListener(new WindowInteropHelper(this).Handle); } catch { } };
         var v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;

@@ -95,8 +95,10 @@ namespace NiceExplorer
             if (TransfersPopupList.ItemsSource != null) return;
             TransfersPopupList.ItemsSource = TransferManager.Items;
             // The popup stays open on outside clicks while any transfer is running.
-            TransferManager.Items.CollectionChanged += (_, _) => TransfersPopup.StaysOpen = TransferManager.Items.Any(i => i.Running);
+            // The "no transfers" line follows the list as well.
+            TransferManager.Items.CollectionChanged += (_, _) => { TransfersPopup.StaysOpen = TransferManager.Items.Any(i => i.Running); RefreshTransfersEmpty(); };
             TransfersPopup.StaysOpen = TransferManager.Items.Any(i => i.Running);
+            RefreshTransfersEmpty();
             static CustomPopupPlacement[] place(Size popupSize, Size targetSize, Point offset)
                 => new[] { new CustomPopupPlacement(new Point(targetSize.Width - popupSize.Width, -popupSize.Height), PopupPrimaryAxis.Horizontal) };
             TransfersPopup.CustomPopupPlacementCallback = place;

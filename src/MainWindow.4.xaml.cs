@@ -136,7 +136,7 @@ public partial class MainWindow : Window
     private async void RevealTransfer(FilePane pane, string dir, string? target)
     {
         bool alreadyHere = !pane.IsFtpMode
-            && string.Equals(Norm(pane.CurrentPath), Norm(dir), StringComparison.OrdinalIgnoreCase);
+            && string.Equals(NormForCompare(pane.CurrentPath), NormForCompare(dir), StringComparison.OrdinalIgnoreCase);
         if (!alreadyHere)
         {
             if (target != null) pane.NavigateLocalReveal(dir, target, pushHistory: true);
@@ -362,7 +362,7 @@ public partial class MainWindow : Window
             PasswordEnc = conn.PasswordEnc, UseFtps = conn.UseFtps, UseSftp = conn.UseSftp,
             Pinned = conn.Pinned, IsConnection = true,
             RemotePath = string.IsNullOrWhiteSpace(last.SyncRemoteBase) ? conn.RemotePath : last.SyncRemoteBase,
-            LocalPath = !string.IsNullOrEmpty(last.SyncLocalBase) && SafeIo.DirExists(last.SyncLocalBase, timeoutMs: 1200) ? last.SyncLocalBase : last.Path,
+            LocalPath = !string.IsNullOrEmpty(last.SyncLocalBase) && SafeIo.DirExists(last.SyncLocalBase, ms: 1200) ? last.SyncLocalBase : last.Path,
         };
         await ConnectFtpAsync(opened);
         IRemoteSession? s = PaneRight.IsFtpMode ? PaneRight.Ftp : null;
@@ -376,7 +376,7 @@ public partial class MainWindow : Window
         {
             // PRIMA il riquadro del computer nella cartella proposta (se e'
             // sparita resta dov'era), poi il server.
-            if (SafeIo.DirExists(last.Path, timeoutMs: 1200) && !string.Equals(PaneLeft.CurrentPath.TrimEnd('\\'), last.Path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            if (SafeIo.DirExists(last.Path, ms: 1200) && !string.Equals(PaneLeft.CurrentPath.TrimEnd('\\'), last.Path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 PaneLeft.NavigateLocal(last.Path, true);
             // Remote paths are compared exactly, with case counting.
             if (!string.IsNullOrEmpty(last.SyncRemotePath) && !string.Equals(PaneRight.CurrentPath, last.SyncRemotePath, StringComparison.Ordinal))
@@ -399,6 +399,16 @@ public partial class MainWindow : Window
         // A hidden right pane is shown before it becomes the active pane.
         if (other == PaneRight && !dualPane) SetDualPane(true);
         activePane = other;
+    }
+
+    // The ⇥ button of a local favourite card: the folder opens in the right pane, shown first
+    // when it is hidden.
+    private void FavOpenRight_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not FavoriteVM vm) return;
+        if (!dualPane) SetDualPane(true);
+        activePane = PaneRight;
+        OpenFavorite(vm.Entry);
     }
 
     // Un clic su un preferito mostra il caricamento in tutti gli elenchi che
@@ -431,12 +441,12 @@ public partial class MainWindow : Window
         {
             // A tab tied to a sync session is left in place, and the drive list opens in a new
             // tab.
-            if (ActiveOf(activePane)?.SyncSession != null && (activePane.IsFtpMode || activePane.SyncedLocal)) NewTabFor(activePane, claim: false);
+            if (ActiveOf(activePane)?.SyncSession != null && (activePane.IsFtpMode || activePane.SyncedLocal)) NewTabFor(activePane, keepSync: false);
             activePane.ShowDrives();
             return;
         }
         // The 1.2 s limit keeps an unreachable path from blocking the click for long.
-        if (!SafeIo.DirExists(en.Path, timeoutMs: 1200)) { SetStatus("Cartella non trovata: " + en.Path); return; }
+        if (!SafeIo.DirExists(en.Path, ms: 1200)) { SetStatus("Cartella non trovata: " + en.Path); return; }
         // Prima regola: mai due schede aperte sulla stessa cartella. Se e' gia'
         // aperta come scheda di un riquadro, si va su quella invece di aprirne
         // un'altra identica. Ogni riquadro ha le sue schede e la sua barra.
@@ -448,7 +458,7 @@ public partial class MainWindow : Window
                 bool act = t == ActiveOf(pane);
                 bool ftp = act ? pane.IsFtpMode : t.State.IsFtp;
                 string hereP = act ? pane.CurrentPath : t.State.Path;
-                if (!ftp && !string.IsNullOrEmpty(hereP) && string.Equals(Canon(hereP), Canon(en.Path), StringComparison.OrdinalIgnoreCase))
+                if (!ftp && !string.IsNullOrEmpty(hereP) && string.Equals(NormForCompare(hereP), NormForCompare(en.Path), StringComparison.OrdinalIgnoreCase))
                 {
                     if (pane == PaneRight && !dualPane) SetDualPane(true);
                     if (!act) await SwitchToTabAsync(pane, t);
@@ -457,7 +467,7 @@ public partial class MainWindow : Window
                     return;
                 }
             }
-        if (ActiveOf(activePane)?.SyncSession != null && (activePane.IsFtpMode || activePane.SyncedLocal)) NewTabFor(activePane, claim: false);
+        if (ActiveOf(activePane)?.SyncSession != null && (activePane.IsFtpMode || activePane.SyncedLocal)) NewTabFor(activePane, keepSync: false);
         activePane.NavigateLocal(en.Path, true);
     }
 

@@ -364,6 +364,33 @@ public partial class MainWindow : Window
         return content;
     }
 
+    /// <summary>
+    /// A folder picked in the tree opens in the active pane (a local one, see PreferLocalPane);
+    /// its row carries the moving stripe while the folder loads. Selections made by
+    /// SyncTreeToPath while following the pane (syncingTree) navigate nothing.
+    /// </summary>
+    private async void FolderTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+    {
+        if (syncingTree || e.NewValue is not TreeViewItem item || item.Tag is not string path || path.Length == 0) return;
+        ClearTreeStripe();
+        try
+        {
+            var box = TreeHeaderBox(item);
+            treeStripeLayer = AdornerLayer.GetAdornerLayer(box);
+            if (treeStripeLayer != null) { treeStripe = new StripeAdorner(box); treeStripeLayer.Add(treeStripe); }
+        }
+        catch { /* solo decorativo */ }
+        var mine = treeStripe;
+        // Yielding at Background priority lets the stripe render before the folder is listed.
+        await Dispatcher.Yield(DispatcherPriority.Background);
+        try
+        {
+            PreferLocalPane();
+            activePane.NavigateLocal(path, true);
+        }
+        finally { if (mine != null && ReferenceEquals(treeStripe, mine)) ClearTreeStripe(); }
+    }
+
     /// <summary>Porta l'albero a mostrare il percorso del pannello attivo (solo se è su unità locale),
     /// espandendo i nodi lungo il percorso.</summary>
     private void SyncTreeToPane(FilePane pane, bool toTop = false)

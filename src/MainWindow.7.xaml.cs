@@ -83,8 +83,8 @@ namespace NiceExplorer
                     syncingNav = true;
                     try
                     {
-                        PaneLeft.NavigateLocal(linkedLocal, live: true);
-                        await PaneRight.NavigateFtpAsync(session, remoteBase, live: true);
+                        PaneLeft.NavigateLocal(linkedLocal, true);
+                        await PaneRight.NavigateFtpAsync(session, remoteBase, true);
                     }
                     finally { syncingNav = false; }
                     // The sync state is set only after both panes have opened, and only on this
@@ -100,7 +100,7 @@ namespace NiceExplorer
                     // niente collegamento automatico, si apre solo l'FTP a destra.
                     if (!dualPane) SetDualPane(true);
                     if (another) NewTabFor(PaneRight);
-                    await PaneRight.NavigateFtpAsync(session, string.IsNullOrWhiteSpace(entry.RemotePath) ? "/" : entry.RemotePath, live: true);
+                    await PaneRight.NavigateFtpAsync(session, string.IsNullOrWhiteSpace(entry.RemotePath) ? "/" : entry.RemotePath, true);
                     // Only the right pane changed here, so it becomes the active one.
                     activePane = PaneRight;
                     SaveSyncToActiveTabs();
@@ -112,7 +112,7 @@ namespace NiceExplorer
                     // same pane even if activePane changes during the await.
                     FilePane pane = activePane;
                     if (another) NewTabFor(pane);
-                    await pane.NavigateFtpAsync(session, string.IsNullOrWhiteSpace(entry.RemotePath) ? "/" : entry.RemotePath, live: true);
+                    await pane.NavigateFtpAsync(session, string.IsNullOrWhiteSpace(entry.RemotePath) ? "/" : entry.RemotePath, true);
                     SaveSyncToActiveTabs();
                 }
                 UpdateTabChrome();

@@ -95,8 +95,8 @@ namespace NiceExplorer
         }
 
         // ---- freccia del Drag & Drop ----
-        private void PositionDropArrow(Button b, List<FileEntry>? sel,
-                                       FilePane pane, bool pointsRight, double centerX)
+        private void PlaceXferArrow(Button b, List<FileEntry>? sel,
+                                   FilePane pane, bool pointsRight, double centerX)
         {
             // The arrow shows only for a non-empty selection whose center the pane can report;
             // otherwise it is collapsed.

@@ -72,7 +72,7 @@ public partial class MainWindow
                     // The conversion runs on the thread pool. The continuation has no options, so
                     // it runs whether the conversion succeeded or threw. The refresh goes back
                     // through the Dispatcher because the panes are UI objects.
-                    Task.Run(() => ImageConverter.ConvertFile(src, folder, q, mx))
+                    Task.Run(() => BatchConvertDialog.ConvertFile(src, Arg("to"), q, mx))
                         .ContinueWith(_ => Dispatcher.BeginInvoke(() => RefreshPanesShowing(folder)));
                     return "Ok, converto l'immagine: il nuovo file compare accanto all'originale, che resta com'e'.";
                 }

@@ -182,8 +182,12 @@ namespace NiceExplorer
         private void AudioSeek_Released(object s, MouseButtonEventArgs e)
         {
             // l'ordine di rilascio vs. DragCompleted è ambiguo: applichiamo comunque per ultimo
-            Dispatcher.BeginInvoke(new Action(() => AudioPlayer.Instance.Seek(AudioSeek.Value)), DispatcherPriority.Input);
+            // The player's updates move the slider again once the seek is applied.
+            Dispatcher.BeginInvoke(new Action(() => { AudioPlayer.Instance.Seek(AudioSeek.Value); audioSeeking = false; }), DispatcherPriority.Input);
         }
+
+        /// <summary>A press on the seek bar: from here to the release the slider follows the mouse only.</summary>
+        private void AudioSeek_Pressed(object s, MouseButtonEventArgs e) => audioSeeking = true;
 
         private void AudioVolume_Changed(object s, RoutedPropertyChangedEventArgs<double> e)
             => AudioPlayer.Instance.Volume = AudioVolume.Value;
