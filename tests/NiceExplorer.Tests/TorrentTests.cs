@@ -75,7 +75,9 @@ public sealed class TorrentTests : IDisposable
         var run = TorrentDownloader.DownloadAsync(
             $"magnet:?xt=urn:btih:{Hex}&dn=Disco+1.iso&ws={server.Root}seed/", dest, _ => { }, _ => { },
             s => { lock (statuses) statuses.Add(s); }, CancellationToken.None, true, gate);
-        await Task.Delay(300);
+        // The download holds at the gate once it has its first block, however long the way there.
+        for (int i = 0; i < 200 && !run.IsCompleted && !statuses.Contains("In pausa"); i++) await Task.Delay(25);
+        await Task.Delay(100);
         Assert.False(run.IsCompleted);
         gate.Resume();
 
