@@ -9,7 +9,7 @@ namespace NiceExplorer.Services;
 /// gli strumenti, esegue lo strumento che il modello chiede attraverso chi ospita il pannello e
 /// restituisce il testo da mostrare.
 /// </summary>
-public sealed partial class NicyChat
+public sealed class NicyChat
 {
     /// <summary>The language model behind Nicy and the text assist.</summary>
     internal static readonly LanguageModel Model = new();
@@ -115,5 +115,15 @@ public sealed partial class NicyChat
         var answer = await AskAsync(question, situation, found, null, null, ct);
         var sources = found.Split('\n').Where(l => Regex.IsMatch(l, @"^\d\.\s")).Take(3);
         return answer + "\n\nFonti:\n" + string.Join("\n", sources);
+    }
+
+    /// <summary>The model's summary of the text of a file, or why there is none.</summary>
+    public async Task<string> SummarizeAsync(string path, CancellationToken ct = default)
+    {
+        var (text, msg) = await SummaryText.GetAsync(path, ct);
+        var answer = text.Length == 0 ? msg : await Model.SummarizeAsync(text, ct);
+        turns.Add(new Turn(true, "Riassumi " + Path.GetFileName(path)));
+        turns.Add(new Turn(false, answer));
+        return answer;
     }
 }

@@ -39,6 +39,23 @@ public class NicyTests
     }
 
     [Fact]
+    public async Task ASummaryTakesTheTextOfTheFileThroughSummaryText()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            var txt = Path.Combine(dir, "nota.txt");
+            File.WriteAllText(txt, "Il gatto dorme sul divano. Poi mangia.\n\nLa sera esce in giardino! " + string.Concat(Enumerable.Repeat("Altro testo qui. ", 40)));
+            Assert.Equal("Il gatto dorme sul divano. Poi mangia. La sera esce in giardino! Altro testo qui. Altro testo qui.",
+                await new NicyChat().SummarizeAsync(txt));
+            var empty = Path.Combine(dir, "vuoto.txt");
+            File.WriteAllText(empty, "   ");
+            Assert.Equal("Non c'e' testo da riassumere.", await new NicyChat().SummarizeAsync(empty));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
     public async Task TextAssistReplacesInsideTheBlanksOfTheSelection()
     {
         const string selection = "  ciao  ciao mondo ,come stai?\n";
