@@ -543,6 +543,16 @@ public static partial class LanguageManager
         X("Creato il file di testo: {0}\n\nAprirlo ora?", "Created the text file: {0}\n\nOpen it now?", "Fichier texte créé : {0}\n\nL'ouvrir maintenant ?", "Textdatei erstellt: {0}\n\nJetzt öffnen?", "Creado el archivo de texto: {0}\n\n¿Abrirlo ahora?", "Criado o arquivo de texto: {0}\n\nAbri-lo agora?"),
         X("OCR non riuscito: {0}", "OCR failed: {0}", "Échec de l'OCR : {0}", "OCR fehlgeschlagen: {0}", "Error en el OCR: {0}", "Falha no OCR: {0}"),
         X("Traduzione non riuscita:", "Translation failed:", "Échec de la traduction :", "Übersetzung fehlgeschlagen:", "Error en la traducción:", "Falha na tradução:"),
-        X("Ingrandimento in corso...", "Enlarging...", "Agrandissement en cours...", "Wird vergrößert...", "Ampliando...", "Ampliando...")
+        X("Ingrandimento in corso...", "Enlarging...", "Agrandissement en cours...", "Wird vergrößert...", "Ampliando...", "Ampliando..."),
+        // FilePane.xaml, TitleBar
+        X("Cerca nella cartella", "Search in the folder", "Rechercher dans le dossier", "Im Ordner suchen", "Buscar en la carpeta", "Procurar na pasta"),
+        X("Dettagli", "Details", "Détails", "Details", "Detalles", "Detalhes"),
+        X("Icone grandi (clic di nuovo per ingrandire)", "Large icons (click again to enlarge)", "Grandes icônes (cliquez de nouveau pour agrandir)", "Große Symbole (erneut klicken zum Vergrößern)", "Iconos grandes (haz clic de nuevo para ampliar)", "Ícones grandes (clique novamente para ampliar)"),
+        X("Nuovo", "New", "Nouveau", "Neu", "Nuevo", "Novo"),
+        X("Converto in {0}: {1}", "Converting to {0}: {1}", "Conversion en {0} : {1}", "Konvertierung in {0}: {1}", "Convirtiendo a {0}: {1}", "Convertendo para {0}: {1}"),
+        X("Convertite {0} immagini in {1}.", "Converted {0} images to {1}.", "{0} images converties en {1}.", "{0} Bilder in {1} konvertiert.", "Convertidas {0} imágenes a {1}.", "Convertidas {0} imagens para {1}."),
+        X("Convertite {0} immagini in {1}, {2} non riuscite ({3}).", "Converted {0} images to {1}, {2} failed ({3}).", "{0} images converties en {1}, {2} en échec ({3}).", "{0} Bilder in {1} konvertiert, {2} fehlgeschlagen ({3}).", "Convertidas {0} imágenes a {1}, {2} fallidas ({3}).", "Convertidas {0} imagens para {1}, {2} com falha ({3})."),
+        X("Riduci a icona", "Minimize", "Réduire", "Minimieren", "Minimizar", "Minimizar"),
+        X("Ingrandisci", "Maximize", "Agrandir", "Maximieren", "Maximizar", "Maximizar")
     };
 }
