@@ -56,7 +56,7 @@ public static partial class LanguageManager
         X("Disconnesso da {0}", "Disconnected from {0}", "Déconnecté de {0}", "Von {0} getrennt", "Desconectado de {0}", "Desconectado de {0}"),
         X("Desktop", "Desktop", "Bureau", "Desktop", "Escritorio", "Área de Trabalho"),
         X("Documenti", "Documents", "Documents", "Dokumente", "Documentos", "Documentos"),
-        X("Download", "Downloads", "Téléchargements", "Downloads", "Descargas", "Downloads"),
+        X("Download", "Download", "Téléchargements", "Downloads", "Descargas", "Downloads"),
         X("Ultima:", "Last:", "Dernier :", "Zuletzt:", "Última:", "Última:"),
         X("Aggiunto ai preferiti:", "Added to favorites:", "Ajouté aux favoris :", "Zu Favoriten hinzugefügt:", "Añadido a favoritos:", "Adicionado aos favoritos:"),
         X("Torrent avviato in background: clicca qui per vedere l'avanzamento.", "Torrent started in the background: click here to see the progress.", "Torrent lancé en arrière-plan : cliquez ici pour voir la progression.", "Torrent im Hintergrund gestartet: hier klicken, um den Fortschritt zu sehen.", "Torrent iniciado en segundo plano: haz clic aquí para ver el progreso.", "Torrent iniciado em segundo plano: clique aqui para ver o progresso."),
