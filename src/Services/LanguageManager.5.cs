@@ -938,6 +938,13 @@ public static partial class LanguageManager
         X("Lettura non riuscita:", "Reading failed:", "Échec de la lecture :", "Vorlesen fehlgeschlagen:", "Error en la lectura:", "Falha na leitura:"),
         X("Protocollo non supportato: FTPS implicito", "Protocol not supported: implicit FTPS", "Protocole non pris en charge : FTPS implicite", "Protokoll nicht unterstützt: implizites FTPS", "Protocolo no compatible: FTPS implícito", "Protocolo não suportado: FTPS implícito"),
         X("Protocollo non supportato ({0})", "Protocol not supported ({0})", "Protocole non pris en charge ({0})", "Protokoll nicht unterstützt ({0})", "Protocolo no compatible ({0})", "Protocolo não suportado ({0})"),
-        X("Il formato {0} non si puo' salvare.", "The {0} format can't be saved.", "Le format {0} ne peut pas être enregistré.", "Das Format {0} kann nicht gespeichert werden.", "El formato {0} no se puede guardar.", "O formato {0} não pode ser salvo.")
+        X("Il formato {0} non si puo' salvare.", "The {0} format can't be saved.", "Le format {0} ne peut pas être enregistré.", "Das Format {0} kann nicht gespeichert werden.", "El formato {0} no se puede guardar.", "O formato {0} não pode ser salvo."),
+        // ComicReader, ImageTranslate
+        X("Nessuna pagina nel fumetto.", "No pages in the comic.", "Aucune page dans la bande dessinée.", "Keine Seiten im Comic.", "Ninguna página en el cómic.", "Nenhuma página na história em quadrinhos."),
+        X("Nessun testo trovato nell'immagine.", "No text found in the image.", "Aucun texte trouvé dans l'image.", "Kein Text im Bild gefunden.", "No se ha encontrado texto en la imagen.", "Nenhum texto encontrado na imagem."),
+        X("Il testo dell'immagine e' gia' nella lingua del programma.", "The text in the image is already in the program's language.", "Le texte de l'image est déjà dans la langue du programme.", "Der Text im Bild ist bereits in der Sprache des Programms.", "El texto de la imagen ya está en el idioma del programa.", "O texto da imagem já está no idioma do programa."),
+        X("Leggo il testo...", "Reading the text...", "Lecture du texte...", "Text wird gelesen...", "Leyendo el texto...", "Lendo o texto..."),
+        X("Il riconoscimento del testo di Windows non e' disponibile.", "Windows text recognition is not available.", "La reconnaissance de texte de Windows n'est pas disponible.", "Die Windows-Texterkennung ist nicht verfügbar.", "El reconocimiento de texto de Windows no está disponible.", "O reconhecimento de texto do Windows não está disponível."),
+        X("Il servizio di traduzione ha risposto:", "The translation service replied:", "Le service de traduction a répondu :", "Der Übersetzungsdienst hat geantwortet:", "El servicio de traducción ha respondido:", "O serviço de tradução respondeu:")
     };
 }
