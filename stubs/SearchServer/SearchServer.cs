@@ -3,7 +3,8 @@
 // url and content). No search service can be reached here, so this small server answers on
 // 127.0.0.1 at an ephemeral port from the pages it is given: it ranks them by the query words
 // they contain, takes the snippet from the sentence that holds most of them, and serves each
-// page itself at /page/N.
+// page itself at /page/N. Run by hand, it serves the .html, .htm and .txt files of a folder:
+// dotnet run --project stubs/SearchServer -- FOLDER
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -91,4 +92,18 @@ public sealed class SearchService : IDisposable
              .FirstOrDefault() ?? "";
 
     public void Dispose() => listener.Stop();
+
+    public static void Main(string[] args)
+    {
+        var files = Directory.EnumerateFiles(args.Length > 0 ? args[0] : ".")
+            .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".html" or ".htm" or ".txt").Order().ToList();
+        using var server = new SearchService(files.Select(f =>
+        {
+            var text = File.ReadAllText(f);
+            var title = Regex.Match(text, @"<title>(.*?)</title>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+            return new Page(title.Success ? title.Groups[1].Value.Trim() : Path.GetFileNameWithoutExtension(f), text);
+        }).ToList());
+        Console.WriteLine($"{files.Count} pages. NICE_SEARCH_URL={server.Url}  (Enter stops)");
+        Console.ReadLine();
+    }
 }
