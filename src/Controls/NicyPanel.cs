@@ -11,24 +11,24 @@ using NiceExplorer.Services;
 namespace NiceExplorer.Controls;
 
 /// <summary>
-/// Il pannello di Nicy: la chat con l'assistente (domanda, risposte, chiusura), il riassunto dei
-/// file, le domande che arrivano dagli altri strumenti e le azioni che Nicy esegue attraverso chi
-/// ospita il pannello (la finestra principale o l'anteprima).
+/// The Nicy panel: the chat with the assistant (question box, answers, close), file summaries, the
+/// questions other tools send, and the actions Nicy runs through the host of the panel (the main
+/// window or the preview).
 /// </summary>
 public sealed class NicyPanel : UserControl
 {
-    /// <summary>Cartella aperta e nomi selezionati nella finestra principale.</summary>
+    /// <summary>Open folder and selected names of the main window.</summary>
     public static Func<(string? dir, List<string> names)>? Context { get; set; }
-    /// <summary>Esegue un'azione della finestra principale e restituisce la frase per l'utente ("" se sconosciuta).</summary>
+    /// <summary>Runs an action of the main window and returns the sentence for the user ("" when unknown).</summary>
     public static Func<string, Dictionary<string, string>, string>? RunTool { get; set; }
-    /// <summary>Il file selezionato nella finestra principale.</summary>
+    /// <summary>The file selected in the main window.</summary>
     public static Func<string?>? SelectedFile { get; set; }
 
-    /// <summary>Il file mostrato da chi ospita il pannello (l'anteprima).</summary>
+    /// <summary>The file shown by the host of the panel (the preview).</summary>
     public Func<string?>? FileProvider { get; set; }
-    /// <summary>Formato e dimensioni del file mostrato.</summary>
+    /// <summary>Format and size of the file shown.</summary>
     public Func<string>? FileDescription { get; set; }
-    /// <summary>Esegue un'azione sul file mostrato; quando c'e' prende il posto di <see cref="RunTool"/>.</summary>
+    /// <summary>Runs an action on the file shown; when set it takes the place of <see cref="RunTool"/>.</summary>
     public Func<string, Dictionary<string, string>, string>? ToolRunner { get; set; }
 
     public event Action? CloseRequested;
@@ -106,10 +106,10 @@ public sealed class NicyPanel : UserControl
         MouseEnter += (_, _) => RefreshFile();
     }
 
-    /// <summary>Spazio da lasciare libero a destra dell'intestazione (i pulsanti della finestra).</summary>
+    /// <summary>Room kept free right of the header (the window's caption buttons).</summary>
     public void SetHeaderInset(double inset) => header.Margin = new Thickness(10, 8, 6 + Math.Max(0, inset), 6);
 
-    /// <summary>Rilegge il file a portata di mano e mostra "Riassumi" quando il suo testo si puo' riassumere.</summary>
+    /// <summary>Reads the file at hand again and offers "Riassumi" when its text can be summarised.</summary>
     public void RefreshFile()
     {
         file = FileProvider != null ? FileProvider() : SelectedFile?.Invoke();
@@ -121,14 +121,14 @@ public sealed class NicyPanel : UserControl
     public void StartSummary(string path) =>
         Run("Riassumi " + Path.GetFileName(path), ct => chat.SummarizeAsync(path, ct));
 
-    /// <summary>Una domanda come se l'avesse scritta l'utente: Nicy puo' usare gli strumenti di chi la ospita.</summary>
+    /// <summary>A question as if the user had typed it: Nicy may use the tools of the host.</summary>
     public void Ask(string msg) => Run(msg, ct => chat.AskAsync(msg, Situation(), "", ToolRunner, RunTool, ct));
 
-    /// <summary>Mostra <paramref name="shownText"/> e passa al modello <paramref name="prompt"/>, che porta con se' il materiale.</summary>
+    /// <summary>Shows <paramref name="shownText"/> and hands the model <paramref name="prompt"/>, which carries its own material.</summary>
     public void AskAbout(string shownText, string prompt) =>
         Run(shownText, ct => chat.AskAsync(prompt, Situation(), "", null, null, ct));
 
-    /// <summary>Mostra <paramref name="shownText"/>, cerca <paramref name="webQuery"/> sul web e risponde dai risultati.</summary>
+    /// <summary>Shows <paramref name="shownText"/>, searches the web for <paramref name="webQuery"/> and answers from the results.</summary>
     public void AskWeb(string shownText, string webQuery) =>
         Run(shownText, ct => chat.AskWebAsync(shownText, Situation(), webQuery, ct));
 

@@ -103,7 +103,7 @@ namespace NiceExplorer.Services
         /// <summary>Cartelle di cui e' gia' stato scartato il suggerimento, da non riproporre.</summary>
         public List<string>? DismissedSuggestions { get; set; }
 
-        /// <summary>Indirizzo del servizio di ricerca sul web (SearXNG o compatibile) usato da Nicy.</summary>
+        /// <summary>Address of the web search service (SearXNG or compatible) that WebSearch queries.</summary>
         public string? WebSearchUrl { get; set; }
     }
 

@@ -5,9 +5,9 @@ using NicyModel;
 namespace NiceExplorer.Services;
 
 /// <summary>
-/// Nicy senza interfaccia: tiene la conversazione, passa al modello la situazione, il materiale e
-/// gli strumenti, esegue lo strumento che il modello chiede attraverso chi ospita il pannello e
-/// restituisce il testo da mostrare.
+/// Nicy without its interface: keeps the conversation, hands the model the situation, the material
+/// and the tools, runs the tool the model asks for through the host of the panel and returns the
+/// text to show.
 /// </summary>
 public sealed class NicyChat
 {

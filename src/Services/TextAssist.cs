@@ -2,12 +2,12 @@ using System.Text.RegularExpressions;
 
 namespace NiceExplorer.Services;
 
-/// <summary>Cosa chiede l'assistente testo dell'editor.</summary>
+/// <summary>What the text assist of the editor is asked for.</summary>
 public enum TextAssistKind { Fix, Simpler, Formal, Friendly, Shorter, Expand }
 
 /// <summary>
-/// L'assistente testo (Correggi, Riformula, Accorcia, Amplia): chiede la proposta al modello di
-/// Nicy, dice che cosa cambia rispetto all'originale e prepara il testo che lo sostituisce.
+/// The text assist (correct, rewrite, shorten, expand): asks Nicy's model for the proposal, tells
+/// what changes against the original and prepares the text that replaces it.
 /// </summary>
 public static class TextAssist
 {

@@ -7,19 +7,19 @@ using System.Text.RegularExpressions;
 namespace NiceExplorer.Services;
 
 /// <summary>
-/// Ricerca sul web per Nicy e per la diagnosi dei processi. Interroga un servizio di ricerca che
-/// risponde in JSON (l'API di SearXNG: <c>GET {indirizzo}/search?q=...&amp;format=json</c>, con
-/// <c>results[]</c> fatti di title, url e content). L'indirizzo sta nelle impostazioni
-/// (<see cref="AppSettings.WebSearchUrl"/>) o nella variabile d'ambiente NICE_SEARCH_URL, che vince.
-/// Restituisce le righe numerate "1. titolo: estratto (url)" e, se richiesto, il testo delle prime
-/// pagine; null senza servizio, senza risultati o se la ricerca fallisce.
+/// Web search for Nicy and the process scan. It queries a search service that answers in JSON (the
+/// SearXNG API: <c>GET {address}/search?q=...&amp;format=json</c>, with <c>results[]</c> of title,
+/// url and content). The address is in the settings (<see cref="AppSettings.WebSearchUrl"/>) or in
+/// the NICE_SEARCH_URL environment variable, which wins. It returns the numbered lines
+/// "1. title: snippet (url)" and, when asked, the text of the first pages; null with no service,
+/// no results, or when the search fails.
 /// </summary>
 public static class WebSearch
 {
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(10) };
     private const int MaxResults = 8, PagesRead = 2, PageChars = 1500;
 
-    /// <summary>Rete disponibile (un'interfaccia attiva diversa dal loopback).</summary>
+    /// <summary>A network is available (an interface up other than loopback).</summary>
     public static bool IsOnline => System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
 
     private static string? Endpoint =>
@@ -28,8 +28,8 @@ public static class WebSearch
             : AppSettingsStore.Load().WebSearchUrl;
 
     /// <summary>
-    /// Cerca <paramref name="query"/>. Con <paramref name="readPages"/> scarica anche le prime
-    /// pagine trovate e ne aggiunge il testo sotto i risultati, per chi deve rispondere leggendole.
+    /// Searches <paramref name="query"/>. With <paramref name="readPages"/> it also downloads the
+    /// first pages found and adds their text below the results, for whoever answers from them.
     /// </summary>
     public static async Task<string?> SearchAsync(string query, CancellationToken ct, bool readPages)
     {
