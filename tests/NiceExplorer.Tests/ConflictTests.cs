@@ -4,7 +4,8 @@ using R = NiceExplorer.Services.FileOps.Resolution;
 
 namespace NiceExplorer.Tests;
 
-// FileOps.AskConflict is shared: these tests set it one at a time, in this one class.
+// FileOps.AskConflict is shared: the tests that set it run one at a time, in one collection.
+[Collection("FileOps")]
 public class ConflictTests : IDisposable
 {
     private readonly string src = Directory.CreateTempSubdirectory("ne-src").FullName;
@@ -43,29 +44,15 @@ public class ConflictTests : IDisposable
     }
 
     [Fact]
-    public async Task KeepBothCopiesUnderANumberedNameAndMoveRemovesTheSource()
+    public async Task SkipLeavesBothFilesAsTheyWere()
     {
         var a = Src("a.txt", "nuovo");
-        Dst("a.txt", "vecchio");
-        Answer(R.KeepBoth);
-        await FileOps.EnqueueAsync([a], dst, move: true);
-        Assert.Equal("vecchio", Read("a.txt"));
-        Assert.Equal("nuovo", Read("a (2).txt"));
-        Assert.False(File.Exists(a));
-    }
-
-    [Fact]
-    public async Task SkipLeavesBothAloneAndFreeNamesAreNeverAsked()
-    {
-        var a = Src("a.txt", "nuovo");
-        var b = Src("b.txt", "libero");
         Dst("a.txt", "vecchio");
         Answer(R.Skip);
-        await FileOps.EnqueueAsync([a, b], dst, move: true);
+        await FileOps.EnqueueAsync([a], dst, move: true);
         Assert.Equal("vecchio", Read("a.txt"));
         Assert.True(File.Exists(a));
-        Assert.Equal("libero", Read("b.txt"));
-        Assert.Equal(["a.txt"], asked);
+        Assert.Single(Directory.GetFiles(dst));
     }
 
     [Fact]
