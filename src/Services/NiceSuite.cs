@@ -102,9 +102,6 @@ public static class NiceSuiteLauncher
         return dlg.FileName;
     }
 
-    /// <summary>One file, with no owner for the "not found" question and no status line.</summary>
-    public static void OpenWith(SuiteApp app, string file) => Open(app, [file], null, null);
-
     public static void Open(SuiteApp app, IReadOnlyList<string> files, Window? owner,
                             Action<string>? status)
     {
