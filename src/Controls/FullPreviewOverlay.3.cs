@@ -29,13 +29,13 @@ public partial class FullPreviewOverlay : UserControl
         var path = ebookPath;
         var menu = new ContextMenu();
         var marks = BookPositions.Marks(path);
-        // Position is stored as thousandths of the book, not as a page number, so a mark still
+        // Position is stored as a fraction of the book, not as a page number, so a mark still
         // points to the same place after the page count changes. For example, page 51 of 100 gives
-        // (50 / 100) * 1000 = 500.
-        int pc = Math.Max(1, EbookView.PageCount), here = (int)((EbookView.PageNumber - 1.0) / pc * 1000);
+        // 50 / 100 = 0.5.
+        double here = CurrentFraction; int page = EbookView.PageNumber;
         // Any mark within 6 thousandths counts as the current spot. With 100 pages one page is 10
         // units, so only a mark on this same page matches.
-        var sameSpot = marks.FirstOrDefault(m => Math.Abs(m.Pos - here) <= 6);
+        var sameSpot = marks.FirstOrDefault(m => Math.Abs(m.Fraction - here) <= 0.006);
         if (sameSpot == null)
         {
             if (marks.Count == 1)
@@ -44,33 +44,33 @@ public partial class FullPreviewOverlay : UserControl
                 var move = new MenuItem { Header = LanguageManager.T("Sposta il segnalibro qui") };
                 // The old position is removed before the new one is added, so the book keeps a
                 // single mark.
-                move.Click += (_, _) => { BookPositions.RemoveMark(path, old.Pos); BookPositions.AddMark(path, here); SaveEbookPosition(); UpdateBookmarkBtn(); };
+                move.Click += (_, _) => { BookPositions.RemoveMark(path, old); BookPositions.AddMark(path, here, page); RememberEbookPage(); UpdateBookmarkBtn(); };
                 menu.Items.Add(move);
             }
             var add = new MenuItem { Header = LanguageManager.T("Nuovo segnalibro qui") };
-            add.Click += (_, _) => { BookPositions.AddMark(path, here); SaveEbookPosition(); UpdateBookmarkBtn(); };
+            add.Click += (_, _) => { BookPositions.AddMark(path, here, page); RememberEbookPage(); UpdateBookmarkBtn(); };
             menu.Items.Add(add);
         }
         if (marks.Count > 0 && menu.Items.Count > 0) menu.Items.Add(new Separator());
         foreach (var mk in marks)
         {
             var go = new MenuItem { Header = string.Format(LanguageManager.T("Vai al segnalibro (pagina {0})"), mk.Page) };
-            // This reverses the stored position against the current page count. For example, 500 /
-            // 1000 * 100 = 50, plus 1 gives page 51. Math.Max keeps the result at page 1 or above.
-            go.Click += (_, _) => EbookView.PageNumber = Math.Max(1, (int)Math.Round(mk.Pos / 1000.0 * EbookView.PageCount) + 1);
+            // This reverses the stored position against the current page count. For example, 0.5 *
+            // 100 = 50, plus 1 gives page 51; the reader is paged there step by step.
+            go.Click += (_, _) => GoToFraction(mk.Fraction);
             menu.Items.Add(go);
         }
         if (sameSpot != null)
         {
             var rm = new MenuItem { Header = LanguageManager.T("Togli questo segnalibro") };
-            rm.Click += (_, _) => { BookPositions.RemoveMark(path, sameSpot.Pos); UpdateBookmarkBtn(); };
+            rm.Click += (_, _) => { BookPositions.RemoveMark(path, sameSpot); UpdateBookmarkBtn(); };
             menu.Items.Add(rm);
         }
         if (marks.Count == 1 && sameSpot == null)
         {
             var only = marks[0];
             var rm = new MenuItem { Header = string.Format(LanguageManager.T("Togli il segnalibro (pagina {0})"), only.Page) };
-            rm.Click += (_, _) => { BookPositions.RemoveMark(path, only.Pos); UpdateBookmarkBtn(); };
+            rm.Click += (_, _) => { BookPositions.RemoveMark(path, only); UpdateBookmarkBtn(); };
             menu.Items.Add(rm);
         }
         else if (marks.Count > 1)
@@ -79,7 +79,7 @@ public partial class FullPreviewOverlay : UserControl
             foreach (var mk in marks)
             {
                 // Each item captures its own position, so a click removes the mark it shows.
-                int p = mk.Pos; var ix = new MenuItem { Header = string.Format(LanguageManager.T("Pagina {0}"), mk.Page) };
+                var p = mk; var ix = new MenuItem { Header = string.Format(LanguageManager.T("Pagina {0}"), mk.Page) };
                 ix.Click += (_, _) => { BookPositions.RemoveMark(path, p); UpdateBookmarkBtn(); };
                 rmAny.Items.Add(ix);
             }
@@ -96,7 +96,7 @@ public partial class FullPreviewOverlay : UserControl
             {
                 // Clearing affects every book, so it happens only after OK is chosen.
                 if (LocMessageBox.Show(OwnerWindow, LanguageManager.T("Togli tutti i segnalibri di tutti i libri?"), LanguageManager.T("Segnalibri"), MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
-                BookPositions.ClearBookmarks(); UpdateBookmarkBtn();
+                BookPositions.ClearAllMarks(); UpdateBookmarkBtn();
             };
             menu.Items.Add(rmAll);
         }

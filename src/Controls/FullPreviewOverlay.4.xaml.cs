@@ -309,8 +309,7 @@ public partial class FullPreviewOverlay : UserControl
         var cm = new ContextMenu();
         void Item(string l, TextAssistKind k)
         {
-            var i = new MenuItem { Header = IconFont.Prefix(IconGlyphs.Pencil) + LanguageManager.T(l) };
-            IconFont.SetIcon(i);
+            var i = new MenuItem { Header = LanguageManager.T(l) };
             i.Click += (_, _) => RunTextAssist(k);
             cm.Items.Add(i);
         }

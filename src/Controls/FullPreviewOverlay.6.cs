@@ -490,7 +490,7 @@ public partial class FullPreviewOverlay
         else {
             var t = new MenuItem { Header = "Traduci il testo nell'immagine" };
             t.ToolTip = "Scegli la lingua del testo (la prima voce e' l'ultima usata)";
-            FillLangItems(t, () => RunTranslateAsync(), true);
+            FillLangItems(t, () => RunTranslateAsync(transReplace), true);
             menu.Items.Add(t);
         }
 

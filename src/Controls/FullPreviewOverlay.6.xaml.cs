@@ -18,8 +18,8 @@ public partial class FullPreviewOverlay : UserControl
 {
     private string aiBtnText = "AIUTO AI";
     // ── Indice capitoli del testo/codice ───────────────────────────
-    private readonly System.Collections.Generic.List<Chapter> chapters = new();
-    private readonly System.Collections.Generic.Dictionary<int, int> headingLevels = new();
+    private System.Collections.Generic.List<Chapter> chapters = new();
+    private System.Collections.Generic.Dictionary<int, int> headingLevels = new();
     // ── Stato vista CSV ────────────────────────────────────────────────
     private string[] csvHeaders = Array.Empty<string>();
     private char csvDelim = ';';

@@ -96,7 +96,7 @@ public partial class FullPreviewOverlay
 
     // Aggiunge un carattere al testo normalizzato (spazi compressi in uno solo),
     // ricordando da dove a dove veniva nel testo originale.
-    private static void AppendNormalized(char c, int start, int end, ref abs map)
+    private static void AppendNormalized(char c, int start, int end, ref (System.Text.StringBuilder sb, List<int> st, List<int> en) map)
     {
         if (char.IsWhiteSpace(c))
         {
@@ -128,11 +128,11 @@ public partial class FullPreviewOverlay
         }), DispatcherPriority.Background);
     }
 
-    private void AddTagLine(int off, ref aej state)
+    private void AddTagLine(int off, TextDocument doc)
     {
         // An offset equal to TextLength is allowed, since it maps to the last line.
-        if (off < 0 || off > state.doc.TextLength) return;
-        tagRenderer.Lines.Add(state.doc.GetLineByOffset(off).LineNumber);
+        if (off < 0 || off > doc.TextLength) return;
+        tagRenderer.Lines.Add(doc.GetLineByOffset(off).LineNumber);
     }
 
     private sealed record ClassHit(string File, int Offset, int Length, int Line, string LineText);

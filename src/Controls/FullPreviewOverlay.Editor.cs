@@ -127,7 +127,7 @@ public partial class FullPreviewOverlay
             {
                 // The offset may lie outside a document that has just changed. A failed lookup
                 // only drops that line from the highlight.
-                try { var line = doc.GetLineByOffset(offset); tagRenderer.Lines.Add(new TagLine(line.LineNumber, doc.GetText(line))); }
+                try { AddTagLine(offset, doc); }
                 catch { }
             }
             add(n.OpenStart);                                 // <tag ...>

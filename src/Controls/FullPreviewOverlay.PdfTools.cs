@@ -86,9 +86,9 @@ namespace NiceExplorer.Controls
             items("Rinomina   [R]", () => StartRenameCurrent());
             items("Elimina   [Canc]", () => DeleteCurrent());
             cm.Items.Add(new Separator());
-            items("Salva il fotogramma attuale", () => VideoFrame());
-            items("Salva primo fotogramma", () => VideoFrame(first: true));
-            items("Salva ultimo fotogramma", () => VideoFrame(last: true));
+            items("Salva il fotogramma attuale", () => SaveVideoFrame());
+            items("Salva primo fotogramma", () => SaveVideoFrame(first: true));
+            items("Salva ultimo fotogramma", () => SaveVideoFrame(last: true));
             items("Taglia e converti video (GIF, MP4, JPG)...", () => OpenVideoRowWith("cut"));
             cm.Items.Add(new Separator());
             items("Trascrivi / sottotitoli", () => OpenVideoRowWith("trans"));

@@ -365,9 +365,37 @@ public static class PreviewService
 
     private static (string text, bool truncated) ReadTextHead(string path, int maxChars)
     {
+        var (enc, _) = DetectEncoding(path);
+        using var sr = new StreamReader(path, enc, detectEncodingFromByteOrderMarks: true);
+        var buffer = new char[maxChars];
+        int total = 0, read;
+        // Read may return fewer characters than asked, so it loops until the limit or the end of
+        // the stream.
+        while (total < maxChars && (read = sr.Read(buffer, total, maxChars - total)) > 0)
+            total += read;
+        // True when the limit was hit with data still left in the file.
+        bool truncated = !sr.EndOfStream;
+        return (new string(buffer, 0, total), truncated);
+    }
+
+    /// <summary>The whole text of a file and the encoding to write it back with: a byte order mark
+    /// is kept, UTF-8 without one stays without, other text is cp1252.</summary>
+    public static (string Text, System.Text.Encoding Enc) ReadTextFile(string path)
+    {
+        var (enc, bom) = DetectEncoding(path);
+        using var sr = new StreamReader(path, enc, detectEncodingFromByteOrderMarks: true);
+        string text = sr.ReadToEnd();
+        // With a mark the reader names its encoding, which writes the same mark back.
+        if (bom) return (text, sr.CurrentEncoding);
+        return (text, enc is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding(false) : enc);
+    }
+
+    private static (System.Text.Encoding enc, bool hasBom) DetectEncoding(string path)
+    {
         // Detect BOM-less UTF-8 before StreamReader (with detectEncoding:true) silently
         // falls back to Latin-1 on invalid bytes and garbles accented text.
         var enc = System.Text.Encoding.UTF8;
+        bool hasBom = false;
         try
         {
             using var fs = File.OpenRead(path);
@@ -377,7 +405,7 @@ public static class PreviewService
             int n = fs.Read(head, 0, head.Length);
             // Only the first two bytes are checked; these cover the UTF-8, UTF-16 LE and UTF-16 BE
             // marks, and StreamReader then honours the mark itself.
-            bool hasBom = (n >= 2 && head[0] == 0xEF && head[1] == 0xBB)
+            hasBom = (n >= 2 && head[0] == 0xEF && head[1] == 0xBB)
                        || (n >= 2 && head[0] == 0xFF && head[1] == 0xFE)
                        || (n >= 2 && head[0] == 0xFE && head[1] == 0xFF);
             if (!hasBom)
@@ -391,17 +419,7 @@ public static class PreviewService
             }
         }
         catch { }
-
-        using var sr = new StreamReader(path, enc, detectEncodingFromByteOrderMarks: true);
-        var buffer = new char[maxChars];
-        int total = 0, read;
-        // Read may return fewer characters than asked, so it loops until the limit or the end of
-        // the stream.
-        while (total < maxChars && (read = sr.Read(buffer, total, maxChars - total)) > 0)
-            total += read;
-        // True when the limit was hit with data still left in the file.
-        bool truncated = !sr.EndOfStream;
-        return (new string(buffer, 0, total), truncated);
+        return (enc, hasBom);
     }
 
     private static PreviewResult FromCsv(string path)
