@@ -5,11 +5,11 @@ using NicyModel;
 namespace NiceExplorer.Services;
 
 /// <summary>
-/// Nicy senza interfaccia: tiene la conversazione, passa al modello la situazione, il materiale e
-/// gli strumenti, esegue lo strumento che il modello chiede attraverso chi ospita il pannello e
-/// restituisce il testo da mostrare.
+/// Nicy without its interface: keeps the conversation, hands the model the situation, the material
+/// and the tools, runs the tool the model asks for through the host of the panel and returns the
+/// text to show.
 /// </summary>
-public sealed partial class NicyChat
+public sealed class NicyChat
 {
     /// <summary>The language model behind Nicy and the text assist.</summary>
     internal static readonly LanguageModel Model = new();
@@ -115,5 +115,15 @@ public sealed partial class NicyChat
         var answer = await AskAsync(question, situation, found, null, null, ct);
         var sources = found.Split('\n').Where(l => Regex.IsMatch(l, @"^\d\.\s")).Take(3);
         return answer + "\n\nFonti:\n" + string.Join("\n", sources);
+    }
+
+    /// <summary>The model's summary of the text of a file, or why there is none.</summary>
+    public async Task<string> SummarizeAsync(string path, CancellationToken ct = default)
+    {
+        var (text, msg) = await SummaryText.GetAsync(path, ct);
+        var answer = text.Length == 0 ? msg : await Model.SummarizeAsync(text, ct);
+        turns.Add(new Turn(true, "Riassumi " + Path.GetFileName(path)));
+        turns.Add(new Turn(false, answer));
+        return answer;
     }
 }

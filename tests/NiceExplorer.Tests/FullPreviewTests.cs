@@ -5,7 +5,7 @@ using Xunit;
 namespace NiceExplorer.Tests;
 
 /// <summary>What the full preview's viewer rests on: page steps, e-book bookmarks and position,
-/// subtitle timing.</summary>
+/// subtitle timing, the text file read back as it is written.</summary>
 public class FullPreviewTests : IDisposable
 {
     // BookPositions reads its file once per process, so every test here shares this one, set
@@ -80,5 +80,24 @@ public class FullPreviewTests : IDisposable
         Assert.Equal(2, cues.Count);
         Assert.Equal((TimeSpan.FromSeconds(1), TimeSpan.FromMilliseconds(2040), "Primo"), (cues[0].Start, cues[0].End, cues[0].Text));
         Assert.Equal((TimeSpan.FromMilliseconds(5500), TimeSpan.FromMilliseconds(7250), "Secondo\nrigo"), (cues[1].Start, cues[1].End, cues[1].Text));
+    }
+
+    [Fact]
+    public void TextFileComesBackWithItsByteOrderMarkLineEndsAndDelimiter()
+    {
+        string withBom = Path.Combine(dir, "dati.csv"), plain = Path.Combine(dir, "note.txt");
+        File.WriteAllBytes(withBom, [0xEF, 0xBB, 0xBF, .. System.Text.Encoding.UTF8.GetBytes("nome;città\r\nAnna;Bari\r\n")]);
+        File.WriteAllBytes(plain, System.Text.Encoding.UTF8.GetBytes("perché\n"));
+
+        var (text, enc) = PreviewService.ReadTextFile(withBom);
+        Assert.Equal("nome;città\r\nAnna;Bari\r\n", text);
+        Assert.Equal(';', PreviewService.DetectDelimiter(text[..text.IndexOf('\r')], ".csv"));
+        // Written back the way the table saves it: preamble, then the text in the same encoding.
+        Assert.Equal(File.ReadAllBytes(withBom), enc.GetPreamble().Concat(enc.GetBytes(text)).ToArray());
+
+        (text, enc) = PreviewService.ReadTextFile(plain);
+        Assert.Equal("perché\n", text);
+        Assert.Empty(enc.GetPreamble());
+        Assert.Throws<FileNotFoundException>(() => PreviewService.ReadTextFile(Path.Combine(dir, "manca.txt")));
     }
 }
