@@ -192,7 +192,8 @@ public partial class FullPreviewOverlay
     public void HandleKey(KeyEventArgs e)
     {
         if (e.Handled || !IsVisible) return;
-        if (HandleEditKey(e)) return;
+        // While a PDF page is edited its own keys rule; the page and file arrows are hidden.
+        if (HandleEditKey(e) || pdfEditMode) return;
         var mods = Keyboard.Modifiers;
         if (e.Key == Key.F && mods == ModifierKeys.Control)
         {
