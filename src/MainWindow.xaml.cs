@@ -106,6 +106,7 @@ namespace NiceExplorer
             AudioVolume.Value = a.Volume;
             a.Message += msg => SetStatus(msg);
             a.PropertyChanged += (_, _) => UpdateAudioBar();
+            a.QueueReset += () => AudioList.SelectedIndex = -1;
             // La lista si apre verso l'alto sopra al titolo.
             AudioPopup.CustomPopupPlacementCallback = (popupSize, targetSize, offset) =>
                 new[] { new CustomPopupPlacement(new Point((targetSize.Width - popupSize.Width) / 2, -popupSize.Height),
