@@ -323,6 +323,16 @@ public partial class FullPreviewOverlay
         var before = ImgMatrix.Matrix;
         PeZoomAt(factor, at);
         if (pdfEditMode) return;
+        CarryOverlays(before);
+        SyncBalloonView();
+    }
+
+    /// <summary>
+    /// Carries the crop box and the object selection, kept in host coordinates, from the view
+    /// <paramref name="before"/> to the current one (a zoom, or a new fit of a resized view).
+    /// </summary>
+    private void CarryOverlays(Matrix before)
+    {
         var d = before;
         if (!d.HasInverse) return;
         d.Invert();
@@ -342,6 +352,5 @@ public partial class FullPreviewOverlay
             for (int i = 0; i < erasePts.Count; i++) erasePts[i] = d.Transform(erasePts[i]);
             UpdateEraseVisual();
         }
-        SyncBalloonView();
     }
 }

@@ -45,8 +45,12 @@ public partial class FullPreviewOverlay
         double viewW = ImgHost.ActualWidth, viewH = ImgHost.ActualHeight;
         // The smaller ratio fits the whole picture, centred: the same place FitImagePlace reckons.
         double s = Math.Min(viewW / curPixelW, viewH / curPixelH);
+        var before = ImgMatrix.Matrix;
         ImgMatrix.Matrix = new Matrix(s, 0, 0, s, (viewW - curPixelW * s) / 2, (viewH - curPixelH * s) / 2);
+        // A view resized while cropping or selecting keeps the box on the same part of the picture.
+        CarryOverlays(before);
         SyncBalloonView();
+        SyncPeLayer();
     }
 
     /// <summary>A still picture at full size, from the image cache.</summary>
