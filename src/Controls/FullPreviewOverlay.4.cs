@@ -547,14 +547,16 @@ public partial class FullPreviewOverlay
         ImgHost.Cursor = Cursors.Arrow;
     }
 
-    /// <summary>Legge il colore del pixel sotto pt (coordinate in pixel della sorgente
-    /// di Img). Ritorna null se fuori area o se la sorgente non ha pixel.</summary>
+    /// <summary>The colour of the pixel under pt (in image units, like the edit layer); null
+    /// outside the page or when the source has no pixels.</summary>
     private uint? PeSampleColor(Point pt)
     {
         if (Img.Source is not BitmapSource bs) return null;
+        // A page rendered sharper than its layout size (after a zoom) has more pixels per unit.
+        double k = curPixelW > 0 ? bs.PixelWidth / curPixelW : 1;
         // Point coordinates are floored to the pixel grid. Points outside the bitmap return null
         // instead of throwing in the crop.
-        int px = (int)Math.Floor(pt.X), py = (int)Math.Floor(pt.Y);
+        int px = (int)Math.Floor(pt.X * k), py = (int)Math.Floor(pt.Y * k);
         if (px < 0 || py < 0 || px >= bs.PixelWidth || py >= bs.PixelHeight) return null;
         try
         {
