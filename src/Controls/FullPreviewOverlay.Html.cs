@@ -245,7 +245,7 @@ public partial class FullPreviewOverlay
         hTitleText = PanelTitle("Testo");
         hSecText.Children.Add(hTitleText);
         AddHtmlField(hSecText, "Carattere (con testo selezionato: solo la selezione)", "blk", "font-family",
-            HtmlFonts.Select(f => f.Item1).ToArray(), false);
+            HtmlFonts.Select(f => f.Label).ToArray(), false);
         AddHtmlField(hSecText, "Dimensione carattere (px)", "blk", "font-size",
             new[] { "12", "14", "16", "18", "20", "24", "28", "32", "40", "48" }, false);
         AddHtmlField(hSecText, "Colore testo (es. #333333)", "blk", "color", null, false);
@@ -374,10 +374,11 @@ public partial class FullPreviewOverlay
         // carattere: anteprima negli scritti (famiglia reale) e in proprietà, non il nome del menù
         else if (f.Prop == "font-family")
         {
-            // HtmlFonts holds tuples, so a name not in the list gives the default tuple with a
-            // null Item2, and the typed text is then sent unchanged as the font family.
-            var fo = HtmlFonts.FirstOrDefault(x => x.Item1 == val);
-            if (fo.Item2 != null) val = fo.Item2;
+            // The menu lists the names; the name picked is sent as its CSS stack. A name not in
+            // the list gives the default tuple with a null Css, and the typed text is then sent
+            // unchanged as the font family.
+            var fo = HtmlFonts.FirstOrDefault(x => x.Label == val);
+            if (fo.Css != null) val = fo.Css;
         }
         // Only font family, size and colour on the "blk" target go to nxText, which also gets the
         // Enter flag. Every other field, including margin and padding on "blk", goes to nxApply.
