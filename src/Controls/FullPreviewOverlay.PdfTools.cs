@@ -331,7 +331,8 @@ namespace NiceExplorer.Controls
             void add(int factor, string label)
             {
                 var mi = new MenuItem { Header = $"{label}   {w * factor} × {h * factor}" };
-                mi.Click += (_, _) => _ = RunUpscaleAsync(factor);
+                // The working image is loaded first when nothing has edited it yet.
+                mi.Click += async (_, _) => { if (await GetWorkAsync() != null) await RunUpscaleAsync(factor); };
                 host.Items.Add(mi);
             }
             add(2, "Raddoppia (2×)");

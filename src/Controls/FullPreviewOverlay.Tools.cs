@@ -266,11 +266,11 @@ public partial class FullPreviewOverlay
             var it = new MenuItem();
             it.Header = LanguageManager.T(h);
             it.Tag = tag;
-            it.Click += (_, _) =>
+            it.Click += async (_, _) =>
             {
-                // Reads imgWork at click time, not when the menu is built, so it acts on the image
-                // current at that moment.
-                var w = imgWork;
+                // Takes the working image at click time, not when the menu is built, so it acts on
+                // the image current at that moment (loaded first when nothing has edited it yet).
+                var w = await GetWorkAsync();
                 if (w == null) return;
                 EndErase(); EndCrop();
                 try
