@@ -379,7 +379,8 @@ public static class PreviewService
     }
 
     /// <summary>The whole text of a file and the encoding to write it back with: a byte order mark
-    /// is kept, UTF-8 without one stays without, other text is cp1252.</summary>
+    /// is kept, UTF-8 without one stays without, other text is cp1252, which throws on a character
+    /// it cannot write (the savers then switch to UTF-8 instead of writing "?").</summary>
     public static (string Text, System.Text.Encoding Enc) ReadTextFile(string path)
     {
         var (enc, bom) = DetectEncoding(path);
@@ -387,7 +388,8 @@ public static class PreviewService
         string text = sr.ReadToEnd();
         // With a mark the reader names its encoding, which writes the same mark back.
         if (bom) return (text, sr.CurrentEncoding);
-        return (text, enc is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding(false) : enc);
+        return (text, enc is System.Text.UTF8Encoding ? new System.Text.UTF8Encoding(false)
+            : System.Text.Encoding.GetEncoding(enc.CodePage, System.Text.EncoderFallback.ExceptionFallback, System.Text.DecoderFallback.ReplacementFallback));
     }
 
     private static (System.Text.Encoding enc, bool hasBom) DetectEncoding(string path)

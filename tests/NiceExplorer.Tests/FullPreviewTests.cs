@@ -98,6 +98,14 @@ public class FullPreviewTests : IDisposable
         (text, enc) = PreviewService.ReadTextFile(plain);
         Assert.Equal("perché\n", text);
         Assert.Empty(enc.GetPreamble());
+        // Text that is not UTF-8 is cp1252, and a character it lacks stops the save, which then
+        // writes UTF-8, rather than turning into "?".
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        File.WriteAllBytes(plain, [0x70, 0x65, 0x72, 0x63, 0x68, 0xE9]);
+        (text, enc) = PreviewService.ReadTextFile(plain);
+        Assert.Equal("perché", text);
+        Assert.Equal(new byte[] { 0xE9, 0x80 }, enc.GetBytes("é€"));
+        Assert.Throws<System.Text.EncoderFallbackException>(() => enc.GetBytes("→"));
         Assert.Throws<FileNotFoundException>(() => PreviewService.ReadTextFile(Path.Combine(dir, "manca.txt")));
     }
 }
