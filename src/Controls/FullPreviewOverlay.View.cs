@@ -209,6 +209,8 @@ public partial class FullPreviewOverlay
         }
         if (e.Key == Key.Escape)
         {
+            // A table cell being edited takes its Esc back first: it cancels the edit.
+            if (TableContent.IsKeyboardFocusWithin && Keyboard.FocusedElement is TextBoxBase) return;
             if (SearchBar.Visibility == Visibility.Visible && TextHost.IsVisible) CloseSearch();
             else if (PdfSearchBar.Visibility == Visibility.Visible) ClosePdfSearch();
             else RequestClose();
