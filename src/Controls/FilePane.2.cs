@@ -30,6 +30,7 @@ public partial class FilePane : UserControl
     {
         if (NetworkBrowser.IsServerRoot(path)) { NavigateLocal(path, pushHistory); return; }
         progCts?.Cancel();
+        navCts?.Cancel();   // an FTP listing still on its way must not fill the pane afterwards
         var cts = progCts = new CancellationTokenSource();
         var ct = cts.Token;
         SaveScroll();

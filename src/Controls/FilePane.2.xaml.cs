@@ -220,6 +220,7 @@ public partial class FilePane : UserControl
     public void ShowDrives()
     {
         progCts?.Cancel();
+        navCts?.Cancel();   // an FTP listing still on its way must not fill the pane afterwards
         sizeCts?.Cancel();
         pendingScrollRestore = false; // navigazione nuova
         // cameFrom is taken and cleared at once so it applies to this navigation only.
@@ -396,6 +397,7 @@ public partial class FilePane : UserControl
     public void NavigateLocal(string path, bool pushHistory = true)
     {
         progCts?.Cancel();
+        navCts?.Cancel();   // an FTP listing still on its way must not fill the pane afterwards
         // The scroll position must be saved before CurrentPath changes, or it would be stored
         // under the new folder's key.
         SaveScroll();   // memorizza dove sono prima di cambiare cartella
