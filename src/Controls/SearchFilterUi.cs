@@ -29,11 +29,13 @@ internal sealed class SearchFilterUi
         min = new TextBox { Width = 54, Padding = new Thickness(3, 2, 3, 2), ToolTip = "Dimensione minima in MB (vuoto = nessun limite)", VerticalContentAlignment = VerticalAlignment.Center };
         max = new TextBox { Width = 54, Padding = new Thickness(3, 2, 3, 2), ToolTip = "Dimensione massima in MB (vuoto = nessun limite)", VerticalContentAlignment = VerticalAlignment.Center };
 
-        System.Windows.Controls.TextBlock Txt(string s, Thickness m) => new()
+        System.Windows.Controls.TextBlock Txt(string s, Thickness m)
         {
-            Text = s, Foreground = fg,
-            VerticalAlignment = VerticalAlignment.Center, Margin = m,
-        };
+            var t = new System.Windows.Controls.TextBlock { Text = s, VerticalAlignment = VerticalAlignment.Center, Margin = m };
+            // Without a brush the label inherits its host's text colour (a null one would hide it).
+            if (fg != null) t.Foreground = fg;
+            return t;
+        }
 
         foreach (var (l, _) in Types) type.Items.Add(l);
         foreach (var (l, _) in Dates) date.Items.Add(l);
