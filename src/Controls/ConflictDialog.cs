@@ -16,7 +16,7 @@ internal static class ConflictDialog
         if (!owner.Dispatcher.CheckAccess())
             return owner.Dispatcher.Invoke(() => Ask(owner, name, isDir, folder));
 
-        var d = DlgUi.Make(isDir ? "Cartella gia' esistente" : "File gia' esistente", 560, 230, owner);
+        var d = DlgUi.Dialog(isDir ? "Cartella gia' esistente" : "File gia' esistente", 560, 230, owner);
         d.Owner = owner; d.ShowInTaskbar = false;
         var c = new Canvas();
         c.Children.Add(DlgUi.Label(isDir ? "Nella destinazione c'e' gia' una cartella con questo nome:" : "Nella destinazione c'e' gia' un file con questo nome:", 16, 14, 520));

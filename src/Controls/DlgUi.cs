@@ -21,8 +21,20 @@ internal static class DlgUi
     public static Brush Res(string key, Brush fallback) =>
         Application.Current?.TryFindResource(key) as Brush ?? fallback;
 
-    /// <summary>A fixed-size themed frame, centred on its owner; callers copy its settings.</summary>
-    public static Window Make(string title, double w, double h, Window? owner) => new()
+    /// <summary>
+    /// A fixed-size themed frame, centred on its owner; callers copy its settings. It is closed
+    /// before it is returned: a window that is never shown would otherwise stay among the
+    /// application's windows and keep the program running after the last visible one closes.
+    /// </summary>
+    public static Window Make(string title, double w, double h, Window? owner)
+    {
+        var frame = Dialog(title, w, h, owner);
+        frame.Close();
+        return frame;
+    }
+
+    /// <summary>The same frame as <see cref="Make"/>, left open to be shown.</summary>
+    public static Window Dialog(string title, double w, double h, Window? owner) => new()
     {
         Title = title, Width = w, Height = h, ResizeMode = ResizeMode.NoResize,
         WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen,
@@ -60,7 +72,7 @@ internal static class DlgUi
     /// </summary>
     public static string? Prompt(Window? owner, string title, string label, string initial, bool selectNameOnly = false)
     {
-        var d = Make(title, 440, 170, owner);
+        var d = Dialog(title, 440, 170, owner);
         d.Owner = owner; d.ShowInTaskbar = false;
         var c = new Canvas();
         c.Children.Add(Label(label, 16, 14, 400));

@@ -30,6 +30,9 @@ internal static class FileToolUi
                                                   : WindowStartupLocation.CenterScreen,
             Background = DlgUi.Bg1, Foreground = DlgUi.Text,
         };
+        // Callers copy its settings and never show it: closed, it leaves the application's
+        // windows, where it would keep the program running after the last visible one closes.
+        d.Close();
         return d;
     }
     /// <summary>
