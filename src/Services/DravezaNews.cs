@@ -124,7 +124,9 @@ public static class DravezaNews
             lock (cache) cache[file] = (DateTime.UtcNow, body);
             return body;
         }
-        catch (OperationCanceledException) { throw; }
+        // HttpClient's timeout also ends in a cancellation: only the caller's cancel is passed
+        // on, a feed too slow to answer gives null like any other failure.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 }

@@ -221,7 +221,8 @@ public static class ProcessScanner {
 	// ritorna "known" (noto buono), "malicious" (segnalato malevolo), "unknown" o null se non disponibile.
 	static async Task<string?> HashLookupAsync(string sha256, CancellationToken ct) {
 		// 404 means the hash is not in the database, so the result is "unknown". Any other failure
-		// gives null and leaves the score unchanged. Cancellation is rethrown so the scan stops.
+		// gives null and leaves the score unchanged, a timeout too. The caller's cancellation is
+		// rethrown so the scan stops.
 		try {
 			using var resp = await http.GetAsync("https://hashlookup.circl.lu/lookup/sha256/" + sha256, ct);
 			if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) return "unknown";
@@ -230,7 +231,7 @@ public static class ProcessScanner {
 			// A plain substring test on the raw response body.
 			if (body.Contains("KnownMalicious", StringComparison.OrdinalIgnoreCase)) return "malicious";
 			return "known";
-		} catch (OperationCanceledException) { throw; } catch { return null; }
+		} catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; } catch { return null; }
 	}
 
 	public static async Task<List<ProcInfo>> ScanAsync(Action<string> status, CancellationToken ct) {

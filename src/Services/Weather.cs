@@ -91,7 +91,9 @@ public static class Weather
             sb.Append("Fonte: https://open-meteo.com/");
             return sb.ToString();
         }
-        catch (OperationCanceledException) { throw; }
+        // HttpClient's timeout also ends in a cancellation: only the caller's cancel is passed
+        // on, a feed too slow to answer gives null like any other failure.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { return null; }
     }
 }

@@ -239,7 +239,9 @@ public static class WhisperTranscriber
                     Save("." + translateTo + ".srt", SrtText(cues, translated), ref dir, ref name, files);
                     if (txt) Save("." + translateTo + ".txt", TxtText(translated), ref dir, ref name, files);
                 }
-                catch (OperationCanceledException) { throw; }
+                // A translation service that times out ends in a cancellation too: only the
+                // user's cancel stops the run, a timeout is a failed translation.
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch (Exception ex) { log("Traduzione non riuscita (i sottotitoli originali sono stati salvati): " + ex.Message); }
             }
             progress?.Report(("Fatto.", 1));
