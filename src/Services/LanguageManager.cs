@@ -347,6 +347,19 @@ public static partial class LanguageManager
             return text;
         }
 
+        // The current language's own column is tried first: a word that is one entry's translation
+        // here and another entry's elsewhere ("Recortar" is crop in Spanish, cut in Portuguese)
+        // keeps its meaning when the window pass translates it again.
+        int index = Array.IndexOf(LangOrder, CurrentLanguage);
+        foreach (var entry in Texts)
+        {
+            var tr = entry.Value;
+            if (index > 0 && text == (index switch { 2 => tr.Fr, 3 => tr.De, 4 => tr.Es, 5 => tr.Pt, _ => tr.En }))
+            {
+                return entry.Key;
+            }
+        }
+
         // This is a linear scan over every entry; it runs only on cache misses.
         foreach (var entry in Texts)
         {

@@ -39,6 +39,14 @@ public class LanguageTests
     }
 
     [Fact]
+    public void TextAlreadyShownKeepsItsMeaningInItsOwnLanguage()
+    {
+        // "Recortar" is Ritaglia in Spanish and Taglia in Portuguese.
+        Assert.Equal("Recortar", In("es", () => LanguageManager.T(LanguageManager.T("Ritaglia"))));
+        Assert.Equal("Recortar", In("pt", () => LanguageManager.T(LanguageManager.T("Taglia"))));
+    }
+
+    [Fact]
     public void UnknownTextComesBackUnchanged()
     {
         Assert.Equal("relazione finale.pdf", In("en", () => LanguageManager.T("relazione finale.pdf")));
