@@ -102,7 +102,11 @@ public static class DirectDownloader
     private static async Task<string> SaveAsync(Uri uri, string folder, bool imageOnly, Action<string> onFile,
                                                 Action<double> fraction, CancellationToken ct)
     {
-        using var resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct);
+        HttpResponseMessage resp;
+        // A server that does not answer in time ends in a cancel too: that one is a failure.
+        try { resp = await http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, ct); }
+        catch (TaskCanceledException ex) when (!ct.IsCancellationRequested) { throw new TimeoutException("Il server non risponde.", ex); }
+        using var _ = resp;
         resp.EnsureSuccessStatusCode();
         string? type = resp.Content.Headers.ContentType?.MediaType;
         if (imageOnly && type?.StartsWith("image/", StringComparison.OrdinalIgnoreCase) != true)
