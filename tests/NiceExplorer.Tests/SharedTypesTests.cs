@@ -34,4 +34,22 @@ public class SharedTypesTests
         using var cts = new CancellationTokenSource(30);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => gate.WaitAsync(cts.Token));
     }
+
+    [Theory]
+    [InlineData("foto.JPG", nameof(PreviewKind.Image))]
+    [InlineData("scatto.cr2", nameof(PreviewKind.Raw))]
+    [InlineData("libro.pdf", nameof(PreviewKind.Pdf))]
+    [InlineData("grafica.psd", nameof(PreviewKind.Psd))]
+    [InlineData("logo.eps", nameof(PreviewKind.Ai))]
+    [InlineData("film.mp4", nameof(PreviewKind.Video))]
+    [InlineData("dati.csv", nameof(PreviewKind.Csv))]
+    [InlineData("note.txt", nameof(PreviewKind.Text))]
+    [InlineData("romanzo.epub", nameof(PreviewKind.Ebook))]
+    [InlineData("fumetto.cbz", nameof(PreviewKind.Comic))]
+    [InlineData("lettera.docx", nameof(PreviewKind.Docx))]
+    [InlineData("vecchia.doc", nameof(PreviewKind.DocLegacy))]
+    [InlineData("conti.xlsx", nameof(PreviewKind.Xlsx))]
+    [InlineData("programma.exe", nameof(PreviewKind.Unsupported))]
+    public void EachFileGetsItsPreviewKind(string name, string kind)
+        => Assert.Equal(kind, PreviewService.KindFor(name).ToString());
 }
