@@ -5,15 +5,32 @@ using Xunit;
 
 namespace NiceExplorer.Tests;
 
-// The page editor of the full preview (move, replace text, add a box, undo, save) on a two-page PDF
-// the tests write.
+// The full preview's PDF search and page editor (move, replace text, add a box, undo, save) on a
+// two-page PDF the tests write.
 public class PdfTests : IDisposable
 {
     private readonly string dir = Directory.CreateTempSubdirectory("nice-pdf-").FullName;
 
-    public PdfTests() => Pdfium.Ensure();
+    public PdfTests()
+    {
+        Pdfium.Ensure();
+        WindowsBase.Ensure();
+    }
 
     public void Dispose() => Directory.Delete(dir, true);
+
+    // A word on both pages is found on each, inside the page.
+    [Fact]
+    public void SearchFindsTheWordOnEachPage()
+    {
+        string pdf = WritePdf("Alpha banana one", "Beta two banana");
+        var hits = PdfSearch.Find(pdf, "banana");
+        Assert.Equal(new[] { 0, 1 }, hits.Select(h => h.Page));
+        var first = Assert.Single(hits[0].Rects);
+        Assert.InRange(first.Top, 0.05, 0.15);
+        Assert.True(hits[1].Rects[0].Left > first.Left);
+        Assert.Empty(PdfSearch.Find(pdf, "cherry"));
+    }
 
     // Move, replace the text and add a box, undo the box, save: the file has the new text where the
     // old one was moved to, and no box.
@@ -30,6 +47,7 @@ public class PdfTests : IDisposable
         Assert.True(s.Undo());
         s.SaveTo(pdf);
         Assert.False(s.Dirty);
+        Assert.Equal(0, Assert.Single(PdfSearch.Find(pdf, "Cherry")).Page);
 
         byte[] file = File.ReadAllBytes(pdf);
         using var saved = PdfEditSession.Open(file, 0);
@@ -109,5 +127,35 @@ public class PdfTests : IDisposable
                 (name, _, _) => name == "pdfium" ? handle : 0);
             return true;
         }
+    }
+
+    // PdfHit's rectangles are WPF's Rect, from WindowsBase, which the test run does not hold. The
+    // copy from the Windows desktop runtime is loaded with its ReadyToRun code set aside, which
+    // loads only on Windows; its IL runs anywhere.
+    private static class WindowsBase
+    {
+        private static readonly Lazy<System.Reflection.Assembly> assembly = new(() =>
+        {
+            byte[] b = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "wpf", "WindowsBase.dll"));
+            using (var pe = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(b)))
+            {
+                var h = pe.PEHeaders;
+                h.TryGetDirectoryOffset(h.PEHeader!.CorHeaderTableDirectory, out int cor);
+                BitConverter.TryWriteBytes(b.AsSpan(cor + 16), 1); // IL only
+                b.AsSpan(cor + 64, 8).Clear(); // no ReadyToRun header
+                int dirs = h.PEHeaderStartOffset + 112;
+                b.AsSpan(dirs + 3 * 8, 8).Clear(); // exception table
+                b.AsSpan(dirs + 5 * 8, 8).Clear(); // relocations
+            }
+            return new System.Runtime.Loader.AssemblyLoadContext("wpf").LoadFromStream(new MemoryStream(b));
+        });
+        private static readonly Lazy<bool> done = new(() =>
+        {
+            System.Runtime.Loader.AssemblyLoadContext.Default.Resolving +=
+                (_, name) => name.Name == "WindowsBase" ? assembly.Value : null;
+            return true;
+        });
+
+        public static void Ensure() => _ = done.Value;
     }
 }
