@@ -1564,7 +1564,7 @@ Background = Brushes.Transparent;
         bool light = ThemeManager.IsLight;
         var bg = new SolidColorBrush(light ? Color.FromRgb(214, 214, 214) : Color.FromRgb(44, 44, 44));
         var fg = light ? Brushes.Black : Brushes.White;
-        bool paused = waitClick && st == St.Playing;
+        bool paused = waitClick && (st == St.Playing || st == St.Banner);
         // Pause dims the playfield only. This opacity is popped after the clip below, so the cat
         // and pause prompt stay opaque.
         if (paused) dc.PushOpacity(0.5);
@@ -1644,7 +1644,7 @@ Background = Brushes.Transparent;
         if (st != St.Over)
         {
             // While paused the cat is frozen at the pause point, not at the mouse.
-            var p = waitClick && st == St.Playing ? pausePos : Mouse_();
+            var p = paused ? pausePos : Mouse_();
             // Blinks 4 times a second during invulnerability.
             bool blink = invuln > 0 && (int)(clock.Elapsed.TotalSeconds * 8) % 2 == 0;
             if (!blink)
@@ -1665,7 +1665,7 @@ Background = Brushes.Transparent;
                 }
 
                 // In pausa lampeggia in blu, fermo nello stesso punto.
-                if (waitClick && st == St.Playing)
+                if (paused)
                 {
                     dc.PushOpacity((int)(clock.Elapsed.TotalSeconds * 4) % 2 == 0 ? 1.0 : 0.3);
                     dc.PushOpacityMask(new ImageBrush(cat) { Stretch = Stretch.Uniform });
@@ -1682,7 +1682,7 @@ Background = Brushes.Transparent;
             } // fine lampeggio invuln
         }
 
-        if (waitClick && st == St.Playing)
+        if (paused)
         {
             // Nessun mirino: il gatto tornera' a vista dov'e' adesso.
             dc.DrawEllipse(null, new Pen(fg, 1.5), pausePos, ResumeRadius, ResumeRadius);
