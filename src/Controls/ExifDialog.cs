@@ -509,6 +509,7 @@ internal sealed class ExifDialog : Window
                 // dirty again.
                 loading = true;
                 var back = new FileInfo(path);
+                orig.Refresh();
                 created.Text = back.CreationTime.ToString(DateFmt, CultureInfo.InvariantCulture);
                 modified.Text = back.LastWriteTime.ToString(DateFmt, CultureInfo.InvariantCulture);
                 accessed.Text = back.LastAccessTime.ToString(DateFmt, CultureInfo.InvariantCulture);
