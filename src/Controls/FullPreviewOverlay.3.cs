@@ -122,15 +122,35 @@ public partial class FullPreviewOverlay : UserControl
     // ---- search inside the open e-book ----
     private static TextPointer? Locate(TextPointer from, string q, bool forward)
     {
-        for (TextPointer? p = from; p != null; p = p.GetNextContextPosition(forward ? LogicalDirection.Forward : LogicalDirection.Backward))
+        // The text runs of the searched part are joined, so a match may cross differently
+        // formatted runs. A break between blocks or lines becomes a newline, as in the document text.
+        TextPointer begin = forward ? from : from.DocumentStart, end = forward ? from.DocumentEnd : from;
+        var sb = new System.Text.StringBuilder(); var starts = new List<(int at, TextPointer p)>();
+        bool sep = false;
+        for (TextPointer? c = begin; c != null && c.CompareTo(end) < 0; c = c.GetNextContextPosition(LogicalDirection.Forward))
         {
-            if (p.GetPointerContext(forward ? LogicalDirection.Forward : LogicalDirection.Backward) != TextPointerContext.Text) continue;
-            var t = p.GetTextInRun(forward ? LogicalDirection.Forward : LogicalDirection.Backward);
-            int i = forward ? t.IndexOf(q, StringComparison.CurrentCultureIgnoreCase) : t.LastIndexOf(q, StringComparison.CurrentCultureIgnoreCase);
-            // Going backward, t is the run text before p, so the offset steps back to the start of
-            // the match. For example, t = "abcdef", q = "cd", i = 2 gives an offset of -4, which
-            // lands just before 'c'.
-            if (i >= 0) return p.GetPositionAtOffset(forward ? i : -(t.Length - i));
+            if (c.GetPointerContext(LogicalDirection.Forward) != TextPointerContext.Text) { if (c.GetAdjacentElement(LogicalDirection.Forward) is Block or LineBreak) sep = true; continue; }
+            if (sep && sb.Length > 0) sb.Append('\n');
+            sep = false;
+            starts.Add((sb.Length, c));
+            var t = c.GetTextInRun(LogicalDirection.Forward);
+            sb.Append(t, 0, Math.Min(t.Length, c.GetOffsetToPosition(end)));
+        }
+        string s = sb.ToString();
+        int i = forward ? s.IndexOf(q, StringComparison.CurrentCultureIgnoreCase) : s.LastIndexOf(q, StringComparison.CurrentCultureIgnoreCase);
+        if (i < 0) return null;
+        var seg = starts.Last(x => x.at <= i);
+        return seg.p.GetPositionAtOffset(i - seg.at);
+    }
+    // the position n characters of text after p, skipping the formatting tags between runs
+    private static TextPointer? AdvanceChars(TextPointer p, int n)
+    {
+        for (TextPointer? c = p; c != null; c = c.GetNextContextPosition(LogicalDirection.Forward))
+        {
+            if (c.GetPointerContext(LogicalDirection.Forward) != TextPointerContext.Text) continue;
+            int len = c.GetTextRunLength(LogicalDirection.Forward);
+            if (n <= len) return c.GetPositionAtOffset(n);
+            n -= len;
         }
         return null;
     }
@@ -171,7 +191,7 @@ public partial class FullPreviewOverlay : UserControl
         if (from == null) { SearchInfo.Text = "0"; return; }
         // This is null when the match would run past the end of the document. The old highlight is
         // then left as it is.
-        var to = from.GetPositionAtOffset(q.Length);
+        var to = AdvanceChars(from, q.Length);
         if (to == null) return;
         ClearEbookHit();
         ebookHit = new TextRange(from, to);
