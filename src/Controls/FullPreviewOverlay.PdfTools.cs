@@ -331,8 +331,7 @@ namespace NiceExplorer.Controls
             void add(int factor, string label)
             {
                 var mi = new MenuItem { Header = $"{label}   {w * factor} × {h * factor}" };
-                // The working image is loaded first when nothing has edited it yet.
-                mi.Click += async (_, _) => { if (await GetWorkAsync() != null) await RunUpscaleAsync(factor); };
+                mi.Click += (_, _) => _ = RunUpscaleAsync(factor);
                 host.Items.Add(mi);
             }
             add(2, "Raddoppia (2×)");
@@ -344,7 +343,7 @@ namespace NiceExplorer.Controls
             // The busy flag guards against a second run from either menu while one is still going;
             // it is set only after the download question has been answered.
             if (upscaleBusy) return;
-            BitmapSource? work = imgWork;
+            BitmapSource? work = imgWork ?? await GetWorkAsync();
             if (work == null) return;
             string? path = CurrentImagePath;
             int w = work.PixelWidth, h = work.PixelHeight;
