@@ -41,7 +41,7 @@ namespace NiceExplorer.Controls
       var copyAgain = new MenuItem { Header = LanguageManager.T("Copia di nuovo la guida negli appunti") };
       copyAgain.Click += (_, _) =>
       {
-        if (aiPath != null) { WriteAiContext(); CopyAiGuide(); AiFlashText("Guida copiata"); }
+        if (aiPath != null) { try { WriteAiContext(); } catch { aiJsonPending = true; } CopyAiGuide(); AiFlashText("Guida copiata"); }
       };
       var info = new MenuItem { Header = LanguageManager.T("Come funziona...") };
       info.Click += (_, _) => ShowAiIntro(false);
@@ -108,7 +108,7 @@ namespace NiceExplorer.Controls
       // baseline, so the file as saved now is not treated as an AI change.
       aiPath = editorPath;
       AiRemember();
-      WriteAiContext();
+      try { WriteAiContext(); } catch { aiJsonPending = true; }
       CopyAiGuide();
       // The timers are created once and reused. Removing the handler before adding it keeps a
       // restart from subscribing twice and doubling the ticks.
