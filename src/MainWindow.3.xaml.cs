@@ -28,9 +28,10 @@ namespace NiceExplorer
             string? path = liveSync ? PaneLeft.CurrentPath
                 : (!activePane.IsFtpMode && activePane.CurrentPath.Length > 0 ? activePane.CurrentPath : null);
             bool max = WindowState == WindowState.Maximized;
-            // When maximised, Left/Top/Width/Height describe the maximised frame, so RestoreBounds
-            // is stored to bring back the normal size.
-            Rect r = max ? RestoreBounds : new Rect(Left, Top, Width, Height);
+            bool min = WindowState == WindowState.Minimized;
+            // When maximised or minimised, Left/Top/Width/Height do not describe the normal frame,
+            // so RestoreBounds is stored to bring back the normal size.
+            Rect r = max || min ? RestoreBounds : new Rect(Left, Top, Width, Height);
             // Save writes a whole new object, so any setting not copied from prev below is written
             // with its default.
             DateTime dNow = DateTime.UtcNow; AppSettings prev = AppSettingsStore.Load();
@@ -45,7 +46,7 @@ namespace NiceExplorer
                 LastFtpRemoteBase = liveSync ? syncRemoteBase : null,
                 LastFtpRemotePath = liveSync ? PaneRight.CurrentPath : null,
                 WindowLeft = r.Left, WindowTop = r.Top, WindowWidth = r.Width, WindowHeight = r.Height,
-                WindowMaximized = max,
+                WindowMaximized = min ? prev.WindowMaximized : max,
                 SidebarWidth = SidebarCol.ActualWidth,
                 PreviewHeight = PreviewRow.ActualHeight,
                 DualPane = dualPane,
