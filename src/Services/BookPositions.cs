@@ -100,9 +100,9 @@ public static class BookPositions
     public static bool AddMark(string path, double fraction, int page)
     {
         var e = Of(path);
-        // A mark counts as a duplicate if either the page matches or the fraction is within
+        // A mark counts as a duplicate if either a nonzero page matches or the fraction is within
         // 0.0005, e.g. 0.4002 against 0.4.
-        if (e.Marks.Any(m => m.Page == page || Math.Abs(m.Fraction - fraction) < 0.0005)) return false;
+        if (e.Marks.Any(m => (page != 0 && m.Page == page) || Math.Abs(m.Fraction - fraction) < 0.0005)) return false;
         e.Marks.Add(new BookMark { Fraction = fraction, Page = page });
         Save();
         return true;

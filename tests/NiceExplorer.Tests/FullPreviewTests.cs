@@ -52,6 +52,10 @@ public class FullPreviewTests : IDisposable
         var entry = saved[Path.GetFullPath(book).ToLowerInvariant()];
         var only = Assert.Single(entry.Marks);
         Assert.Equal((0.1, 21), (only.Fraction, only.Page));
+        // A book with no pages marks every spot as page 0: only the fraction tells marks apart.
+        string flowing = Path.Combine(dir, "senza-pagine.epub");
+        Assert.True(BookPositions.AddMark(flowing, 0.2, 0));
+        Assert.True(BookPositions.AddMark(flowing, 0.8, 0));
     }
 
     [Fact]
