@@ -237,8 +237,16 @@ namespace NiceExplorer.Services
                             // has depth 1, so 24 + 16 = 40.
                             var p = new Paragraph { Margin = new Thickness(24 + depth * 16, 0, 0, 4), TextAlignment = TextAlignment.Left };
                             p.Inlines.Add(new Run("•  "));
-                            AddInlines(e, p.Inlines, zip, chapterPath);
+                            // Nested ul/ol are kept out of the item's paragraph and walked as
+                            // deeper list levels after it.
+                            foreach (var ln in e.Nodes())
+                            {
+                                if (ln is XText lt) { string ltxt = Collapse(lt.Value); if (ltxt.Length > 0) p.Inlines.Add(new Run(ltxt)); }
+                                else if (ln is XElement le && le.Name.LocalName.ToLowerInvariant() is not ("ul" or "ol")) AddInline(le, p.Inlines, zip, chapterPath);
+                            }
                             blocks.Add(p);
+                            foreach (var sub in e.Elements().Where(s => s.Name.LocalName.ToLowerInvariant() is "ul" or "ol"))
+                                Walk(sub, blocks, zip, chapterPath, fg, depth + 1);
                             continue;
                         }
                         case "blockquote":
