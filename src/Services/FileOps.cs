@@ -256,12 +256,13 @@ public static class FileOps
 
     private static async Task CopyFileAsync(string from, string to, Progress pr, CancellationToken ct)
     {
+        string work = File.Exists(to) ? to + ".nice-tmp" : to; // file già presente: si scrive a parte, il vecchio resta finché la copia non è completa
         try
         {
         // With a buffer size of 1, FileStream adds no buffer of its own; the 2 MB arrays below do
         // the buffering.
         await using var src = new FileStream(from, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1, FileOptions.SequentialScan | FileOptions.Asynchronous);
-        await using var dst = new FileStream(to, FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous);
+        await using var dst = new FileStream(work, FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.Asynchronous);
         const int BufSize = 2 * 1024 * 1024;
         var buf = new byte[BufSize]; var alt = new byte[BufSize]; // doppio buffer: leggi N+1 mentre scrivi N → disco al massimo della velocità
         pr.Started(); // ora i byte escono davvero: il file appare in destinazione e la barra parte da 0
@@ -280,7 +281,8 @@ public static class FileOps
             if (pr.Gate is not null) await pr.Gate.WaitAsync(ct);
             (buf, alt) = (alt, buf); n = next;
         }
-        } catch { try { File.Delete(to); } catch { } throw; } // partenza, lettura o scrittura monca → via, niente file mezzo scritto
+        } catch { try { File.Delete(work); } catch { } throw; } // partenza, lettura o scrittura monca → via, niente file mezzo scritto
+        if (work != to) { try { File.Move(work, to, overwrite: true); } catch { try { File.Delete(work); } catch { } throw; } }
         // Timestamps are copied only after the stream is closed; closing would otherwise update
         // the last write time again.
         try { var info = new FileInfo(from); File.SetCreationTimeUtc(to, info.CreationTimeUtc); File.SetLastWriteTimeUtc(to, info.LastWriteTimeUtc); } catch { }

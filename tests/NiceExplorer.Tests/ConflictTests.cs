@@ -44,6 +44,20 @@ public class ConflictTests : IDisposable
     }
 
     [Fact]
+    public async Task ReplacingAFolderKeepsTheOldFileWhenTheNewOneCannotBeRead()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(src, "cartella")).FullName;
+        var locked = Src(Path.Combine("cartella", "a.txt"), "nuovo");
+        Directory.CreateDirectory(Path.Combine(dst, "cartella"));
+        Dst(Path.Combine("cartella", "a.txt"), "vecchio");
+        Answer(R.Replace);
+        using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            await FileOps.EnqueueAsync([folder], dst, move: false);
+        Assert.Equal("vecchio", Read(Path.Combine("cartella", "a.txt")));
+        Assert.Single(Directory.GetFiles(Path.Combine(dst, "cartella")));
+    }
+
+    [Fact]
     public async Task SkipLeavesBothFilesAsTheyWere()
     {
         var a = Src("a.txt", "nuovo");
