@@ -39,8 +39,11 @@ public static class Inpaint
         int S = (int)Math.Min(Math.Min(W, H), Math.Max(D * 2.2, D + 96));
         // The window is at least 256, unless the image itself is smaller.
         S = Math.Max(S, Math.Min(Math.Min(W, H), 256));
+        // The window always spans the whole grown box, even when that is wider than the shorter side.
+        S = Math.Max(S, D);
         int cx = grown.X + grown.Width / 2, cy = grown.Y + grown.Height / 2;
-        // The window shifts to stay inside the image. That works because S never exceeds W or H.
+        // The window shifts to stay inside the image where it can. Any part past the image edge is
+        // padded white and never blended back.
         int X0 = Math.Max(0, Math.Min(W - S, cx - S / 2)), Y0 = Math.Max(0, Math.Min(H - S, cy - S / 2));
 
         var crop = new byte[S * S * 4];
@@ -51,6 +54,7 @@ public static class Inpaint
             for (int x = 0; x < S; x++)
             {
                 int p = (row + x) * 4, o = (y * S + x) * 4;
+                if (Y0 + y >= H || X0 + x >= W) { crop[o] = crop[o + 1] = crop[o + 2] = crop[o + 3] = 255; continue; }
                 // Fully transparent pixels become white, so their hidden colour never reaches the
                 // model.
                 if (px[p + 3] == 0) crop[o] = crop[o + 1] = crop[o + 2] = 255;
@@ -102,7 +106,7 @@ public static class Inpaint
             for (int x = 0; x < S; x++)
             {
                 int a = alpha[y * S + x];
-                if (a == 0) continue;
+                if (a == 0 || Y0 + y >= H || X0 + x >= W) continue;
                 int d = ((Y0 + y) * W + X0 + x) * 4, s = (y * S + x) * 4;
                 for (int c = 0; c < 3; c++)
                     result[d + c] = (byte)((result[d + c] * (255 - a) + back[s + c] * a + 127) / 255);
