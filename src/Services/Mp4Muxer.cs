@@ -173,9 +173,9 @@ public static class Mp4Muxer
     // unfragmented input never reaches the writer.
     if (moov == null || tracks.Count == 0 || tracks.Any(t => t.Chunks.Count == 0))
       throw new InvalidDataException("Il file non e un MP4 frammentato.");
-    // After the last fragment Decode holds the end decode time, which is taken as the track's
-    // total duration in media timescale units.
-    foreach (var t in tracks) t.TotalDuration = t.Decode;
+    // The track's total duration in media timescale units is the sum of its sample durations,
+    // so a non-zero base decode time in the first fragment is not counted.
+    foreach (var t in tracks) t.TotalDuration = t.Durations.Aggregate(0UL, (s, d) => s + d);
     return tracks;
   }
 
