@@ -62,6 +62,8 @@ namespace NiceExplorer.Services
                                 // A line with fewer than nine commas is malformed and dropped.
                                 return commas == 9 ? l[k..] : "";
                             }
+                            // Leading LRC timestamps such as "[01:23.45]" are removed before the checks below.
+                            l = LrcTime.Replace(l, "").Trim();
                             // Bare integers are SRT cue numbers; section headers like "[Events]"
                             // are dropped, and so is any spoken line that happens to start with
                             // "[" or be only a number.
@@ -82,6 +84,7 @@ namespace NiceExplorer.Services
         }
 
         private static readonly Regex Tags = new(@"<[^>]+>|\{\\[^}]*\}", RegexOptions.Compiled);
+        private static readonly Regex LrcTime = new(@"^(\[\d+:\d+(?:[.:]\d+)?\]\s*)+", RegexOptions.Compiled);
     }
 
     /// <summary>

@@ -51,6 +51,10 @@ public class NicyTests
             var empty = Path.Combine(dir, "vuoto.txt");
             File.WriteAllText(empty, "   ");
             Assert.Equal("Non c'e' testo da riassumere.", await new NicyChat().SummarizeAsync(empty));
+            // Lyrics: the timestamps that open each line go, the sung words stay.
+            var lyrics = Path.Combine(dir, "canzone.lrc");
+            File.WriteAllText(lyrics, "[ar:Qualcuno]\n[00:01.20]Il gatto canta.\n[00:04.50][01:10.00]Poi dorme.\n");
+            Assert.Equal("Il gatto canta. Poi dorme.", (await SummaryText.GetAsync(lyrics)).Text);
         }
         finally { Directory.Delete(dir, true); }
     }
