@@ -21,8 +21,15 @@ public static class SystemCleaner
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     private struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
 
+    /// <summary>Layout used by 64-bit processes, where the shell expects natural alignment.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct SHQUERYRBINFO64 { public int cbSize; public long i64Size; public long i64NumItems; }
+
     [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
     private static extern int SHQueryRecycleBin(string? root, ref SHQUERYRBINFO info);
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHQueryRecycleBin(string? root, ref SHQUERYRBINFO64 info);
 
     /// <summary>
     /// A null root targets the recycle bins of all drives; a return value of 0 (S_OK) means
@@ -211,9 +218,18 @@ public static class SystemCleaner
                     {
                         // cbSize has to be set before the call, or the shell rejects the struct.
                         var info = new SHQUERYRBINFO { cbSize = Marshal.SizeOf<SHQUERYRBINFO>() };
+                        int hr;
+                        if (System.Environment.Is64BitProcess)
+                        {
+                            var info64 = new SHQUERYRBINFO64 { cbSize = Marshal.SizeOf<SHQUERYRBINFO64>() };
+                            hr = SHQueryRecycleBin(null, ref info64);
+                            info.i64Size = info64.i64Size;
+                            info.i64NumItems = info64.i64NumItems;
+                        }
+                        else hr = SHQueryRecycleBin(null, ref info);
                         // On failure size and count stay 0, so the entry shows as empty rather
                         // than as an error.
-                        if (SHQueryRecycleBin(null, ref info) == 0)
+                        if (hr == 0)
                         {
                             size = info.i64Size;
                             // A count above int.MaxValue would wrap when cast.
