@@ -47,6 +47,7 @@ public static class VideoMerger
                                                 Action<double, string> progress, CancellationToken ct)
     {
         StorageFolder folder;
+        var source0 = files[0];
         // prima serve un file vero da dare a MediaClip.CreateFromFileAsync e all'encoder
         var tmp = await WebcamRec.LocalizeAsync(files, progress, ct);
         try
@@ -85,7 +86,7 @@ public static class VideoMerger
         enc.Video.Bitrate = VideoCutter.BitrateFor(W, H, quality);
 
         folder = await StorageFolder.GetFolderFromPathAsync(
-            Path.GetDirectoryName(Path.GetFullPath(files[0]))!);
+            Path.GetDirectoryName(Path.GetFullPath(source0))!);
         StorageFile? outFile;
         if (!string.IsNullOrEmpty(destFile))
         {
@@ -103,7 +104,7 @@ public static class VideoMerger
             var dest = FreeName(folder.Path);
             // Compared without regard to case, so a source already called "Video unito.mp4" is
             // never chosen as the output.
-            if (string.Equals(Path.GetFullPath(dest), Path.GetFullPath(files[0]), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(Path.GetFullPath(dest), Path.GetFullPath(source0), StringComparison.OrdinalIgnoreCase))
                 dest = FreeName(folder.Path, "Video unito (2)");
             outFile = await folder.CreateFileAsync(Path.GetFileName(dest), CreationCollisionOption.GenerateUniqueName);
         }
