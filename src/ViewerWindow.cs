@@ -144,10 +144,10 @@ namespace NiceExplorer
             // Leaving fullscreen first restores the saved style and state, so the stored bounds
             // describe the normal window, not the borderless one.
             if (fullscreen) ToggleFullscreen();
-            bool maximized = WindowState == WindowState.Maximized;
-            // When maximized, Left/Top/Width/Height are the maximized ones; RestoreBounds holds
-            // the size to come back to.
-            var r = maximized ? RestoreBounds : new Rect(Left, Top, Width, Height);
+            bool maximized = WindowState == WindowState.Maximized, minimized = WindowState == WindowState.Minimized;
+            // When maximized or minimized, Left/Top/Width/Height are not the normal ones;
+            // RestoreBounds holds the size to come back to.
+            var r = maximized || minimized ? RestoreBounds : new Rect(Left, Top, Width, Height);
             // Reloaded just before saving so settings written elsewhere since opening are kept;
             // only the viewer fields change.
             var s = AppSettingsStore.Load();
@@ -155,7 +155,7 @@ namespace NiceExplorer
             s.ViewerTop = r.Top;
             s.ViewerWidth = r.Width;
             s.ViewerHeight = r.Height;
-            s.ViewerMaximized = maximized;
+            if (!minimized) s.ViewerMaximized = maximized;
             AppSettingsStore.Save(s);
         }
 
