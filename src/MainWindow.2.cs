@@ -414,8 +414,8 @@ public partial class MainWindow
             // Both panes are captured before the check, so the disconnected pane no longer counts.
             // The session is disposed only if no other tab still holds it.
             CaptureActive(PaneLeft); CaptureActive(PaneRight);
-            bool future = tabsLeft.Concat(tabsRight).Any(t => t.State.Ftp == sess);
-            if (!future) { try { sess.Dispose(); } catch { } }
+            bool stillUsed = tabsLeft.Concat(tabsRight).Any(t => t.State.Ftp == sess);
+            if (!stillUsed) { try { sess.Dispose(); } catch { } }
             SetStatus("Disconnesso da " + sess.Host);
         }
         if (linkSess != null) await CloseLinkedLocalAsync(pane, linkSess);

@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     private readonly ObservableCollection<FavoriteVM> ftpList = new();
     bool firstMagnetCheck = true;
     private readonly HashSet<string> runningTorrents = new();
-    readonly List<(Button btn, string path, string label)> driveFull = new();
+    readonly List<(Button btn, string fullLabel, string letter)> driveFull = new();
     readonly ObservableCollection<TabVM> tabsLeft = new(), tabsRight = new();
     readonly ObservableCollection<TabVM> shownLeft = new(), shownRight = new();
     readonly Queue<string> termLines = new();
@@ -204,8 +204,8 @@ public partial class MainWindow : Window
         // dragging; the saved chrome is used when none is attached.
         FullPreview.IsVisibleChanged += (_, _) => { var ch = System.Windows.Shell.WindowChrome.GetWindowChrome(this) ?? normalChrome; if (ch != null) ch.CaptionHeight = FullPreview.Visibility == Visibility.Visible ? 0 : 46; };
         PreviewMouseLeftButtonDown += TopBar_MouseLeftButtonDown;
-        var nicyMargin = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-        nicyMargin.Tick += (_, _) =>
+        var nicyMarginTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
+        nicyMarginTimer.Tick += (_, _) =>
         {
             // The right margin follows the scrollbar of the visible pane (the right one when
             // shown) and is assigned only when it changes, to avoid relayout on every 300 ms tick.
@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             if (NicyTab.Margin.Right != sb)
                 NicyTab.Margin = new Thickness(0, NicyTab.Margin.Top, sb, 0);
         };
-        nicyMargin.Start();
+        nicyMarginTimer.Start();
         FullPreview.TopRightInset = 138;
         SourceInitialized += Window_SourceInitialized;
         // Errors while removing the clipboard listener are ignored so closing never fails.

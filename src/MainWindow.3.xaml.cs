@@ -21,10 +21,10 @@ namespace NiceExplorer
         {
             bool liveSync = dualPane && syncSession != null && PaneLeft.SyncedLocal && PaneRight.IsFtpMode
                 && ReferenceEquals(PaneRight.Ftp, syncSession) && !PaneLeft.IsFtpMode && PaneLeft.CurrentPath.Length > 0;
-            FavoriteEntry? la = liveSync ? EntryOf(syncSession!) : null;
+            FavoriteEntry? syncEntry = liveSync ? EntryOf(syncSession!) : null;
             // A sync session with no matching saved entry cannot be resumed, so the active pane's
             // local path is stored instead.
-            if (la == null) liveSync = false;
+            if (syncEntry == null) liveSync = false;
             string? path = liveSync ? PaneLeft.CurrentPath
                 : (!activePane.IsFtpMode && activePane.CurrentPath.Length > 0 ? activePane.CurrentPath : null);
             bool max = WindowState == WindowState.Maximized;
@@ -41,7 +41,7 @@ namespace NiceExplorer
                 Usage = usage.Where(kv => Decayed(kv.Value, dNow) >= 60).ToDictionary(kv => kv.Key, kv => kv.Value),
                 DismissedSuggestions = dismissed.ToList(),
                 LastPath = path,
-                LastFtpKey = liveSync && la != null ? AccountKey(la) : null,
+                LastFtpKey = liveSync && syncEntry != null ? AccountKey(syncEntry) : null,
                 LastFtpLocalBase = liveSync ? syncLocalBase : null,
                 LastFtpRemoteBase = liveSync ? syncRemoteBase : null,
                 LastFtpRemotePath = liveSync ? PaneRight.CurrentPath : null,

@@ -325,7 +325,7 @@ public partial class MainWindow : Window
     {
         paths = new List<string>();
         effect = DragDropEffects.None;
-        bool sameDrive = false;
+        bool fromPane = false;
         if (e.Data.GetDataPresent("NiceExplorer.FilePaneDrag") &&
             FilePane.CurrentDrag is { } d)
         {
@@ -334,8 +334,8 @@ public partial class MainWindow : Window
             // the drag is refused below.
             paths = d.Entries.Where(x => !x.IsParent && !x.IsFtp && x.FullPath.Length > 0)
                              .Select(x => x.FullPath).ToList();
-            // sameDrive only records that the rows came from a pane, which makes Move the default.
-            sameDrive = true;
+            // fromPane only records that the rows came from a pane, which makes Move the default.
+            fromPane = true;
         }
         else if (e.Data.GetDataPresent(DataFormats.FileDrop) &&
                  e.Data.GetData(DataFormats.FileDrop) is string[] files)
@@ -348,7 +348,7 @@ public partial class MainWindow : Window
         // Explorer file drop copies.
         effect = ctrl ? DragDropEffects.Copy
                : shift ? DragDropEffects.Move
-               : sameDrive ? DragDropEffects.Move : DragDropEffects.Copy;
+               : fromPane ? DragDropEffects.Move : DragDropEffects.Copy;
         return true;
     }
 
@@ -456,18 +456,18 @@ public partial class MainWindow : Window
 
         // The automatic rows sit at the bottom of the list: the insert point is
         // clamped to the last non-automatic row.
-        int common = col.Count(v => !v.Entry.Auto) - 1;
-        if (to > common) to = common;
+        int lastUserRow = col.Count(v => !v.Entry.Auto) - 1;
+        if (to > lastUserRow) to = lastUserRow;
 
         // from is -1 when the dragged row belongs to the other list, and then nothing moves.
         if (from < 0 || to < 0 || from == to) return;
         col.Move(from, to);
 
         // Only the user's own entries are reordered, in the slots they already occupy.
-        var rap = col.Select(v => v.Entry).Where(en => !en.Builtin && !en.Auto).ToList();
+        var userEntries = col.Select(v => v.Entry).Where(en => !en.Builtin && !en.Auto).ToList();
         var slots = new List<int>();
-        for (int i = 0; i < allEntries.Count; i++) if (rap.Contains(allEntries[i])) slots.Add(i);
-        for (int i = 0; i < slots.Count && i < rap.Count; i++) allEntries[slots[i]] = rap[i];
+        for (int i = 0; i < allEntries.Count; i++) if (userEntries.Contains(allEntries[i])) slots.Add(i);
+        for (int i = 0; i < slots.Count && i < userEntries.Count; i++) allEntries[slots[i]] = userEntries[i];
         SaveFavorites();
     }
 

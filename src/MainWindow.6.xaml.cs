@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         if (avail <= 0) return;
         if (DriveBar.DesiredSize.Width <= avail) return;
         // All buttons switch to letters together, never just some of them.
-        foreach (var (btn, _, path) in driveFull) btn.Content = path;
+        foreach (var (btn, _, letter) in driveFull) btn.Content = letter;
     }
 
     private async void PopulateDriveNodes()

@@ -89,13 +89,13 @@ public partial class FilePane : UserControl
                 // A newer navigation cancels this token; returning here leaves Items to the newer
                 // call, and the finally block still removes this stripe.
                 if (ct.IsCancellationRequested) return;
-                int groups = 0;
+                int taken = 0;
                 // The queue is drained at most 300 items per pass so the UI thread yields between
                 // batches; a full batch waits 15 ms before the next pass, a partial one 100 ms.
-                while (groups < 300 && q.TryDequeue(out var item)) { Items.Add(item); groups++; }
-                if (groups > 0) StatusText.Text = $"{RealCount} elementi...";
+                while (taken < 300 && q.TryDequeue(out var item)) { Items.Add(item); taken++; }
+                if (taken > 0) StatusText.Text = $"{RealCount} elementi...";
                 if (finished && q.IsEmpty) break;
-                await Task.Delay(groups >= 300 ? 15 : 100);
+                await Task.Delay(taken >= 300 ? 15 : 100);
             }
             if (ct.IsCancellationRequested) return;
             // The list is rebuilt once after streaming, without parent entries, before scroll

@@ -95,15 +95,15 @@ namespace NiceExplorer.Controls
             // more entries and is offered only outside remote mode.
             if (realSel.Count == 1)
             {
-                var rn3 = new MenuItem { Header = "Rinomina" };
-                rn3.Click += (s2, e2) => Rename_Click(s2, e2);
-                cm.Items.Add(rn3);
+                var renameItem = new MenuItem { Header = "Rinomina" };
+                renameItem.Click += (s2, e2) => Rename_Click(s2, e2);
+                cm.Items.Add(renameItem);
             }
             else if (realSel.Count > 1 && !IsFtpMode)
             {
-                var rnB = new MenuItem { Header = $"Rinomina in blocco ({realSel.Count})..." };
-                rnB.Click += (s2, e2) => BulkRename_Click(s2, e2);
-                cm.Items.Add(rnB);
+                var bulkRenameItem = new MenuItem { Header = $"Rinomina in blocco ({realSel.Count})..." };
+                bulkRenameItem.Click += (s2, e2) => BulkRename_Click(s2, e2);
+                cm.Items.Add(bulkRenameItem);
             }
 
             // The separator is added only when something precedes it, so a menu never opens with a
@@ -237,12 +237,12 @@ namespace NiceExplorer.Controls
                 // A separator is added only when the last item is not one already, avoiding
                 // doubled separators.
                 if (cm.Items.Count > 0 && !(cm.Items[^1] is Separator)) cm.Items.Add(new Separator());
-                var neww = new MenuItem { Header = "Nuova cartella" };
-                neww.Click += (s2, e2) => NewFolder_Click(s2, e2);
-                var nwtxt = new MenuItem { Header = "Nuovo file di testo" };
-                nwtxt.Click += (s2, e2) => NewTextFile_Click(s2, e2);
-                cm.Items.Add(neww);
-                cm.Items.Add(nwtxt);
+                var newFolderItem = new MenuItem { Header = "Nuova cartella" };
+                newFolderItem.Click += (s2, e2) => NewFolder_Click(s2, e2);
+                var newTextFileItem = new MenuItem { Header = "Nuovo file di testo" };
+                newTextFileItem.Click += (s2, e2) => NewTextFile_Click(s2, e2);
+                cm.Items.Add(newFolderItem);
+                cm.Items.Add(newTextFileItem);
                 cm.Items.Add(new Separator());
             }
             if (!forMenuBar)
