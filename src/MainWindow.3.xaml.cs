@@ -121,7 +121,7 @@ namespace NiceExplorer
         /// Halves the score every 7 days; for example, 600 written 7 days ago reads 300, and 14
         /// days ago reads 150. Max(0, …) keeps a future Updated time from raising the score.
         /// </summary>
-        private static double Decayed(FolderUsage u, DateTime now) => u.Score * Math.Pow(0.5, Math.Max(0, (now - u.Updated).TotalDays) / 7.0); // emivita 7 giorni
+        private static double Decayed(FolderUsage u, DateTime now) => u.Score * Math.Pow(0.5, Math.Max(0, (now - u.Updated).TotalDays) / UsageHalfLifeDays); // emivita 7 giorni
 
         // Carica punteggi e "no" persistenti; ogni tick di 10s aggiorna il punteggio della cartella attuale.
         private void LoadUsage()

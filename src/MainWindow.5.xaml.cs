@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         paths = new List<string>();
         effect = DragDropEffects.None;
         bool fromPane = false;
-        if (e.Data.GetDataPresent("NiceExplorer.FilePaneDrag") &&
+        if (e.Data.GetDataPresent(FilePane.DragFormat) &&
             FilePane.CurrentDrag is { } d)
         {
             if (d.Source.IsFtpMode) return false;   // remote entries cannot be handed to the local file system

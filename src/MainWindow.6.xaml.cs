@@ -637,6 +637,6 @@ public partial class MainWindow : Window
         }
         // The full-list button appears from the fourth tab on.
         if (listButton != null)
-            listButton.Visibility = all.Count > 3 ? Visibility.Visible : Visibility.Collapsed;
+            listButton.Visibility = all.Count > MaxShownTabs ? Visibility.Visible : Visibility.Collapsed;
     }
 }

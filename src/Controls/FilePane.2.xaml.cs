@@ -136,7 +136,7 @@ public partial class FilePane : UserControl
             foreach (var it in Items) if (!it.IsParent)
             {
                 // cartella con size sconosciuta: NON sommo un -1 (falsava "Dimensione totale"), conto solo le note
-                if (!it.IsDirectory || it.FolderSizeState == 2) total += it.Size;
+                if (!it.IsDirectory || it.FolderSizeState == FolderSizeStates.Ready) total += it.Size;
             }
             s += " - " + FileEntry.FormatSize(total);
 
@@ -145,7 +145,7 @@ public partial class FilePane : UserControl
             {
                 if (it.IsParent) continue;
                 selN++;
-                if (!it.IsDirectory || it.FolderSizeState == 2) { sel += it.Size; continue; }
+                if (!it.IsDirectory || it.FolderSizeState == FolderSizeStates.Ready) { sel += it.Size; continue; }
                 // Selected local folders without a known size start a background computation once;
                 // the total refreshes when it arrives. FTP folders are never computed.
                 if (!it.IsFtp && selFolderSizes.TryGetValue(it.FullPath, out var fs)) sel += fs;

@@ -300,7 +300,7 @@ public partial class FilePane
             OpenEntry(fe);
     }
 
-    private bool LoadingPending() => Items.Any(x => x.FolderSizeState == 1);
+    private bool LoadingPending() => Items.Any(x => x.FolderSizeState == FolderSizeStates.Computing);
 
     private void OpenEntry(FileEntry fe)
     {

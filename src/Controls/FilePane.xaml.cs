@@ -390,8 +390,8 @@ namespace NiceExplorer.Controls
             {
                 bool any = false;
                 foreach (var d in dirs)
-                    if (d.FolderSizeState != 0)
-                    { d.FolderSizeState = 0; d.Size = 0; d.SizeBarBrush = null; any = true; }
+                    if (d.FolderSizeState != FolderSizeStates.None)
+                    { d.FolderSizeState = FolderSizeStates.None; d.Size = 0; d.SizeBarBrush = null; any = true; }
                 foreach (var i in Items)      // e la barra dei file
                     if (!i.IsDirectory && i.SizeBarBrush != null)
                     { i.SizeBarBrush = null; i.SizePercent = 0; }
@@ -414,22 +414,22 @@ namespace NiceExplorer.Controls
             {
                 if (BusyPaths.IsBusy(d.FullPath))       // a meta' di un copia/sposta:
                 {                                       // le dimensioni sono buggate
-                    d.FolderSizeState = 0; d.Size = 0; d.SizeBarBrush = null;
+                    d.FolderSizeState = FolderSizeStates.None; d.Size = 0; d.SizeBarBrush = null;
                     d.SizePercent = 0;
                     continue;
                 }
-                // A cached but stale value is shown straight away with state 2 and is recomputed
+                // A cached but stale value is shown straight away with state Ready and is recomputed
                 // in the background, so the column is never blank while it refreshes.
                 if (!force && FolderSizes.TryGet(d.FullPath, out long cached, out bool fresh))
                 {
                     d.Size = cached;                    // subito il valore noto
-                    d.FolderSizeState = 2;
+                    d.FolderSizeState = FolderSizeStates.Ready;
                     ApplySizeBar(d);
                     if (!fresh) todo.Add(d);            // calcolo in background
                 }
                 else
                 {
-                    d.FolderSizeState = 1;              // "Calcolo in corso..."
+                    d.FolderSizeState = FolderSizeStates.Computing;              // "Calcolo in corso..."
                     d.SizePercent = 0; d.SizeBarBrush = null;
                     d.SizeTooltip = "Calcolo in corso...";
                     todo.Add(d);
@@ -468,7 +468,7 @@ namespace NiceExplorer.Controls
                                 // are no longer shown.
                                 if (ct.IsCancellationRequested) return;
                                 d.Size = size;
-                                d.FolderSizeState = 2;
+                                d.FolderSizeState = FolderSizeStates.Ready;
                                 ApplySizeBar(d);
                                 // Resorting rebuilds the whole list, so it is throttled to once a
                                 // second while results stream in; the final resort after WhenAll

@@ -47,11 +47,11 @@ public class FileEntry : System.ComponentModel.INotifyPropertyChanged
         set { sizeTooltip = value; Raise(nameof(SizeTooltip)); }
     }
     /// <summary>
-    /// A file shows its bar as soon as a brush exists. A folder also needs FolderSizeState 2, the
+    /// A file shows its bar as soon as a brush exists. A folder also needs FolderSizeState Ready, the
     /// same state SizeDisplay requires before showing a size.
     /// </summary>
     public Visibility SizeBarVisibility =>
-        (IsDirectory ? FolderSizeState == 2 : true)
+        (IsDirectory ? FolderSizeState == FolderSizeStates.Ready : true)
             && SizeBarBrush != null
             ? Visibility.Visible
             : Visibility.Collapsed;
@@ -113,7 +113,7 @@ public class FileEntry : System.ComponentModel.INotifyPropertyChanged
     public string SizeDisplay {
         get {
             if (!IsDirectory) return FormatSize(Size);
-            if (FolderSizeState != 2) return "";
+            if (FolderSizeState != FolderSizeStates.Ready) return "";
             return FormatSize(Size);
         }
     }
