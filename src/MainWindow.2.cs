@@ -79,13 +79,12 @@ public partial class MainWindow
         // Iterates over a copy of the tab list, so the menu is built from a fixed snapshot.
         foreach (var tab in TabsOf(pane).ToList())
         {
-            var t = tab;
-            var mi = new MenuItem { Header = (t == ActiveOf(pane) ? "●  " : "     ") + t.Title };
+            var mi = new MenuItem { Header = (tab == ActiveOf(pane) ? "●  " : "     ") + tab.Title };
             mi.Click += async (_, _) =>
             {
-                if (t == ActiveOf(pane)) return;
-                await SwitchToTabAsync(pane, t);
-                await SwitchToLinkedTabAsync(pane, t);
+                if (tab == ActiveOf(pane)) return;
+                await SwitchToTabAsync(pane, tab);
+                await SwitchToLinkedTabAsync(pane, tab);
             };
             menu.Items.Add(mi);
         }

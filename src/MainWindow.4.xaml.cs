@@ -176,10 +176,9 @@ public partial class MainWindow : Window
     private void OpenYoutubeTool()
     {
         if (youtubeDialog != null) { youtubeDialog.Activate(); return; }
-        FilePane pane = activePane;
         // The destination is fixed when the dialog opens. Every download started from it goes
         // there, even if the active pane changes later.
-        string dest = ToolDestination(pane);
+        string dest = ToolDestination(activePane);
         youtubeDialog = new YoutubeDialog(dest, this, (url, audio) => _ = RunYoutubeAsync(url, audio, dest));
         // Clearing the field lets the next call open a new dialog instead of activating a closed
         // one.

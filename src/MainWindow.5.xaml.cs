@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         bool aggregate = entry.IsLastFolder && entry.SyncAccountKey != null;
 
         // Local bookmarks on the favourites list show the folder tree and sync it to the pane.
-        if (!entry.IsFtp && !aggregate && sender == (object)FavoritesList)
+        if (!entry.IsFtp && !aggregate && sender == FavoritesList)
         {
             TabFolders.IsChecked = true;
             Dispatcher.BeginInvoke(() => SyncTreeToPane(activePane, true), System.Windows.Threading.DispatcherPriority.Background);
@@ -402,10 +402,10 @@ public partial class MainWindow : Window
     void SideDragOver(object sender, DragEventArgs e)
     {
         var at = SideDropTarget(sender, e.OriginalSource);
-        if (at is var a && a.HasValue && TryGetDragFiles(e, out _, out var eff) && eff != DragDropEffects.None)
+        if (at.HasValue && TryGetDragFiles(e, out _, out var eff) && eff != DragDropEffects.None)
         {
             e.Effects = eff;
-            SetSideHi(a.Value.box);
+            SetSideHi(at.Value.box);
         }
         else { e.Effects = DragDropEffects.None; SetSideHi(null); }
         e.Handled = true;

@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         if (content == null) return item;
         // The nearest Border between the header presenter and the item is taken as the header box.
         // With none, the presenter itself is used.
-        for (var p = VisualTreeHelper.GetParent(content); p != null && p != (DependencyObject)item; p = VisualTreeHelper.GetParent(p))
+        for (var p = VisualTreeHelper.GetParent(content); p != null && p != item; p = VisualTreeHelper.GetParent(p))
             if (p is Border b) return b;
         return content;
     }

@@ -62,8 +62,7 @@ namespace NiceExplorer
                     ? new SftpSession(entry.Host, entry.Port, entry.User, FavoritesStore.DecryptPassword(entry.PasswordEnc))
                     : new FtpSession(entry.Host, entry.Port, entry.User, FavoritesStore.DecryptPassword(entry.PasswordEnc), entry.UseFtps);
                 sessionEntries.Add(session, entry);   // per riaprire la rubrica
-                string servLine = $"--- Connessione a {entry.Name} ({entry.Host}) ---";
-                AppendTerminal(servLine);
+                AppendTerminal($"--- Connessione a {entry.Name} ({entry.Host}) ---");
                 session.LogLine += AppendTerminal;
                 // The token goes both to Task.Run and to ConnectAsync. Whether it fires before or
                 // during the connect, the result is an OperationCanceledException, handled below.

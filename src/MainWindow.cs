@@ -513,10 +513,9 @@ public partial class MainWindow
             torrentDialog.Activate();
             return;
         }
-        var h = activePane;
         // The destination is fixed when the dialog opens. Every download started from it goes
         // there, even if the active pane changes later.
-        string dest = ToolDestination(h);
+        string dest = ToolDestination(activePane);
         torrentDialog = new TorrentDialog(dest, this,
             url => RunTorrentAsync(url, dest));
         torrentDialog.Closed += (s, e) => torrentDialog = null;

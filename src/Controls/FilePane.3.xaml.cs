@@ -164,7 +164,7 @@ namespace NiceExplorer.Controls
             // Pops the back target before pushing the current path on forward, so history keeps
             // its order when the navigation below is asynchronous.
             var target = backStack[^1]; backStack.RemoveAt(backStack.Count - 1);
-            forwardStack.Add(IsFtpMode ? CurrentPath : CurrentPath);
+            forwardStack.Add(CurrentPath);
             if (IsFtpMode && Ftp != null) { _ = NavigateFtpAsync(Ftp, target, pushHistory: false); return; }
             // An empty path in history stands for the drive list.
             if (target.Length == 0) { ShowDrives(); return; }

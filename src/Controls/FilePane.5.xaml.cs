@@ -188,11 +188,8 @@ namespace NiceExplorer.Controls
                         var convert = new MenuItem { Header = "Converti in..." };
                         foreach (var fmt in new[] { "PNG", "JPG", "WEBP" })
                         {
-                            // The format is copied into a local per iteration so each item's
-                            // handler keeps its own format.
-                            var fm = fmt;
-                            var i = new MenuItem { Header = fm };
-                            i.Click += (s2, e2) => ConvertImages_Click(imgSel, fm);
+                            var i = new MenuItem { Header = fmt };
+                            i.Click += (s2, e2) => ConvertImages_Click(imgSel, fmt);
                             convert.Items.Add(i);
                         }
                         cm.Items.Add(convert);
