@@ -62,21 +62,21 @@ public partial class FullPreviewOverlay
         // The tip can stick out of the ellipse, so it is added to the area the bar must not cover.
         aree.Union(b.Tip);
         var m = ImgMatrix.Matrix;
-        var zoni = new Rect(m.Transform(aree.TopLeft), m.Transform(aree.BottomRight));
+        var zona = new Rect(m.Transform(aree.TopLeft), m.Transform(aree.BottomRight));
         double larg = BalloonBar.ActualWidth, alt = BalloonBar.ActualHeight;
         // The bar is always horizontally centred, so only its top changes.
         double x = (ImgHost.ActualWidth - larg) / 2;
         Rect RiquadroA(double top) => new(x, top, larg, alt);
         double alto = BalloonBar.Margin.Top;
-        double basso = BarTopPos;
+        double inCima = BarTopPos;
         double vicinoAlFondo = Math.Max(BarTopPos, ImgHost.ActualHeight - alt - BarBottomGap);
-        if (!RiquadroA(alto).IntersectsWith(zoni)) return;          // la barra non copre nulla
+        if (!RiquadroA(alto).IntersectsWith(zona)) return;          // la barra non copre nulla
         // The candidate is the position farther from the current one. If the bar is near the top
         // it tries the bottom, and the other way round.
-        var dove = Math.Abs(alto - basso) < Math.Abs(alto - vicinoAlFondo) ? vicinoAlFondo : basso;
+        var dove = Math.Abs(alto - inCima) < Math.Abs(alto - vicinoAlFondo) ? vicinoAlFondo : inCima;
         // If the other position would also cover the balloon, the bar stays put rather than
         // jumping around.
-        if (!RiquadroA(dove).IntersectsWith(zoni)) SetBarTop(dove);  // spostala solo se copre
+        if (!RiquadroA(dove).IntersectsWith(zona)) SetBarTop(dove);  // spostala solo se copre
     }
 
     private void BalloonGrip_MouseDown(object sender, MouseButtonEventArgs e)

@@ -519,10 +519,10 @@ public partial class FullPreviewOverlay : UserControl
     // This is the inverse of CurrentFraction. Example: 200 pages and 0.25 give round(50)+1, which
     // is page 51, then clamped to 1..total. The value is the number of page steps from the current
     // page.
-    int target = Math.Clamp((int)Math.Round(f * total) + 1, 1, total) - EbookView.PageNumber;
-    var cmd = target > 0 ? NavigationCommands.NextPage : NavigationCommands.PreviousPage;
-    for (int i = 0; i < Math.Abs(target); i++)
-      ((RoutedCommand)cmd).Execute(null, EbookView);
+    int steps = Math.Clamp((int)Math.Round(f * total) + 1, 1, total) - EbookView.PageNumber;
+    var cmd = steps > 0 ? NavigationCommands.NextPage : NavigationCommands.PreviousPage;
+    for (int i = 0; i < Math.Abs(steps); i++)
+      cmd.Execute(null, EbookView);
   }
 
   /// <summary>Dopo l'apertura il reader impagina come gli pare e non espone un indicatore "impaginazione

@@ -79,9 +79,9 @@ public partial class FullPreviewOverlay : UserControl
             foreach (var mk in marks)
             {
                 // Each item captures its own position, so a click removes the mark it shows.
-                var p = mk; var ix = new MenuItem { Header = string.Format(LanguageManager.T("Pagina {0}"), mk.Page) };
-                ix.Click += (_, _) => { BookPositions.RemoveMark(path, p); UpdateBookmarkBtn(); };
-                rmAny.Items.Add(ix);
+                var p = mk; var item = new MenuItem { Header = string.Format(LanguageManager.T("Pagina {0}"), mk.Page) };
+                item.Click += (_, _) => { BookPositions.RemoveMark(path, p); UpdateBookmarkBtn(); };
+                rmAny.Items.Add(item);
             }
             menu.Items.Add(rmAny);
         }
@@ -183,11 +183,10 @@ public partial class FullPreviewOverlay : UserControl
         TextPointer start = ebookHit != null
             ? (forward ? (fromCurrent ? ebookHit.Start : ebookHit.End) : ebookHit.Start)
             : doc.ContentStart;
-        var hit = Locate(start, q, forward);
+        var from = Locate(start, q, forward);
         // When nothing is found past the start point, the search begins again from the near end of
         // the document, so a hit always exists once the total is above zero.
-        if (hit == null) hit = Locate(forward ? doc.ContentStart : doc.ContentEnd, q, forward);   // wrap around
-        TextPointer? from = hit;
+        if (from == null) from = Locate(forward ? doc.ContentStart : doc.ContentEnd, q, forward);   // wrap around
         if (from == null) { SearchInfo.Text = "0"; return; }
         // This is null when the match would run past the end of the document. The old highlight is
         // then left as it is.

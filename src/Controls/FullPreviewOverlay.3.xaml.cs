@@ -337,9 +337,9 @@ public partial class FullPreviewOverlay : System.Windows.Controls.UserControl
         {
             // Collapses whitespace runs because the preview's toString text and the source-derived
             // plain text differ in line breaks and indentation.
-            static string Norm2(string x) => System.Text.RegularExpressions.Regex.Replace(x, @"\s+", " ");
-            string task = Norm2(sel.Value.Selected).Trim();
-            string before = Norm2(sel.Value.Before);
+            static string CollapseSpaces(string x) => System.Text.RegularExpressions.Regex.Replace(x, @"\s+", " ");
+            string task = CollapseSpaces(sel.Value.Selected).Trim();
+            string before = CollapseSpaces(sel.Value.Before);
             bool caret = task.Length == 0;                  // niente selezione: coda del testo prima del cursore
             string anchor = caret ? before.TrimEnd() : task;
             if (caret)
@@ -524,9 +524,9 @@ public partial class FullPreviewOverlay : System.Windows.Controls.UserControl
         var r = cropHost;
         // Edges within 9 pixels count as hits. Corners are checked before edges, and edges before
         // the interior, so they take priority where they overlap.
-        bool l = Math.Abs(p.X - r.Left) <= 9, rr = Math.Abs(p.X - r.Right) <= 9;
-        bool t = Math.Abs(p.Y - r.Top) <= 9, b = Math.Abs(p.Y - r.Bottom) <= 9;
-        bool inX = p.X >= r.Left - 9 && p.X <= r.Right + 9, inY = p.Y >= r.Top - 9 && p.Y <= r.Bottom + 9;
+        bool l = Math.Abs(p.X - r.Left) <= HandleHit, rr = Math.Abs(p.X - r.Right) <= HandleHit;
+        bool t = Math.Abs(p.Y - r.Top) <= HandleHit, b = Math.Abs(p.Y - r.Bottom) <= HandleHit;
+        bool inX = p.X >= r.Left - HandleHit && p.X <= r.Right + HandleHit, inY = p.Y >= r.Top - HandleHit && p.Y <= r.Bottom + HandleHit;
         if (l && t) return CropDrag.NW; if (rr && t) return CropDrag.NE; if (l && b) return CropDrag.SW; if (rr && b) return CropDrag.SE;
         if (t && inX) return CropDrag.N; if (b && inX) return CropDrag.S; if (l && inY) return CropDrag.W; if (rr && inY) return CropDrag.E;
         if (r.Contains(p)) return CropDrag.Move;

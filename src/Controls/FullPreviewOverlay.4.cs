@@ -36,9 +36,9 @@ public partial class FullPreviewOverlay
             pdfCachePath = null;
             FileSaved?.Invoke(peFile);
         }
-        catch (Exception exx)
+        catch (Exception ex)
         {
-            LocMessageBox.Show(OwnerWindow as Window, "Impossibile salvare il PDF: " + exx.Message, "Nice Explorer",
+            LocMessageBox.Show(OwnerWindow, "Impossibile salvare il PDF: " + ex.Message, "Nice Explorer",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             // Returns false so callers, such as the exit guard, can stay in edit mode and keep
             // unsaved edits.
@@ -103,9 +103,9 @@ public partial class FullPreviewOverlay
             pe.SaveTo(dlg.FileName);
             FileSaved?.Invoke(dlg.FileName);
         }
-        catch (Exception exx)
+        catch (Exception ex)
         {
-            LocMessageBox.Show(OwnerWindow, "Impossibile salvare il PDF: " + exx.Message, "Nice Explorer",
+            LocMessageBox.Show(OwnerWindow, "Impossibile salvare il PDF: " + ex.Message, "Nice Explorer",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
@@ -182,7 +182,7 @@ public partial class FullPreviewOverlay
             if (sel.Count == 1) pe.Delete(sel[0]);
             else pe.DeleteMany(sel);
         }
-        catch (Exception exx) { PeError(exx); return; }
+        catch (Exception ex) { PeError(ex); return; }
         // The selection is cleared before refreshing, so the panel never shows deleted objects.
         peSel = null;
         peMulti.Clear();
@@ -198,7 +198,7 @@ public partial class FullPreviewOverlay
         {
             if (!pe.Undo()) return;
         }
-        catch (Exception exx) { PeError(exx); return; }
+        catch (Exception ex) { PeError(ex); return; }
         peSel = null;
         peMulti.Clear();
         // The layer gets the session again after undo, and a hover on an object that may no longer
@@ -252,7 +252,7 @@ public partial class FullPreviewOverlay
             catch { throw new InvalidOperationException("Formato immagine non supportato."); }
             PeAddImage(bmp);
         }
-        catch (Exception exx) { PeError(exx); }
+        catch (Exception ex) { PeError(ex); }
     }
 
     private void PePaste_Click(object sender, RoutedEventArgs e) => PePaste();
@@ -299,7 +299,7 @@ public partial class FullPreviewOverlay
                 }
             }
         }
-        catch (Exception exx) { PeError(exx); }
+        catch (Exception ex) { PeError(ex); }
         return false;
     }
 
@@ -390,7 +390,7 @@ public partial class FullPreviewOverlay
     }
 
     /// <summary>L'oggetto di testo attualmente selezionato (null se non c'e').</summary>
-    private PdfObj? lastTextObj => peSel?.Kind == 1 ? peSel : null;
+    private PdfObj? SelectedTextObj => peSel?.Kind == 1 ? peSel : null;
 
     private string? PeFontFile => (PeFont.SelectedItem as PeFontItem)?.File;
     private uint PeRgb => peTextColor?.Value ?? 0;
@@ -420,7 +420,7 @@ public partial class FullPreviewOverlay
             PeText.Focus();
             PeText.SelectAll();
         }
-        catch (Exception exx) { PeError(exx); }
+        catch (Exception ex) { PeError(ex); }
     }
 
     /// <summary>Mostra nel pannello di sinistra le proprieta' dell'oggetto selezionato.</summary>
@@ -459,7 +459,7 @@ public partial class FullPreviewOverlay
 
     private void PeText_Changed(object sender, TextChangedEventArgs e)
     {
-        if (peFilling || lastTextObj == null) return;
+        if (peFilling || SelectedTextObj == null) return;
         // The 300 ms timer is restarted on every keystroke, so the text is applied only after
         // typing pauses. The handler is removed before it is added so it is never attached twice.
         peTextTimer ??= new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
@@ -473,13 +473,13 @@ public partial class FullPreviewOverlay
 
     private void PeStyle_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (!peFilling && lastTextObj != null) PeApplyText();
+        if (!peFilling && SelectedTextObj != null) PeApplyText();
     }
 
     private void PeTextColorPicked(uint? v)
     {
-        if (pe == null || v == null || lastTextObj == null) return;
-        try { pe.SetTextColor(lastTextObj, v.Value); } catch (Exception exx) { PeError(exx); return; }
+        if (pe == null || v == null || SelectedTextObj == null) return;
+        try { pe.SetTextColor(SelectedTextObj, v.Value); } catch (Exception ex) { PeError(ex); return; }
         PeRefresh();
     }
 
@@ -493,7 +493,7 @@ public partial class FullPreviewOverlay
             PeRefresh();
             PeSelect(o);
         }
-        catch (Exception exx) { PeError(exx); }
+        catch (Exception ex) { PeError(ex); }
     }
 
     /// <summary>La larghezza del tratto scritta nel campo (1 se non e' un numero valido).</summary>
@@ -513,7 +513,7 @@ public partial class FullPreviewOverlay
     {
         if (peFilling || pe == null || peSel == null || peSel.Kind != 2) return;
         try { pe.SetPathStyle(peSel, peFillColor?.Value, peStrokeColor?.Value, PeStrokeWidth); }
-        catch (Exception exx) { PeError(exx); return; }
+        catch (Exception ex) { PeError(ex); return; }
         PeRefresh();
     }
 
@@ -581,15 +581,15 @@ public partial class FullPreviewOverlay
     {
         if (peSel == null) return;
         var m = new ContextMenu { PlacementTarget = (UIElement)sender, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
-        void I(string h, int mode, string? k)
+        void AddOrderItem(string h, int mode, string? k)
         {
             var t = new TextBlock { Text = h }; if (k != null) { t.Text += "   "; t.Inlines.Add(new Italic(new Run(k))); }
             var it = new MenuItem { Header = t }; it.Click += (a, b) => PeReorder(mode); m.Items.Add(it);
         }
-        I("In primo piano", 3, "Home");
-        I("Più avanti", 2, "Pag↑");
-        I("Più indietro", 1, "Pag↓");
-        I("In fondo", 0, "Fine");
+        AddOrderItem("In primo piano", 3, "Home");
+        AddOrderItem("Più avanti", 2, "Pag↑");
+        AddOrderItem("Più indietro", 1, "Pag↓");
+        AddOrderItem("In fondo", 0, "Fine");
         m.IsOpen = true;
     }
 
@@ -598,7 +598,7 @@ public partial class FullPreviewOverlay
         var sel = PeSelection; if (pe == null || sel.Count == 0) return;
         List<PdfObj>? l;
         try { l = pe.ReorderMany(sel, mode); }
-        catch (Exception exx) { PeError(exx); return; }
+        catch (Exception ex) { PeError(ex); return; }
         PeRefresh();
         PeSetSelection(l);
     }
@@ -617,10 +617,10 @@ public partial class FullPreviewOverlay
                 if (p != null) parts.Add(p);
             }
         }
-        catch (Exception exx) { PeError(exx); return null; }
+        catch (Exception ex) { PeError(ex); return null; }
         // Objects the session cannot capture are skipped. If none remain, the user is told, and
         // null stops copy, cut and duplicate.
-        if (parts.Count == 0) { LocMessageBox.Show(OwnerWindow as Window, "Questo elemento non si puo' copiare: puoi spostarlo, ridimensionarlo o eliminarlo.", "Nice Explorer", MessageBoxButton.OK, MessageBoxImage.Information); return null; }
+        if (parts.Count == 0) { LocMessageBox.Show(OwnerWindow, "Questo elemento non si puo' copiare: puoi spostarlo, ridimensionarlo o eliminarlo.", "Nice Explorer", MessageBoxButton.OK, MessageBoxImage.Information); return null; }
         return parts;
     }
 
@@ -661,7 +661,7 @@ public partial class FullPreviewOverlay
             PeRefresh();
             PeSetSelection(added);
         }
-        catch (Exception exx) { PeError(exx); }
+        catch (Exception ex) { PeError(ex); }
     }
 
     private void PeDuplicate()
@@ -687,6 +687,6 @@ public partial class FullPreviewOverlay
 
     private void PeSize_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Enter && lastTextObj != null) { PeApplyText(); e.Handled = true; }
+        if (e.Key == Key.Enter && SelectedTextObj != null) { PeApplyText(); e.Handled = true; }
     }
 }

@@ -19,7 +19,7 @@ namespace NiceExplorer.Controls;
 
 public partial class FullPreviewOverlay : UserControl
 {
-    // Disegna la traduzione sull'immagine (solo a schermo, audit 1004): un riquadro
+    // Disegna la traduzione sull'immagine (solo a schermo): un riquadro
     // bianco per riga con il suo testo. I box sono coordinate dell'immagine pulita.
     private void ShowTranslation(BitmapSource work, ImageTranslate.TranslationResult res)
     {
@@ -86,7 +86,7 @@ public partial class FullPreviewOverlay : UserControl
         UpdateTranslateButton();
     }
 
-    // ----- salvataggio (refactor immagine 604) -------------------------------
+    // ----- salvataggio -------------------------------
     private void ImgSave_Click(object sender, RoutedEventArgs e) => SaveImage();
 
     private void ImgSaveAs_Click(object sender, RoutedEventArgs e) => SaveImageAs();
@@ -358,8 +358,8 @@ public partial class FullPreviewOverlay : UserControl
             : $"formato {ext}, {work.PixelWidth} x {work.PixelHeight} pixel";
     }
 
-    // Nicy ha scelto uno strumento: lo eseguo sul file in anteprima (utente 1010
-    // #1004). Restituisce la frase da dire all'utente.
+    // Nicy ha scelto uno strumento: lo eseguo sul file in anteprima.
+    // Restituisce la frase da dire all'utente.
     private string RunNicyTool(string tool, Dictionary<string, string> args)
     {
         switch (tool)
@@ -485,7 +485,7 @@ public partial class FullPreviewOverlay : UserControl
     {
         // The same button leaves edit mode while editing.
         if (pdfEditMode) { PeRestore(); return; }
-        // doppia pagina: il bottone modifica sceglie quale pagina toccare (utente 1007 #1005)
+        // doppia pagina: il bottone modifica sceglie quale pagina toccare
         if (spreadShown && SpreadOn && !spreadEditPending) { ShowEditSideMenu(); return; }
         string? path = CurrentImagePath;
         if (path is null || !File.Exists(path) || Img.Source is not BitmapSource) return;
@@ -559,7 +559,7 @@ public partial class FullPreviewOverlay : UserControl
 
     /// <summary>La tela dell'immagine sta sotto la barra (niente sovrapposizione) e la
     /// pagina si riadatta DOPO il reflow: il margine si aggiunge al layout prima di
-    /// FitToWindow, cosi' nessun "salto" dopo (utente 1005: "si salta un po'").</summary>
+    /// FitToWindow, cosi' nessun "salto" dopo.</summary>
     private void PeFitBelowBar()
     {
         if (!pdfEditMode) return;
@@ -621,8 +621,8 @@ public partial class FullPreviewOverlay : UserControl
         FitToWindow();
     }
 
-    /// <summary>C'e' qualcosa di non salvato in modifica, e non annullato (utente 1005:
-    /// niente salvataggio fantasma dopo undo totale).</summary>
+    /// <summary>C'e' qualcosa di non salvato in modifica, e non annullato (niente
+    /// salvataggio fantasma dopo undo totale).</summary>
     private bool PeDirty => pdfEditMode && pe is not null && pe.Dirty;
 
     /// <summary>Prima di uscire dalla modifica chiede se salvare. True = si puo'

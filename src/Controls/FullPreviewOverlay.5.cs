@@ -13,18 +13,18 @@ namespace NiceExplorer.Controls;
 
 public partial class FullPreviewOverlay
 {
-    #region S4.11a — modifica testo PDF
+    #region Modifica testo PDF
 
     private void PeSize_LostFocus(object sender, RoutedEventArgs e)
     {
         // Se la dimensione cambia (e c'è un testo in modifica) si applica il ridimensionamento.
-        if (!peFilling && lastTextObj != null && Math.Abs(PeSizePt - Math.Max(1, lastTextObj.FontSize > 2 ? lastTextObj.FontSize : lastTextObj.Height / 1.2)) > 0.5)
+        if (!peFilling && SelectedTextObj != null && Math.Abs(PeSizePt - Math.Max(1, SelectedTextObj.FontSize > 2 ? SelectedTextObj.FontSize : SelectedTextObj.Height / 1.2)) > 0.5)
             PeApplyText();
     }
 
     private void PeApplyText()
     {
-        if (pe is not { } s || lastTextObj is not { } o) return;
+        if (pe is not { } s || SelectedTextObj is not { } o) return;
         try
         {
             var n = s.ReplaceText(o, PeText.Text, PeFontFile, PeSizePt, PeRgb);
@@ -137,7 +137,7 @@ public partial class FullPreviewOverlay
         PeQualityLater();
     }
 
-    // Centro della vista: il punto di ancoraggio dei pulsanti di zoom (S4.11x).
+    // Centro della vista: il punto di ancoraggio dei pulsanti di zoom.
     private Point PeHostCenter() => new(ImgHost.ActualWidth / 2, ImgHost.ActualHeight / 2);
     private void PeZoomIn_Click(object sender, RoutedEventArgs e) => PeZoomAt(1.25, PeHostCenter());
     private void PeZoomOut_Click(object sender, RoutedEventArgs e) => PeZoomAt(0.8, PeHostCenter());
@@ -176,7 +176,7 @@ public partial class FullPreviewOverlay
     }
 
     // Clic su un oggetto già selezionato: passa all'oggetto successivo dello stesso punto
-    // (ciclico), così scegli anche quelli che stanno sotto (S4.11s).
+    // (ciclico), così scegli anche quelli che stanno sotto.
     private void PeCycleAt(Point pt)
     {
         if (pe == null || peLayer == null || peSel == null) return;
@@ -200,8 +200,8 @@ public partial class FullPreviewOverlay
     private int PeHandleAt(Point imgPt)
     {
         if (peSel == null || peLayer == null) return -1;
-        double hits = 1.0 / Math.Max(0.0001, ImgMatrix.Matrix.M11);
-        double tol = PdfEditLayer.HandlePx * hits * 0.9;
+        double perScreenPx = 1.0 / Math.Max(0.0001, ImgMatrix.Matrix.M11);
+        double tol = PdfEditLayer.HandlePx * perScreenPx * 0.9;
         var hs = PdfEditLayer.Handles(peLayer.RectOf(peSel));
         for (int i = 0; i < hs.Length; i++)
             if ((hs[i] - imgPt).Length <= tol) return i;
@@ -227,7 +227,7 @@ public partial class FullPreviewOverlay
     {
         if (pe == null || peLayer == null) return;
         // Un campo di testo con il fuoco lo cede al viewer; il testo in modifica si applica prima.
-        if (Keyboard.FocusedElement is TextBox or ComboBox) { peTextTimer?.Stop(); if (lastTextObj != null && PeText.IsFocused) PeApplyText(); Focus(); }
+        if (Keyboard.FocusedElement is TextBox or ComboBox) { peTextTimer?.Stop(); if (SelectedTextObj != null && PeText.IsFocused) PeApplyText(); Focus(); }
         Point pt = PeToImage(e.GetPosition(ImgHost));
         peCycle = false;
         if (peDropTarget == null && Keyboard.IsKeyDown(Key.Space))
@@ -262,7 +262,7 @@ public partial class FullPreviewOverlay
         bool pass = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
 
         // Maniglia sotto il puntatore: ridimensiona (solo con al più un oggetto selezionato).
-        int h = PeMulti1() ? PeHandleAt(pt) : -1;
+        int h = PeHandlesEnabled() ? PeHandleAt(pt) : -1;
         if (h >= 0 && peSel != null)
         {
             peDrag = PeDragKind.Resize; peHandle = h; peOrig = peLayer.RectOf(peSel);
@@ -305,7 +305,7 @@ public partial class FullPreviewOverlay
     }
 
     // Maniglie attive solo con al più un oggetto selezionato.
-    private bool PeMulti1() => peMulti.Count <= 1;
+    private bool PeHandlesEnabled() => peMulti.Count <= 1;
 
     private void PeMouseMove(MouseEventArgs e)
     {
@@ -336,7 +336,7 @@ public partial class FullPreviewOverlay
                 return;
             }
             // Una maniglia sotto il puntatore precede ogni altro oggetto.
-            int h = PeMulti1() ? PeHandleAt(pt) : -1;
+            int h = PeHandlesEnabled() ? PeHandleAt(pt) : -1;
             var preview = h >= 0 ? peSel : PeHit(pt);
             if (!ReferenceEquals(preview, peLayer!.Hover)) { peLayer.Hover = preview; peLayer.InvalidateVisual(); }
             ImgHost.Cursor = h >= 0 ? PeHandleCursor(h) : preview != null ? Cursors.SizeAll : Cursors.Arrow; return;
@@ -474,7 +474,7 @@ public partial class FullPreviewOverlay
         PeRefresh();
     }
 
-    // Scorciatoie modifica PDF: Esc ripristina, Canc elimina la selezione, frecce spostano (S4.11h).
+    // Scorciatoie modifica PDF: Esc ripristina, Canc elimina la selezione, frecce spostano.
     // Ctrl+S ed Esc valgono anche col fuoco in un campo di testo, le altre no.
     private bool HandlePdfEditKey(KeyEventArgs e)
     {
@@ -482,7 +482,7 @@ public partial class FullPreviewOverlay
         bool typing = focus is TextBox or ComboBox;
         var mods = Keyboard.Modifiers;
         int mc = PeSelection.Count;
-        // Ctrl+S salva la modifica in corso (S4.11m-C) — prima del controllo di focus.
+        // Ctrl+S salva la modifica in corso, prima del controllo di focus.
         if (e.Key == Key.S && mods == ModifierKeys.Control) { if (PeDirty) SavePdfEdit(true); e.Handled = true; return true; }
         // Esc restores only when the eyedropper is off. Otherwise it falls through to close the
         // dropper, unless a text field has the focus.
@@ -490,7 +490,7 @@ public partial class FullPreviewOverlay
         // Il resto solo quando il fuoco non è in un campo di testo.
         if (typing) return false;
         if (e.Key == Key.Space && mods == ModifierKeys.None) { ImgHost.Cursor = Cursors.ScrollAll; SpaceChrome(true); e.Handled = true; return true; }
-        if (peDropTarget != null && e.Key == Key.Escape) { PeEndDropper(); e.Handled = true; return true; } // Esc = Chiudi contagocce (S4.11s)
+        if (peDropTarget != null && e.Key == Key.Escape) { PeEndDropper(); e.Handled = true; return true; } // Esc = Chiudi contagocce
         if (e.Key == Key.Z && mods == ModifierKeys.Control) { PeUndo(); e.Handled = true; return true; }
         if (e.Key == Key.A && mods == ModifierKeys.Control && pe != null) { PeSetSelection(pe.Objects.ToList()); e.Handled = true; return true; }
         if (e.Key == Key.C && mods == ModifierKeys.Control && mc > 0) { PeCopy(false); e.Handled = true; return true; }
@@ -503,7 +503,7 @@ public partial class FullPreviewOverlay
             // Home, PagSu, PagGiù, Fine: ordine di sovrapposizione della selezione.
             if (e.Key == Key.Home || e.Key == Key.End || e.Key == Key.PageUp || e.Key == Key.PageDown) { PeReorder(e.Key == Key.Home ? 3 : e.Key == Key.PageUp ? 2 : e.Key == Key.PageDown ? 1 : 0); e.Handled = true; return true; }
         }
-        // Ctrl+V incolla dagli appunti (S4.11l-B); se PePaste non lo gestisce il tasto prosegue.
+        // Ctrl+V incolla dagli appunti; se PePaste non lo gestisce il tasto prosegue.
         if (e.Key == Key.V && mods == ModifierKeys.Control) { if (PePaste()) e.Handled = true; return e.Handled; }
         if (e.Key == Key.Delete && mc > 0) { PeDeleteSelected(); e.Handled = true; return true; }
         // "is Key.Left or Key.Right…" is a single pattern, so the whole test requires a selection.

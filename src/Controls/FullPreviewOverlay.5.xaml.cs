@@ -468,15 +468,15 @@ namespace NiceExplorer.Controls
                 // The timestamp uses total hours, so positions over 24 h keep counting, e.g.
                 // 25h03m07s.
                 string stamp = $"{(int)pos.TotalHours:00}h{pos.Minutes:00}m{pos.Seconds:00}s";
-                string out0 = System.IO.Path.Combine(dir, baseName + " " + stamp + ".jpg");
+                string outPath = System.IO.Path.Combine(dir, baseName + " " + stamp + ".jpg");
                 int n = 2;
                 // Numbers from (2) are added until the name is free, so existing files are never
                 // overwritten.
-                while (File.Exists(out0))
-                    out0 = System.IO.Path.Combine(dir, $"{baseName} {stamp} ({n++}).jpg");
-                ImageEdit.Save(out0, ImageEdit.FromPixels(ImageEdit.Pixels(bmp), w, h));
-                FileSaved?.Invoke(out0);
-                Flash(string.Format(LanguageManager.T("Fotogramma salvato: {0}"), System.IO.Path.GetFileName(out0)));
+                while (File.Exists(outPath))
+                    outPath = System.IO.Path.Combine(dir, $"{baseName} {stamp} ({n++}).jpg");
+                ImageEdit.Save(outPath, ImageEdit.FromPixels(ImageEdit.Pixels(bmp), w, h));
+                FileSaved?.Invoke(outPath);
+                Flash(string.Format(LanguageManager.T("Fotogramma salvato: {0}"), System.IO.Path.GetFileName(outPath)));
             }
             catch (Exception ex)
             {

@@ -459,8 +459,7 @@ public partial class FullPreviewOverlay
     private void ShowToolsMenu(UIElement target, PlacementMode mode)
     {
         var menu = new ContextMenu();
-        RoutedEventArgs closeEv = new();
-        void E(string header, Action run, string? tip = null) {
+        void AddItem(string header, Action run, string? tip = null) {
             var mi = new MenuItem { Header = LanguageManager.T(header) };
             if (tip != null) mi.ToolTip = LanguageManager.T(tip);
             mi.Click += (_, _) => run();
@@ -469,23 +468,23 @@ public partial class FullPreviewOverlay
 
         string? cur = CurrentImagePath;
         if (cur != null && GifPlayer.IsGif(cur)) {
-            E("Riduci GIF a metà", () => ShrinkGif(0.5));
-            E("Riduci GIF a due terzi", () => ShrinkGif(2.0 / 3.0));
+            AddItem("Riduci GIF a metà", () => ShrinkGif(0.5));
+            AddItem("Riduci GIF a due terzi", () => ShrinkGif(2.0 / 3.0));
             menu.Items.Add(new Separator());
         }
 
-        E("Rinomina   [R]", () => ShowRename());
-        E("Elimina   [Canc]", () => DeleteCurrent());
+        AddItem("Rinomina   [R]", () => ShowRename());
+        AddItem("Elimina   [Canc]", () => DeleteCurrent());
         menu.Items.Add(new Separator());
-        E("Ritaglia   [X]", () => EnterCrop());
-        E("Ridimensiona...", () => OpenResize());
+        AddItem("Ritaglia   [X]", () => EnterCrop());
+        AddItem("Ridimensiona...", () => OpenResize());
         var rot = new MenuItem { Header = "Ruota / rifletti" };
         FillRotateItems(rot);
         menu.Items.Add(rot);
-        E("Livelli   [L]", () => OpenLevels());
+        AddItem("Livelli   [L]", () => OpenLevels());
         menu.Items.Add(new Separator());
         if (transOn) {
-            E("Traduci: spegni la traduzione", () => ToggleTranslate());
+            AddItem("Traduci: spegni la traduzione", () => ToggleTranslate());
         }
         else {
             var t = new MenuItem { Header = "Traduci il testo nell'immagine" };
@@ -498,9 +497,9 @@ public partial class FullPreviewOverlay
         ocr.ToolTip = "Legge il testo dell'immagine e lo salva in un file di testo (.txt) accanto all'immagine: scegli la lingua";
         FillLangItems(ocr, () => RunOcrAsync(), false);
         menu.Items.Add(ocr);
-        E("Rimuovi oggetto...", () => EnterInpaint(),
+        AddItem("Rimuovi oggetto...", () => EnterInpaint(),
             "Seleziona un oggetto (rettangolo o a mano libera) e lo cancella riempiendo con lo sfondo");
-        E("Fumetti (balloon)...", () => EnterBalloon(),
+        AddItem("Fumetti (balloon)...", () => EnterBalloon(),
             "Aggiunge fumetti con il testo: si spostano, si cambia carattere e dimensione e si trascina la linguetta dove si vuole");
         menu.Items.Add(new Separator());
 
@@ -508,16 +507,16 @@ public partial class FullPreviewOverlay
         up.ToolTip = "Ingrandisce l'immagine 2 o 4 volte ricostruendo i dettagli (in locale)";
         FillUpscaleItems(up);
         menu.Items.Add(up);
-        E("Riduci rumore (AI)", () => EnterDenoise(), "Toglie grana e disturbi dalla foto con l'intelligenza artificiale (in locale)");
-        E("Togli lo sfondo (AI)", () => RunBackgroundCut(), "Lascia solo il soggetto su fondo trasparente; poi salva come PNG");
+        AddItem("Riduci rumore (AI)", () => EnterDenoise(), "Toglie grana e disturbi dalla foto con l'intelligenza artificiale (in locale)");
+        AddItem("Togli lo sfondo (AI)", () => RunBackgroundCut(), "Lascia solo il soggetto su fondo trasparente; poi salva come PNG");
         menu.Items.Add(new Separator());
-        E("Stampa...", () => Print());
+        AddItem("Stampa...", () => Print());
         menu.Items.Add(new Separator());
         string? propPath = CurrentImagePath;
         // The existence check happens when the menu is built, so the file can still disappear
         // before the item is clicked.
         if (propPath != null && File.Exists(propPath)) {
-            E("Proprietà...", () => ShowProperties(propPath));
+            AddItem("Proprietà...", () => ShowProperties(propPath));
         }
         PopupMenu.Show(menu, target, mode);
     }

@@ -61,9 +61,6 @@ public partial class FullPreviewOverlay : UserControl
         {
             TextTools.Visibility = TextHost.IsVisible ? Visibility.Visible : Visibility.Collapsed;
             if (TextHost.IsVisible) PdfTools.Visibility = Visibility.Collapsed;
-            // Reading the property is kept for whatever its getter does; the value itself is
-            // discarded.
-            _ = CurrentImagePath;
             UpdateTextToolbar();
         };
         Editor.Options.EnableHyperlinks = false;

@@ -406,7 +406,7 @@ namespace NiceExplorer.Controls
         {
             htmlTokens.Add(code);
             // fuori dai tag il segnaposto va in un commento HTML
-            string tok = (plain ? "" : "<!--") + TokOpen + (htmlTokens.Count - 1) + "⟧" + (plain ? "" : "-->");
+            string tok = (plain ? "" : "<!--") + TokOpen + (htmlTokens.Count - 1) + TokClose + (plain ? "" : "-->");
             string lb = code.Trim();
             lb = lb.StartsWith("<?") ? "PHP" : lb.StartsWith("<%") ? "ASP"
                : lb.StartsWith("<!---") ? "commento CF"

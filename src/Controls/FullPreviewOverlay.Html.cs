@@ -72,12 +72,11 @@ public partial class FullPreviewOverlay
     {
         // The src is HTML-encoded because it sits inside a double-quoted attribute. The whole tag
         // is then encoded again by Js as a script string.
-        string tag = $"<img src=\"{WebWebUtility(src)}\" alt=\"\" " +
+        string tag = $"<img src=\"{WebUtility.HtmlEncode(src)}\" alt=\"\" " +
                      "style=\"max-width:100%;height:auto\">";
         // Marks the page as modified only if the page defines nxDirty.
         HtmlRun("document.execCommand('insertHTML',false," + Js(tag) + ");window.nxDirty&&nxDirty();");
     }
-    private static string WebWebUtility(string s) => WebUtility.HtmlEncode(s);
     private void HtmlImageFromUrl()
     {
         string url = DlgUi.Prompt(OwnerWindow, "Immagine da web",

@@ -72,7 +72,7 @@ public partial class FullPreviewOverlay
             {
                 // Width stays between 6 and the space to the right edge; the outer Max keeps the
                 // upper limit from falling below 6 when the box already touches the edge.
-                var w = Math.Clamp(p.X - o.Left, 6, Math.Max(6, c.Right - o.Left));
+                var w = Math.Clamp(p.X - o.Left, MinCrop, Math.Max(MinCrop, c.Right - o.Left));
                 if (cropRatio > 0)
                 {
                     var hh = w / cropRatio;
@@ -89,7 +89,7 @@ public partial class FullPreviewOverlay
             case CropDrag.W:   // mediano a sinistra: cambiano larghezza e posizione
             {
                 // As for E, but the right edge is fixed and the left edge follows the pointer.
-                var w = Math.Clamp(o.Right - p.X, 6, Math.Max(6, o.Right - c.Left));
+                var w = Math.Clamp(o.Right - p.X, MinCrop, Math.Max(MinCrop, o.Right - c.Left));
                 if (cropRatio > 0)
                 {
                     var hh = w / cropRatio;
@@ -104,7 +104,7 @@ public partial class FullPreviewOverlay
             {
                 // Height stays between 6 and the space down to the bottom edge; with a ratio, the
                 // width grows about the horizontal centre.
-                var hh = Math.Clamp(p.Y - o.Top, 6, Math.Max(6, c.Bottom - o.Top));
+                var hh = Math.Clamp(p.Y - o.Top, MinCrop, Math.Max(MinCrop, c.Bottom - o.Top));
                 if (cropRatio > 0)
                 {
                     var w = hh * cropRatio;
@@ -118,7 +118,7 @@ public partial class FullPreviewOverlay
             case CropDrag.N:   // mediano in alto: cambiano altezza e posizione
             {
                 // As for S, but the bottom edge is fixed and the top follows the pointer.
-                var hh = Math.Clamp(o.Bottom - p.Y, 6, Math.Max(6, o.Bottom - c.Top));
+                var hh = Math.Clamp(o.Bottom - p.Y, MinCrop, Math.Max(MinCrop, o.Bottom - c.Top));
                 if (cropRatio > 0)
                 {
                     var w = hh * cropRatio;
@@ -144,7 +144,7 @@ public partial class FullPreviewOverlay
         if (ImgHost.IsMouseCaptured) ImgHost.ReleaseMouseCapture();
         // On release, a box under 6 px on either side is discarded, so a plain click does not
         // leave an unusable crop.
-        if (hasCrop && (cropHost.Width < 6 || cropHost.Height < 6)) { hasCrop = false; UpdateCropVisual(); }
+        if (hasCrop && (cropHost.Width < MinCrop || cropHost.Height < MinCrop)) { hasCrop = false; UpdateCropVisual(); }
     }
 
     private void CropRatio_Changed(object sender, SelectionChangedEventArgs e)

@@ -27,7 +27,6 @@ using Path = System.Windows.Shapes.Path;
 using WpfPixelFormats = System.Windows.Media.PixelFormats;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 using WpfBrushes = System.Windows.Media.Brushes;
-using CoreWbemResult = System.Management.ManagementObjectCollection;
 using NiceExplorer;
 
 namespace NiceExplorer.Controls;
