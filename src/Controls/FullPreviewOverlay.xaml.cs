@@ -69,8 +69,9 @@ public partial class FullPreviewOverlay : UserControl
     /// <summary>
     /// A Markdown-style heading line: up to three leading whitespace characters, one to six hashes,
     /// then whitespace. "### Intro" matches; "#Intro" and a line starting with seven hashes do not.
+    /// Group 1 holds the hashes (the level), group 2 the rest of the line (the title).
     /// </summary>
-    private static readonly Regex HeadingRx = new(@"^\s{0,3}#{1,6}\s");
+    private static readonly Regex HeadingRx = new(@"^\s{0,3}(#{1,6})\s(.*)");
     private DispatcherTimer chapterTimer;
     /// <summary>
     /// 20 × 1024 × 1024 = 20,971,520 bytes.
