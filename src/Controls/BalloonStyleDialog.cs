@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf = NiceExplorer.Services.LocMessageBox;
 
 namespace NiceExplorer.Controls;
 
@@ -95,14 +94,14 @@ internal sealed class BalloonStyleDialog : Window
         {
             // A name made only of spaces counts as empty and keeps the dialog open.
             var n = nameBox.Text.Trim();
-            if (n.Length == 0) { Wpf.Show(this, "Scrivi un nome per lo stile.", "Nice Explorer", MessageBoxButton.OK, MessageBoxImage.Information); nameBox.Focus(); return; }
+            if (n.Length == 0) { Services.LocMessageBox.Show(this, "Scrivi un nome per lo stile.", "Nice Explorer", MessageBoxButton.OK, MessageBoxImage.Information); nameBox.Focus(); return; }
             st.Name = n;
             // Setting DialogResult closes the dialog.
             DialogResult = true;
         };
         del.Click += (s, e) =>
         {
-            if (Wpf.Show(this, $"Eliminare lo stile \"{st.Name}\"? I fumetti che lo usano passano al primo stile dell'elenco.", "Nice Explorer", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            if (Services.LocMessageBox.Show(this, $"Eliminare lo stile \"{st.Name}\"? I fumetti che lo usano passano al primo stile dell'elenco.", "Nice Explorer", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             // Set before DialogResult, because setting DialogResult closes the dialog and the
             // caller reads this flag afterwards.
             Deleted = true;
@@ -177,9 +176,8 @@ internal sealed class BalloonStyleDialog : Window
         // palette tavolozza cliccabile
         var pop = new System.Windows.Controls.Primitives.Popup { PlacementTarget = swatch, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = false };
         var wrap = new WrapPanel { Width = 212 };
-        foreach (var c in Palette)
+        foreach (var color in Palette)
         {
-            string color = c;
             var chip = new Border { Width = 22, Height = 22, Margin = new Thickness(2), Background = new SolidColorBrush(Services.BalloonStyle.ParseColor(color, Colors.White)),
                 BorderBrush = DlgUi.Line, BorderThickness = new Thickness(1), Cursor = System.Windows.Input.Cursors.Hand };
             // Apply runs with sync set, so the hex box update is not parsed again as user input.

@@ -12,7 +12,6 @@ using NiceExplorer.Services;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats;
 using SixLabors.ImageSharp.Processing;
-using UiRes = NiceExplorer.Controls.DlgUi;  // stili della finestra
 
 namespace NiceExplorer.Controls;
 
@@ -85,10 +84,10 @@ internal sealed class BatchConvertDialog : Window
         Title = "Converti immagini in blocco";
         Width = 640; Height = 560; ResizeMode = System.Windows.ResizeMode.NoResize; ShowInTaskbar = false;
         Owner = owner; WindowStartupLocation = owner != null ? WindowStartupLocation.CenterOwner : WindowStartupLocation.CenterScreen;
-        Background = UiRes.Bg1; Foreground = UiRes.Text;
+        Background = DlgUi.Bg1; Foreground = DlgUi.Text;
 
         var main = new StackPanel { Margin = new Thickness(18) };
-        main.Children.Add(new TextBlock { Text = $"Cartella: {folder}", Foreground = UiRes.Dim, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = folder, Margin = new Thickness(0, 0, 0, 12) });
+        main.Children.Add(new TextBlock { Text = $"Cartella: {folder}", Foreground = DlgUi.Dim, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = folder, Margin = new Thickness(0, 0, 0, 12) });
 
         // Formati.
         var grid = new Grid { Margin = new Thickness(0, 0, 0, 10) };
@@ -109,7 +108,7 @@ internal sealed class BatchConvertDialog : Window
         Place(grid, fromBox, 0, 1);
         Place(grid, new TextBlock { Text = "in", VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center }, 0, 2);
         Place(grid, toBox, 0, 3);
-        countText = new TextBlock { Foreground = UiRes.Dim, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+        countText = new TextBlock { Foreground = DlgUi.Dim, FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetRow(countText, 1); Grid.SetColumnSpan(countText, 4);
         grid.Children.Add(countText);
         main.Children.Add(grid);
@@ -127,21 +126,21 @@ internal sealed class BatchConvertDialog : Window
         Grid.SetColumn(qualityLabel, 2);
         qrow.Children.Add(qualityLabel);
         main.Children.Add(qrow);
-        main.Children.Add(new TextBlock { Text = "JPG e WEBP: qualita' da 1 a 100 (piu' e' bassa, piu' il file e' leggero). PNG: livello di compressione, senza perdere qualita' (piu' e' alto, piu' il file e' piccolo e lento da creare). BMP, TIFF e GIF non hanno scelta.", Foreground = UiRes.Dim, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
+        main.Children.Add(new TextBlock { Text = "JPG e WEBP: qualita' da 1 a 100 (piu' e' bassa, piu' il file e' leggero). PNG: livello di compressione, senza perdere qualita' (piu' e' alto, piu' il file e' piccolo e lento da creare). BMP, TIFF e GIF non hanno scelta.", Foreground = DlgUi.Dim, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) });
 
         // Ridimensiona.
         var rsz = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 12) };
-        resize = new CheckBox { Content = "Riduci se piu' grandi di", VerticalAlignment = VerticalAlignment.Center, Foreground = UiRes.Text };
+        resize = new CheckBox { Content = "Riduci se piu' grandi di", VerticalAlignment = VerticalAlignment.Center, Foreground = DlgUi.Text };
         maxSize = new TextBox { Text = "1920", Width = 70, Height = 26, Margin = new Thickness(8, 0, 6, 0), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(4, 0, 4, 0), IsEnabled = false };
         rsz.Children.Add(resize);
         rsz.Children.Add(maxSize);
-        rsz.Children.Add(new TextBlock { Text = "pixel (sul lato piu' lungo)", Foreground = UiRes.Dim, VerticalAlignment = VerticalAlignment.Center });
+        rsz.Children.Add(new TextBlock { Text = "pixel (sul lato piu' lungo)", Foreground = DlgUi.Dim, VerticalAlignment = VerticalAlignment.Center });
         main.Children.Add(rsz);
 
         // Destinazione.
         main.Children.Add(new TextBlock { Text = "Dove salvare:", Margin = new Thickness(0, 0, 0, 4) });
-        sameFolder = new RadioButton { Content = "Nella stessa cartella", IsChecked = true, GroupName = "dest", Foreground = UiRes.Text, Margin = new Thickness(0, 2, 0, 2) };
-        otherFolder = new RadioButton { Content = "In un'altra cartella:", GroupName = "dest", Foreground = UiRes.Text, Margin = new Thickness(0, 2, 0, 2) };
+        sameFolder = new RadioButton { Content = "Nella stessa cartella", IsChecked = true, GroupName = "dest", Foreground = DlgUi.Text, Margin = new Thickness(0, 2, 0, 2) };
+        otherFolder = new RadioButton { Content = "In un'altra cartella:", GroupName = "dest", Foreground = DlgUi.Text, Margin = new Thickness(0, 2, 0, 2) };
         main.Children.Add(sameFolder);
         main.Children.Add(otherFolder);
         var dpanel = new Grid { Margin = new Thickness(20, 2, 0, 8) };
@@ -164,12 +163,12 @@ internal sealed class BatchConvertDialog : Window
         exRow.Children.Add(existsBox);
         main.Children.Add(exRow);
 
-        deleteOriginals = new CheckBox { Content = "Elimina le immagini originali dopo la conversione (vanno nel Cestino)", Foreground = UiRes.Text, Margin = new Thickness(0, 4, 0, 12) };
+        deleteOriginals = new CheckBox { Content = "Elimina le immagini originali dopo la conversione (vanno nel Cestino)", Foreground = DlgUi.Text, Margin = new Thickness(0, 4, 0, 12) };
         main.Children.Add(deleteOriginals);
 
-        bar = new ProgressBar { Height = 8, Minimum = 0, Maximum = 100, Margin = new Thickness(0, 0, 0, 6), Background = UiRes.Bg3, Foreground = UiRes.Res("AccentBrush", Brushes.DodgerBlue), BorderThickness = new Thickness(0) };
+        bar = new ProgressBar { Height = 8, Minimum = 0, Maximum = 100, Margin = new Thickness(0, 0, 0, 6), Background = DlgUi.Bg3, Foreground = DlgUi.Res("AccentBrush", Brushes.DodgerBlue), BorderThickness = new Thickness(0) };
         main.Children.Add(bar);
-        status = new TextBlock { Foreground = UiRes.Dim, FontSize = 12, Text = "Pronto.", TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 10) };
+        status = new TextBlock { Foreground = DlgUi.Dim, FontSize = 12, Text = "Pronto.", TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 10) };
         main.Children.Add(status);
 
         var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
@@ -416,12 +415,12 @@ internal sealed class BatchConvertDialog : Window
                         if (exists == 0 || same)
                         {
                             // file gia' occupato: affianco "Foto (2)", "Foto (3)"...
-                            string name = Path.GetFileNameWithoutExtension(src), e2 = OutExt(fmt);
+                            string name = Path.GetFileNameWithoutExtension(src), outExt = OutExt(fmt);
                             int n = 2;
                             // The loop also tests against the source path, so numbering never
                             // lands back on the original. The first candidate is "Foto (2)".
                             while (File.Exists(outPath) || string.Equals(Path.GetFullPath(outPath), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
-                                outPath = Path.Combine(dest, $"{name} ({n++}){e2}");
+                                outPath = Path.Combine(dest, $"{name} ({n++}){outExt}");
                         }
                     }
 

@@ -563,20 +563,20 @@ internal sealed class BatchRenameDialog : Window
         {
             // If the mask could not be compiled, every row is shown as not matching. The null!
             // only silences the nullable check, and the null test below still handles it.
-            string nn = (modeBox.SelectedIndex == 0 && maskRx == null)
+            string newName = (modeBox.SelectedIndex == 0 && maskRx == null)
                 ? null! : NewNameFor(it, matched, maskRx)!;
             var row = new Row { Item = it, Old = it.Name };
-            if (nn == null) { row.New = it.Name; row.Status = "non corrisponde"; row.FinalName = it.Name; }
+            if (newName == null) { row.New = it.Name; row.Status = "non corrisponde"; row.FinalName = it.Name; }
             else
             {
-                row.New = nn; row.FinalName = nn;
+                row.New = newName; row.FinalName = newName;
                 // The running number counts only rows that got a new name. In mask mode, files
                 // that don't match don't use up a number. Rows where the search pattern fails
                 // don't either.
                 matched++;
-                if (nn == it.Name) row.Status = "invariato";
-                else if (nn.Length == 0 || nn.Trim('.', ' ').Length == 0
-                         || nn.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                if (newName == it.Name) row.Status = "invariato";
+                else if (newName.Length == 0 || newName.Trim('.', ' ').Length == 0
+                         || newName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                     row.Status = "nome non valido";
                 else row.Ok = true;
             }

@@ -151,7 +151,7 @@ Background = Brushes.Transparent;
         Unloaded += (_, _) =>
         {
             Stop();
-            if (keyWindow != null) keyWindow.PreviewKeyDown -= OnTestKey;
+            if (keyWindow != null) keyWindow.PreviewKeyDown -= OnWindowKey;
         };
         Loaded += (_, _) =>
         {
@@ -159,8 +159,8 @@ Background = Brushes.Transparent;
             if (keyWindow != null)
             {
                 // Iscritto una volta: a ogni rientro si toglierebbe e rimetterebbe.
-                keyWindow.PreviewKeyDown -= OnTestKey;
-                keyWindow.PreviewKeyDown += OnTestKey;
+                keyWindow.PreviewKeyDown -= OnWindowKey;
+                keyWindow.PreviewKeyDown += OnWindowKey;
             }
             // Stile pulsanti coerente con il resto: applicato dal code-behind.
             if (TryFindResource("IconButton") is Style isty)
@@ -331,7 +331,7 @@ Background = Brushes.Transparent;
         }
     }
 
-    private void OnTestKey(object sender, KeyEventArgs e)
+    private void OnWindowKey(object sender, KeyEventArgs e)
     {
         // Keys typed into text boxes elsewhere in the window are left alone.
         if (st == St.Over && entering && e.OriginalSource is not TextBox)
@@ -360,7 +360,7 @@ Background = Brushes.Transparent;
 
     private Button MakeButton(string text, Thickness margin)
     {
-        var b = new Button
+        return new Button
         {
             Content = LanguageManager.T(text),
             FontSize = 11,
@@ -373,7 +373,6 @@ Background = Brushes.Transparent;
             MinWidth = 70,
             Height = 26
         };
-        return b;
     }
 
     // Il pannello attiva il gioco con la nostra icona selezionata.
@@ -630,7 +629,7 @@ Background = Brushes.Transparent;
         jumpT = -1;
         jumpCool = 0;
         entering = false;
-        lastInside = Mouse_();
+        lastInside = MousePos();
         BuildIcons();
         objs.Clear();
         score = 0; level = 1;
@@ -683,7 +682,7 @@ Background = Brushes.Transparent;
 
     private void GameOver(Panel? missed = null)
     {
-        overAt = Mouse_(); // dove e' morto
+        overAt = MousePos(); // dove e' morto
         overPanel = missed;
         st = St.Over;
         // Strictly greater: tying the record does not ask for a name.
@@ -819,7 +818,7 @@ Background = Brushes.Transparent;
         if (paused) return;
         // lastInside is only updated while running, which keeps it as the pause point the player
         // must click.
-        lastInside = Mouse_();
+        lastInside = MousePos();
 
         // invuln may go slightly negative. Only the sign matters.
         if (invuln > 0) invuln -= dt;
@@ -967,13 +966,13 @@ Background = Brushes.Transparent;
             GameOver();
     }
 
-    private Point Mouse_()
+    private Point MousePos()
     {
         var p = Mouse.GetPosition(surf);
         return new Point(Math.Clamp(p.X, 0, W), Math.Clamp(p.Y, 0, H));
     }
 
-    private bool Hit() { return HitAt(Mouse_(), PlayerR); }
+    private bool Hit() { return HitAt(MousePos(), PlayerR); }
 
     private bool HitAt(Point p, double r)
     {
@@ -1042,7 +1041,7 @@ Background = Brushes.Transparent;
             var p = panels[i];
             if (!p.Passed && p.T >= 1.0)
             {
-                var m = Mouse_();
+                var m = MousePos();
                 double dx = m.X - p.Hx, dy = m.Y - p.Hy;
                 // A ring is judged once, when it arrives (T ≥ 1). Missing it ends the game
                 // immediately and leaves later rings unprocessed this frame.
@@ -1097,7 +1096,7 @@ Background = Brushes.Transparent;
         byte scrim = 242;
         byte fin = (byte)(light ? 154 : 176); // il colore resta meno visibile
         var outer = new RectangleGeometry(new Rect(0, 0, sz.Width, sz.Height));
-        var fg = light ? Colors.Black : Colors.White;
+        var fg = Fg(light);
         // Drawn oldest-arrival last so the nearest ring is on top.
         foreach (var p in panels.OrderBy(q => q.T))
         {
@@ -1128,7 +1127,7 @@ Background = Brushes.Transparent;
     private bool IsBoss => inBoss;
 
     private int BossNo => Math.Max(1, level);
-    private double BM => 1.0 + 0.12 * (BossNo - 1);
+    private double BossSpeedFactor => 1.0 + 0.12 * (BossNo - 1);
     private double BossR => MinDim * 0.075;
     // Icona che diventa boss: lato del quadrato con l'hitbox circolare che la ingloba.
     private double BossIconSide => MinDim * 0.095;
@@ -1140,10 +1139,10 @@ Background = Brushes.Transparent;
     private double BulletR => Math.Max(3.5, MinDim * 0.02);
     /// <summary>
     /// At boss 1 with MinDim 500: 500 × 0.55 × 1.5 × 1.0 = 412.5 px/s. Each further boss adds 12%
-    /// through BM.
+    /// through BossSpeedFactor.
     /// </summary>
-    private double StreamSpeed => MinDim * 0.55 * BossIntro * BM;
-    private double RoseSpeed => MinDim * 0.45 * BossIntro * BM; // velocita' unica per tutte le ondate al livello
+    private double StreamSpeed => MinDim * 0.55 * BossIntro * BossSpeedFactor;
+    private double RoseSpeed => MinDim * 0.45 * BossIntro * BossSpeedFactor; // velocita' unica per tutte le ondate al livello
     /// <summary>
     /// Rose count grows by 2 per boss: 10, 12, … up to 24. Burst count grows the same way but caps
     /// at 20.
@@ -1241,7 +1240,7 @@ Background = Brushes.Transparent;
     }
 
     // Mira continua sul mouse.
-    private Point AimPoint() => Mouse_();
+    private Point AimPoint() => MousePos();
 
     private void BossStep(double dt)
     {
@@ -1395,8 +1394,7 @@ Background = Brushes.Transparent;
             default: // ogni tre righe un salto laterale ampio
                 if (rowIdx % 3 == 0)
                 {
-                    double far = corridor + (rnd.NextDouble() * 2 - 1) * lat * 0.45;
-                    corridor = far;
+                    corridor += (rnd.NextDouble() * 2 - 1) * lat * 0.45;
                 }
                 break;
         }
@@ -1404,7 +1402,7 @@ Background = Brushes.Transparent;
         // span.
         corridor = Math.Clamp(corridor, lo, hi);
         rowIdx++;
-        double minDim2 = MinDim * 0.085, maxDim2 = MinDim * 0.17;
+        double minTile = MinDim * 0.085, maxTile = MinDim * 0.17;
         // Percorso: due buchi vicini e spostati insieme, come due varchi
         // distinti anziche' un finestrone unico (livelli 1-3).
         if (level <= 3)
@@ -1416,18 +1414,18 @@ Background = Brushes.Transparent;
             c2 = Math.Clamp(c2, lo, hi);
             // Two holes only if the tile strip between them can hold at least one smallest tile.
             // Otherwise one hole is used.
-            if (Math.Abs(c2 - corridor) >= gw + minDim2)
+            if (Math.Abs(c2 - corridor) >= gw + minTile)
             {
                 double a = Math.Min(corridor, c2), b = Math.Max(corridor, c2);
-                FillRegion(0, a - gw / 2, minDim2, maxDim2);
-                FillRegion(a + gw / 2, b - gw / 2, minDim2, maxDim2);
-                FillRegion(b + gw / 2, lat, minDim2, maxDim2);
+                FillRegion(0, a - gw / 2, minTile, maxTile);
+                FillRegion(a + gw / 2, b - gw / 2, minTile, maxTile);
+                FillRegion(b + gw / 2, lat, minTile, maxTile);
                 return;
             }
         }
 
-        FillRegion(0, corridor - gw / 2, minDim2, maxDim2);
-        FillRegion(corridor + gw / 2, lat, minDim2, maxDim2);
+        FillRegion(0, corridor - gw / 2, minTile, maxTile);
+        FillRegion(corridor + gw / 2, lat, minTile, maxTile);
     }
 
     private void SpawnBelt()
@@ -1438,11 +1436,11 @@ Background = Brushes.Transparent;
         // The belt lane extends past both edges so items slide in and out of view.
         double lo = -margin, hi = lat + margin;
         double len = hi - lo;
-        double gawW = Math.Max(3.4 - 0.1 * (level - 1), 3.0) * PlayerSize * 1.15;
+        double gapW = GapWidth * 1.15;
         int lanes = 2;
-        // Each of the two lanes is len / 2 long and leaves a gap of gawW wide. perLane is how many
+        // Each of the two lanes is len / 2 long and leaves a gap of gapW wide. perLane is how many
         // beltW items fit in the rest.
-        double span = len / lanes - gawW;
+        double span = len / lanes - gapW;
         int perLane = (int)(span / beltW); // icone che ci stanno tra due varchi
         int wanted = Math.Min(45 + 12 * level, 130); // velocita' di slittamento
         // Consecutive belts slide in opposite directions. Speed rises 12 px/s per level from 57
@@ -1454,14 +1452,14 @@ Background = Brushes.Transparent;
         {
             // Items are centred within each lane after the half gap, then shifted by a random
             // offset o and wrapped modulo len.
-            double along = (l * len / lanes + o + gawW / 2 + (span - perLane * beltW) / 2 +
+            double along = (l * len / lanes + o + gapW / 2 + (span - perLane * beltW) / 2 +
                             (i + 0.5) * beltW) % len;
             double v = lo + along;
-            double half2 = beltW / 2 / 1.4142;
+            double half = beltW / 2 / 1.4142;
             var obj = new Obj
             {
                 R = beltW / 2, Kind = 3, Img = icons[rnd.Next(icons.Count)],
-                Hw = half2, Hh = half2,
+                Hw = half, Hh = half,
                 Ang = rnd.NextDouble() * Math.PI * 2,
                 Spin = (0.12 + rnd.NextDouble() * 0.35) * (rnd.Next(2) == 0 ? -1 : 1),
                 Vel = speed, LMin = lo, LMax = hi
@@ -1562,7 +1560,7 @@ Background = Brushes.Transparent;
         if (st == St.Idle) return;
         // Le tegole riprendono la scala di grigi delle icone, col tema.
         bool light = ThemeManager.IsLight;
-        var bg = new SolidColorBrush(light ? Color.FromRgb(214, 214, 214) : Color.FromRgb(44, 44, 44));
+        var bg = new SolidColorBrush(Bg(light));
         var fg = light ? Brushes.Black : Brushes.White;
         bool paused = waitClick && (st == St.Playing || st == St.Banner);
         // Pause dims the playfield only. This opacity is popped after the clip below, so the cat
@@ -1644,7 +1642,7 @@ Background = Brushes.Transparent;
         if (st != St.Over)
         {
             // While paused the cat is frozen at the pause point, not at the mouse.
-            var p = paused ? pausePos : Mouse_();
+            var p = paused ? pausePos : MousePos();
             // Blinks 4 times a second during invulnerability.
             bool blink = invuln > 0 && (int)(clock.Elapsed.TotalSeconds * 8) % 2 == 0;
             if (!blink)

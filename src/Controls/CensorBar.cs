@@ -73,11 +73,11 @@ namespace NiceExplorer.Controls
             for (int i = 0; i < lanesN; i++)
                 dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(30, 32, 38)), null,
                     new Rect(HW, 2 + i * RowH + 1, TrackW, RowH - 2));
-            int bn = 0, in_ = 0;
+            int mosaicNo = 0, imageNo = 0;
             foreach (CensorBox b in Boxes)
             {
                 // Images and mosaics are numbered separately, in list order, to build the labels.
-                int n = b.IsImage ? ++in_ : ++bn;
+                int n = b.IsImage ? ++imageNo : ++mosaicNo;
                 Rect r = SegRect(b);
                 bool sel = b == Selected;
                 // Stesso colore della casella nel preview (blu immagine /

@@ -64,10 +64,10 @@ internal sealed class CleanupDialog : Window
 
         // Barra bassa: Pulisci + il totale da liberare, e sotto lo stato.
         var bottom = new Border { Margin = new Thickness(0, 8, 0, 0) };
-        var bedInner = new StackPanel { Orientation = Orientation.Horizontal };
-        bedInner.Children.Add(clean);
-        bedInner.Children.Add(total);
-        bottom.Child = bedInner;
+        var bottomInner = new StackPanel { Orientation = Orientation.Horizontal };
+        bottomInner.Children.Add(clean);
+        bottomInner.Children.Add(total);
+        bottom.Child = bottomInner;
         DockPanel.SetDock(bottom, Dock.Bottom);
         status = new TextBlock { Foreground = DlgUi.Dim, FontSize = 12, Margin = new Thickness(0, 8, 0, 0),
             TextWrapping = TextWrapping.Wrap };

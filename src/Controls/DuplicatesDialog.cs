@@ -101,7 +101,7 @@ internal sealed class DuplicatesDialog : Window
                 sizeReclaimed += len * (group.Count - 1);
                 results.Children.Add(new TextBlock { Text = $"{Path.GetFileName(group[0])}  -  {FileToolUi.Size(len)} x {group.Count}",
                     FontWeight = FontWeights.SemiBold, Margin = new Thickness(8, 10, 8, 2) });
-                var spies = new List<CheckBox>();
+                var groupBoxes = new List<CheckBox>();
                 for (var i = 0; i < group.Count; i++)
                 {
                     // The first path of each group is the one labelled to keep, and it is the only
@@ -114,10 +114,10 @@ internal sealed class DuplicatesDialog : Window
                     // Click only fires on a user click, not when IsChecked is set in code, so the
                     // button is also updated once after building the list.
                     cb.Click += (_, _) => UpdateButton();
-                    spies.Add(cb);
+                    groupBoxes.Add(cb);
                     results.Children.Add(cb);
                 }
-                groups.Add(spies);
+                groups.Add(groupBoxes);
             }
 
             status.Text = found.Count == 0

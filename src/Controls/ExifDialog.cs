@@ -4,10 +4,8 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using ImageSharp = SixLabors.ImageSharp.Image;
-using InputSet = System.Windows.Input.Key;
 using MediaBrushes = System.Windows.Media.Brushes;
 using NiceExplorer.Services;
-using SharpDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace NiceExplorer.Controls;
 
@@ -237,7 +235,7 @@ internal sealed class ExifDialog : Window
         list.SelectionChanged += (_, _) => OnSelect();
         valueBox.KeyDown += (_, e) =>
         {
-            if (e.Key == InputSet.Enter) { Apply(); e.Handled = true; }
+            if (e.Key == System.Windows.Input.Key.Enter) { Apply(); e.Handled = true; }
         };
         apply.Click += (_, _) => Apply();
         delete.Click += (_, _) => DeleteField();
@@ -405,25 +403,24 @@ internal sealed class ExifDialog : Window
         var menu = new ContextMenu();
         foreach (var (label, tag) in ExifTools.AddableText)
         {
-            var t = tag;
             // A tag already in the profile is greyed out, so Add never overwrites an existing
             // value.
-            var item = new MenuItem { Header = label, IsEnabled = !profile.Values.Any(v => v.Tag == t) };
+            var item = new MenuItem { Header = label, IsEnabled = !profile.Values.Any(v => v.Tag == tag) };
             item.Click += (_, _) =>
             {
                 // The three date tags start with the current time in the EXIF colon form, for
                 // example 2024:05:31 14:30:00. Other tags get a dash as a placeholder for the user
                 // to replace.
-                var value = t == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTime
-                            || t == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTimeOriginal
-                            || t == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTimeDigitized
+                var value = tag == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTime
+                            || tag == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTimeOriginal
+                            || tag == SixLabors.ImageSharp.Metadata.Profiles.Exif.ExifTag.DateTimeDigitized
                     ? DateTime.Now.ToString("yyyy':'MM':'dd HH':'mm':'ss")
                     : "-";
-                profile.SetValue(t, value);
+                profile.SetValue(tag, value);
                 exifDirty = true;
                 filter.Text = "";            // altrimenti il filtro lo nasconde
                 Fill();
-                list.SelectedItem = list.Items.OfType<ExifRow>().FirstOrDefault(r => r.Source.Tag == t);
+                list.SelectedItem = list.Items.OfType<ExifRow>().FirstOrDefault(r => r.Source.Tag == tag);
                 if (list.SelectedItem != null)
                 {
                     list.ScrollIntoView(list.SelectedItem);
@@ -532,7 +529,7 @@ internal sealed class ExifDialog : Window
     void SaveAs()
     {
         var ext = Path.GetExtension(path);
-        var dlg = new SharpDialog
+        var dlg = new Microsoft.Win32.SaveFileDialog
         {
             Filter = ext.TrimStart('.').ToUpperInvariant() + "|*" + ext,
             FileName = Path.GetFileNameWithoutExtension(path) + " (exif)" + ext,

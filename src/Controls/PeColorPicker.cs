@@ -80,10 +80,8 @@ internal sealed class PeColorPicker : Button
 
         // Width fits eight 26-pixel swatches per row: 22 plus 2 margin on each side.
         var grid = new WrapPanel { Width = 212 };
-        foreach (var v in Palette)
+        foreach (var c in Palette)
         {
-            // Copied per iteration so each swatch closure captures its own colour.
-            var c = v;
             var sw = new Border
             {
                 Width = 22,

@@ -33,9 +33,9 @@ internal sealed class ReadAloudDialog : Window
     private readonly Button go, test;
     private string engine;
 
-    private ReadAloudDialog(string mediaPath, Window owner)
+    private ReadAloudDialog(string filePath, Window owner)
     {
-        path = mediaPath;
+        path = filePath;
         var cfg = AppSettingsStore.Load();
         // Any stored engine value other than "windows", including null or unknown text, falls back
         // to the HD voices.

@@ -45,9 +45,8 @@ internal sealed class ResizeDialog : Window
         // Sezione Intelligenza artificiale.
         c.Children.Add(new Border { Width = 400, Height = 1, Background = DlgUi.Line, Margin = new Thickness(16, 188, 0, 0) });
         c.Children.Add(DlgUi.Label("Oppure ingrandisci con l'intelligenza artificiale:", 16, 196, 400));
-        foreach (var (fac, x) in new[] { (2, 16.0), (4, 216.0) })
+        foreach (var (f, x) in new[] { (2, 16.0), (4, 216.0) })
         {
-            int f = fac;
             // A factor is offered only when the upscaler reports it fits in memory; otherwise the
             // button is shown disabled.
             bool fits = Services.Upscaler.FitsInMemory(w, h, f);

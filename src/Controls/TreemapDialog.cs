@@ -134,8 +134,7 @@ internal sealed class TreemapDialog : Window
                 var list = new List<Node>();
                 var opts = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.System | FileAttributes.Offline };
                 var dirs = new List<string>();
-                var dirInfo = new DirectoryInfo(folder);
-                foreach (var fi in dirInfo.EnumerateFileSystemInfos("*", opts))
+                foreach (var fi in new DirectoryInfo(folder).EnumerateFileSystemInfos("*", opts))
                 {
                     ct.ThrowIfCancellationRequested();
                     if (fi is FileInfo f) list.Add(new Node(f.FullName, f.Name, false, f.Length));

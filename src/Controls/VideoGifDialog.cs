@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
-using CH = System.Windows.HorizontalAlignment;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
@@ -46,7 +45,7 @@ internal sealed class VideoGifDialog : Window
 
     // --- interfaccia ---
     readonly Image preview = new() { Stretch = Stretch.Uniform };
-    readonly TextBlock previewMsg = new() { Foreground = Brushes.Gray, HorizontalAlignment = CH.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 14 };
+    readonly TextBlock previewMsg = new() { Foreground = Brushes.Gray, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, FontSize = 14 };
     readonly TextBlock frameInfo = new() { Foreground = DlgUi.Dim, FontSize = 11, Margin = new Thickness(0, 4, 0, 6) };
     readonly RangeTimeline timeline = new();
     readonly TextBox startBox = new() { Width = 92, Padding = new Thickness(4, 3, 4, 3), VerticalContentAlignment = VerticalAlignment.Center, ToolTip = "Inizio (minuti:secondi, per esempio 0:12.5)" };
@@ -94,7 +93,7 @@ internal sealed class VideoGifDialog : Window
     int previewSeq;
     bool busy;
     bool syncing;
-    string? lastGif;
+    string? lastOutput;
     readonly List<(string label, int width)> widthItems = new();
 
     public static void Show(Window owner, string videoPath, Action<string> created, Action<string>? reveal = null)
@@ -262,7 +261,7 @@ internal sealed class VideoGifDialog : Window
 
         go.Click += async (_, _) => await CreateAsync();
         close.Click += CloseHandler;
-        show.Click += (_, _) => { if (lastGif != null) this.reveal?.Invoke(lastGif); };
+        show.Click += (_, _) => { if (lastOutput != null) this.reveal?.Invoke(lastOutput); };
         // Closing the window cancels any export still running.
         Closing += (_, _) => cts?.Cancel();
         Loaded += async (_, _) => await OpenAsync();
@@ -568,10 +567,10 @@ internal sealed class VideoGifDialog : Window
             int h = Math.Max(1, (int)Math.Round(w * src.Height / (double)src.Width));
             // More than 5000 files disables saving. The estimate is skipped and the sequence is
             // raised so that pending work is discarded.
-            bool many = n > 5000;
+            bool many = n > JpgSequence.MaxFiles;
             estimate.Foreground = many ? Brushes.IndianRed : DlgUi.Dim;
             estimate.Text = many
-                ? $"{n} file sono troppi (massimo {5000}): accorcia il tratto o scegli un intervallo piu' lungo."
+                ? $"{n} file sono troppi (massimo {JpgSequence.MaxFiles}): accorcia il tratto o scegli un intervallo piu' lungo."
                 : $"Verranno creati {n} file JPG di {w} x {h} pixel (nome_01.jpg, nome_02.jpg...), uno ogni {1 / Fps:0.##} s.";
             if (!busy) go.IsEnabled = !many;
             if (many) { sizeText.Text = ""; estSeq++; return; }
@@ -585,10 +584,10 @@ internal sealed class VideoGifDialog : Window
         int height = Math.Max(1, (int)Math.Round(width * src.Height / (double)src.Width));
         // More than 600 frames disables creating the GIF, and any estimate in flight is
         // invalidated in the same way as for JPG.
-        bool tooMany = count > 600;
+        bool tooMany = count > GifMaker.MaxFrames;
         estimate.Foreground = tooMany ? Brushes.IndianRed : DlgUi.Dim;
         estimate.Text = tooMany
-            ? $"{count} fotogrammi sono troppi (massimo {600}): accorcia il tratto o abbassa i fotogrammi al secondo."
+            ? $"{count} fotogrammi sono troppi (massimo {GifMaker.MaxFrames}): accorcia il tratto o abbassa i fotogrammi al secondo."
             : $"La GIF avra' {count} fotogrammi di {width} x {height} pixel e durera' {count / Fps:0.0} s. Piu' fotogrammi, dimensioni e qualita', piu' pesa il file.";
         if (!busy) go.IsEnabled = !tooMany;
         if (tooMany) { sizeText.Text = ""; estSeq++; return; }
@@ -688,7 +687,7 @@ internal sealed class VideoGifDialog : Window
         cts = new CancellationTokenSource();
         // The source is captured locally, so the token passed below stays the one created for this
         // run.
-        var token = cts;
+        var runCts = cts;
         var from = TimeSpan.FromSeconds(timeline.Start);
         var to = TimeSpan.FromSeconds(timeline.End);
         bool mp4 = Mp4Mode;
@@ -716,8 +715,8 @@ internal sealed class VideoGifDialog : Window
             if (jpg)
             {
                 var (made, first, folder) = await JpgSequence.CreateAsync(src, from, to, Fps, OutWidth, (int)qualityBox.Value,
-                    subfolderBox.IsChecked == true, progress, token.Token, ExportBoxes());
-                lastGif = first;
+                    subfolderBox.IsChecked == true, progress, runCts.Token, ExportBoxes());
+                lastOutput = first;
                 status.Text = $"Create {made} immagini JPG: da {Path.GetFileName(first)} in {(subfolderBox.IsChecked == true ? "una nuova cartella (" + Path.GetFileName(folder) + ")" : "accanto al video")}.";
                 show.Content = "Mostra le immagini nella cartella";
                 show.Visibility = Visibility.Visible;
@@ -726,10 +725,10 @@ internal sealed class VideoGifDialog : Window
             else
             {
                 string outFile = mp4
-                    ? await Mp4Trimmer.ExportAsync(src, from, to, OutWidth, (int)qualityBox.Value, outPath, progress, token.Token, ExportBoxes())
-                    : await GifMaker.CreateAsync(src, from, to, Fps, OutWidth, (int)qualityBox.Value, outPath, progress, token.Token, ExportBoxes());
+                    ? await Mp4Trimmer.ExportAsync(src, from, to, OutWidth, (int)qualityBox.Value, outPath, progress, runCts.Token, ExportBoxes())
+                    : await GifMaker.CreateAsync(src, from, to, Fps, OutWidth, (int)qualityBox.Value, outPath, progress, runCts.Token, ExportBoxes());
                 var info = new FileInfo(outFile);
-                lastGif = outFile;
+                lastOutput = outFile;
                 status.Text = $"{(mp4 ? "Video creato" : "GIF creata")}: {info.Name}  ({FmtBytes(info.Length)}), accanto al video.";
                 show.Content = mp4 ? "Mostra il video nella cartella" : "Mostra la GIF nella cartella";
                 show.Visibility = Visibility.Visible;
@@ -763,7 +762,7 @@ internal sealed class VideoGifDialog : Window
     // --- icone dei pulsanti immagine e mosaico ---
     static FrameworkElement MosaicIcon()
     {
-        var grid = new Canvas { Width = 22, Height = 15 };
+        var canvas = new Canvas { Width = 22, Height = 15 };
         // sei quadratini in 2x3 con grigi alterni: un mosaico
         ReadOnlySpan<byte> greys = new byte[] { 255, 112, 32, 184, 64, 224 };
         for (int i = 0; i < 6; i++)
@@ -772,9 +771,9 @@ internal sealed class VideoGifDialog : Window
             var sq = new Rectangle { Width = 6.5, Height = 6.5, Fill = new SolidColorBrush(Color.FromRgb(g, g, g)), Stroke = new SolidColorBrush(Color.FromRgb(128, 128, 128)), StrokeThickness = 0.5 };
             Canvas.SetLeft(sq, (i % 3) * 7.5);
             Canvas.SetTop(sq, (i / 3) * 7.5);
-            grid.Children.Add(sq);
+            canvas.Children.Add(sq);
         }
-        return grid;
+        return canvas;
     }
 
     static FrameworkElement PictureIcon()
@@ -785,7 +784,7 @@ internal sealed class VideoGifDialog : Window
             {
                 RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.FindAncestor, typeof(Button), 1),
             });
-        var grid = new Canvas { Width = 22, Height = 16 };
+        var canvas = new Canvas { Width = 22, Height = 16 };
         var rect = new Rectangle { Width = 21, Height = 15, StrokeThickness = 1.3, RadiusX = 2, RadiusY = 2 };
         Follow(rect, Shape.StrokeProperty);
         Canvas.SetLeft(rect, 0.5);
@@ -796,10 +795,10 @@ internal sealed class VideoGifDialog : Window
         Canvas.SetTop(sun, 3.5);
         var hill = new Polygon { Points = new PointCollection { new Point(2, 14), new Point(8, 6.5), new Point(12, 11), new Point(15, 8.5), new Point(20, 14) } };
         Follow(hill, Shape.FillProperty);
-        grid.Children.Add(rect);
-        grid.Children.Add(sun);
-        grid.Children.Add(hill);
-        return grid;
+        canvas.Children.Add(rect);
+        canvas.Children.Add(sun);
+        canvas.Children.Add(hill);
+        return canvas;
     }
 
     /// <summary>Aggiunge un riquadro con un'immagine da mettere sopra al video: al centro, dall'istante corrente per 3 secondi; si sposta e si ridimensiona come i riquadri del mosaico.</summary>

@@ -62,7 +62,7 @@ internal sealed class VideoMergeDialog : Window
         ShowInTaskbar = false; Owner = owner; WindowStartupLocation = frame.WindowStartupLocation;
         Background = DlgUi.Bg1; Foreground = DlgUi.Text;
 
-        var grid = new DockPanel { Margin = new Thickness(14) };
+        var root = new DockPanel { Margin = new Thickness(14) };
         var bottom = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(bottom, Dock.Bottom);
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
@@ -74,11 +74,11 @@ internal sealed class VideoMergeDialog : Window
         bottom.Children.Add(actions);
         bottom.Children.Add(bar);
         bottom.Children.Add(status);
-        grid.Children.Add(bottom);
+        root.Children.Add(bottom);
         var hint = new TextBlock { Text = "L'ordine dell'elenco e' l'ordine nel video finale. Trascina le righe per spostarle (o usa le frecce), la X toglie un video. Puoi trascinare altri video dentro questa finestra.",
             Foreground = DlgUi.Dim, FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
         DockPanel.SetDock(hint, Dock.Top);
-        grid.Children.Add(hint);
+        root.Children.Add(hint);
         // dimensione e qualita' del video finale, con la stima del peso
         var prefs = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         DockPanel.SetDock(prefs, Dock.Bottom);
@@ -91,7 +91,7 @@ internal sealed class VideoMergeDialog : Window
         prefs.Children.Add(prefRow);
         prefs.Children.Add(summary);
         prefs.Children.Add(warn);
-        grid.Children.Add(prefs);
+        root.Children.Add(prefs);
 
         scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = listPanel, AllowDrop = true };
         var border = new Border
@@ -104,8 +104,8 @@ internal sealed class VideoMergeDialog : Window
             },
             MinHeight = 200
         };
-        grid.Children.Add(border);
-        Content = grid;
+        root.Children.Add(border);
+        Content = root;
 
         scroll.DragOver += (_, e) =>
         {
@@ -418,7 +418,7 @@ internal sealed class VideoMergeDialog : Window
         // since it sets the output size and frame rate.
         bool have = first != null && first.Loaded && first.Error == null && first.W > 0;
         // Every item with an error counts here, including those that have not been removed yet.
-        int pending = items.Count(x => x.Error != null);
+        int unreadable = items.Count(x => x.Error != null);
         int notLoaded = items.Count(x => !x.Loaded);
         warn.Text = "";
 
@@ -442,13 +442,13 @@ internal sealed class VideoMergeDialog : Window
 
         int nonMatching = loaded.Count(x => x.W != first.W || x.H != first.H);
         var notes = new List<string>();
-        if (pending > 0) notes.Add(pending == 1 ? "Un video non si legge: toglilo dall'elenco per poter creare il video." : $"{pending} video non si leggono: toglili dall'elenco per poter creare il video.");
+        if (unreadable > 0) notes.Add(unreadable == 1 ? "Un video non si legge: toglilo dall'elenco per poter creare il video." : $"{unreadable} video non si leggono: toglili dall'elenco per poter creare il video.");
         else if (nonMatching > 0) notes.Add((nonMatching == 1 ? "1 video ha dimensioni diverse dal primo: Windows lo adatta" : $"{nonMatching} video hanno dimensioni diverse dal primo: Windows li adatta") + $" a {w} x {h} pixel, per cui possono comparire bande nere ai lati o sopra e sotto.");
         if (items.Count < 2) notes.Add("Servono almeno due video.");
         warn.Text = string.Join(" ", notes);
         // Creation needs at least two items, all loaded and none with an error; while busy the
         // button state is left to CreateAsync.
-        if (!busy) go.IsEnabled = items.Count >= 2 && pending == 0 && notLoaded == 0;
+        if (!busy) go.IsEnabled = items.Count >= 2 && unreadable == 0 && notLoaded == 0;
     }
 
     async Task CreateAsync()
