@@ -200,7 +200,7 @@ namespace NiceExplorer.Services
             {
                 string tmp = LamaPath + ".part";
                 await DownloadAsync(http, LamaUrl, tmp,
-                    d => progress.Report(("Scarico il modello LaMa...", (done + d) / (double)total)), ct);
+                    d => progress.Report(("Scarico il modello LaMa...", (done + d) / total)), ct);
                 progress.Report(("Verifico il modello...", 0.99));
                 if (Sha256(tmp) != LamaSha)
                 {
@@ -251,7 +251,7 @@ namespace NiceExplorer.Services
             long ortPart = File.Exists(DllPath) ? 0 : OrtZipSize;
             long total = ortPart + UpscaleSize;
             await EnsureOrtAsync(http,
-                (t, f) => progress.Report((t, f * ortPart / (double)total)), ct);
+                (t, f) => progress.Report((t, f * ortPart / total)), ct);
             if (!UpscaleReady || Sha256(UpscalePath) != UpscaleSha)
             {
                 string tmp = UpscalePath + ".part";

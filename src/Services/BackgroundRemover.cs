@@ -25,7 +25,6 @@ public static class BackgroundRemover
 		// Scale factors map output pixel centres back to the source; for example w = 2048 gives sx
 		// = 2, so output x 0 samples source x 0.5.
 		double sx = (double)w / S, sy = (double)h / S;
-		float v;
 		for (int oy = 0; oy < S; oy++)
 		{
 			// The clamp keeps edge samples inside the image; x1 and y1 repeat the last row or
@@ -41,7 +40,7 @@ public static class BackgroundRemover
 				{
 					double top = px[i00 + c] * (1 - tx) + px[i10 + c] * tx;
 					double bot = px[i01 + c] * (1 - tx) + px[i11 + c] * tx;
-					v = (float)((top * (1 - ty) + bot * ty) / 255.0 - 0.5);
+					float v = (float)((top * (1 - ty) + bot * ty) / 255.0 - 0.5);
 					// Source bytes are B, G, R, so channel c goes to plane 2 - c; for example blue
 					// (c = 0) lands in plane 2.
 					tensor[(2 - c) * S * S + oy * S + ox] = v;          // BGRA source -> RGB planes

@@ -176,8 +176,8 @@ public static class Bandwidth
 	{
 		using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(12) };
 		using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(7));
-		long total = 0, atWarm = -1;
-		double warmAt = 0;
+		long total = 0, bytesAtWarm = -1;
+		double secondsAtWarm = 0;
 		var sw = Stopwatch.StartNew();
 		var tasks = Enumerable.Range(0, 6).Select<int, System.Threading.Tasks.Task>(async _ =>
 		{
@@ -203,21 +203,21 @@ public static class Bandwidth
 			try
 			{
 				await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(1), cts.Token);
-				// Cancellation before one second leaves atWarm at -1, and the rate then falls back
+				// Cancellation before one second leaves bytesAtWarm at -1, and the rate then falls back
 				// to the whole interval.
-				atWarm = Interlocked.Read(ref total);
-				warmAt = sw.Elapsed.TotalSeconds;
+				bytesAtWarm = Interlocked.Read(ref total);
+				secondsAtWarm = sw.Elapsed.TotalSeconds;
 			}
 			catch { }
 		}));
 		await System.Threading.Tasks.Task.WhenAll(tasks);
 		var bytes = Interlocked.Read(ref total);
 		if (bytes < 300_000) return 0;
-		var dt = sw.Elapsed.TotalSeconds - warmAt;        // measurement after the warm-up
-		var db = bytes - atWarm;
+		var dt = sw.Elapsed.TotalSeconds - secondsAtWarm;        // measurement after the warm-up
+		var db = bytes - bytesAtWarm;
 		// The warm-up figure is used only if at least 0.4 s and some bytes follow it; this leaves
 		// out connection setup time.
-		if (atWarm >= 0 && dt >= 0.4 && db > 0) return (long)(db / dt);
+		if (bytesAtWarm >= 0 && dt >= 0.4 && db > 0) return (long)(db / dt);
 		// The 0.4 s floor keeps a very short run from giving an inflated speed.
 		return (long)(bytes / Math.Max(0.4, sw.Elapsed.TotalSeconds));
 	}
@@ -268,13 +268,13 @@ public static class Bandwidth
 public sealed class DlSlots(Func<int> max)
 {
 	private int active;
-	private readonly object l = new();
-	public int Active { get { lock (l) return active; } }
+	private readonly object gate = new();
+	public int Active { get { lock (gate) return active; } }
 	public async System.Threading.Tasks.Task<IDisposable> AcquireAsync(CancellationToken ct)
 	{
 		while (true)
 		{
-			lock (l)
+			lock (gate)
 				if (active < Math.Max(1, max()))
 				{
 					active++;
@@ -293,7 +293,7 @@ public sealed class DlSlots(Func<int> max)
 			// twice.
 			var owner = System.Threading.Interlocked.Exchange(ref this.s, null);
 			if (owner is null) return;
-			lock (owner.l) owner.active--;
+			lock (owner.gate) owner.active--;
 		}
 	}
 }

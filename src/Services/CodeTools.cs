@@ -221,10 +221,10 @@ public static class CodeTools
                 leading = false;
                 return 0;
             }
-            // newDepth counts the match and every frame above it, all of which are removed; at the
+            // popped counts the match and every frame above it, all of which are removed; at the
             // start of a line they all count as leading closers, so one "</div>" can outdent
             // several levels.
-            int newDepth = st.Count - idx;
+            int popped = st.Count - idx;
             for (int j = st.Count - 1; j > idx; j--)
             {
                 var f = st[j];
@@ -240,9 +240,9 @@ public static class CodeTools
             st.RemoveRange(idx, st.Count - idx);
             // Closers only reduce the indent while the line holds nothing but closers so far;
             // after the first content, closing no longer changes this line's level.
-            if (leading) leadClosers += newDepth;
+            if (leading) leadClosers += popped;
             leading = false;
-            return newDepth;
+            return popped;
         }
 
         private void ElseLike()
@@ -689,9 +689,9 @@ public static class CodeTools
                 Content();
                 return;
             }
-            int newDepth = st.Count - idx;
+            int popped = st.Count - idx;
             st.RemoveRange(idx, st.Count - idx);
-            if (leading) leadClosers += newDepth;
+            if (leading) leadClosers += popped;
             leading = false;
         }
 

@@ -39,7 +39,7 @@ public static class ContentSearch
             : null;
         // Without wildcards this is a substring match that ignores case and accents; an empty
         // query lets every name through.
-        bool Name(string n) => query.Length == 0 || (nameRx is not null ? nameRx.IsMatch(n) : Cmp.IndexOf(n, query, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0);
+        bool Name(string n) => query.Length == 0 || (nameRx is not null ? nameRx.IsMatch(n) : Cmp.IndexOf(n, query, Opt) >= 0);
         var named = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         try
         {
@@ -113,13 +113,13 @@ public static class ContentSearch
     {
         if (string.IsNullOrEmpty(text)) return null;
         // IgnoreNonSpace: "perché" trova anche "PERCHÉ" e simili
-        int first = Cmp.IndexOf(text, query, Opt), count = 0, firstAt = first;
-        while (first >= 0)
+        int pos = Cmp.IndexOf(text, query, Opt), count = 0, firstAt = pos;
+        while (pos >= 0)
         {
             count++;
             // The search goes on after the end of the match, so matches do not overlap: "aa" in
             // "aaaa" counts 2.
-            first = first + query.Length >= text.Length ? -1 : Cmp.IndexOf(text, query, first + query.Length, Opt);
+            pos = pos + query.Length >= text.Length ? -1 : Cmp.IndexOf(text, query, pos + query.Length, Opt);
         }
         if (count == 0) return null;
         // The snippet shows 50 characters before the first match and up to 70 after it, with "…"

@@ -22,12 +22,12 @@ public static class DirectDownloader
     }
 
     /// <summary>Scarica <paramref name="uri"/> in <paramref name="dest"/> e restituisce il file creato.
-    /// <paramref name="onFolder"/> riceve il file appena si sa dove va scritto; fraction va da 0 a 1.</summary>
-    public static async Task<string> DownloadFileAsync(Uri uri, string dest, Action<string> onFolder,
+    /// <paramref name="onFile"/> riceve il file appena si sa dove va scritto; fraction va da 0 a 1.</summary>
+    public static async Task<string> DownloadFileAsync(Uri uri, string dest, Action<string> onFile,
                                                        Action<double> fraction, CancellationToken ct)
     {
         Directory.CreateDirectory(dest);
-        var file = await SaveAsync(uri, dest, false, onFolder, fraction, ct);
+        var file = await SaveAsync(uri, dest, false, onFile, fraction, ct);
         fraction(1);
         return file;
     }

@@ -100,15 +100,15 @@ public static class DocIcon
         // cast below keeps the hue in 0..359 even when h goes negative.
         int h = 17; foreach (char c in ext) h = h * 31 + c;
         double hue = ((uint)h) % 360;
-        double cc = 0.55;
+        double chroma = 0.55;
         // Hue-to-RGB with chroma 0.55 plus offset 0.28, so every channel lands in 0.28..0.83
         // (bytes 71..211). For example, hue 90 gives x = 0.275, so (0.275, 0.55, 0) becomes (141,
         // 211, 71).
-        double x = cc * (1 - Math.Abs((hue / 60.0) % 2 - 1));
+        double x = chroma * (1 - Math.Abs((hue / 60.0) % 2 - 1));
         double m = 0.28;
         (double r, double g, double b) =
-            hue < 60 ? (cc, x, 0.0) : hue < 120 ? (x, cc, 0.0) : hue < 180 ? (0.0, cc, x) :
-            hue < 240 ? (0.0, x, cc) : hue < 300 ? (x, 0.0, cc) : (cc, 0.0, x);
+            hue < 60 ? (chroma, x, 0.0) : hue < 120 ? (x, chroma, 0.0) : hue < 180 ? (0.0, chroma, x) :
+            hue < 240 ? (0.0, x, chroma) : hue < 300 ? (x, 0.0, chroma) : (chroma, 0.0, x);
         return Color.FromRgb((byte)((r + m) * 255), (byte)((g + m) * 255), (byte)((b + m) * 255));
     }
 

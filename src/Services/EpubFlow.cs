@@ -76,8 +76,8 @@ namespace NiceExplorer.Services
             foreach (var idref in spine)
             {
                 if (!manifest.TryGetValue(idref, out var item)) continue;
-                var path2 = EpubPackage.ResolveEntry(baseDir, item.Attribute("href")!.Value);
-                var body = EpubPackage.ReadText(zip, path2);
+                var chapterPath = EpubPackage.ResolveEntry(baseDir, item.Attribute("href")!.Value);
+                var body = EpubPackage.ReadText(zip, chapterPath);
                 if (body.Length == 0) continue;
 
                 int before = doc.Blocks.Count;
@@ -87,7 +87,7 @@ namespace NiceExplorer.Services
                     // sends the chapter to the plain-text fallback.
                     var xml = XDocument.Parse(body, LoadOptions.None);
                     var root = xml.Descendants().FirstOrDefault(e => e.Name.LocalName == "body");
-                    if (root != null) Walk(root, doc.Blocks, zip, path2, foreground, 0);
+                    if (root != null) Walk(root, doc.Blocks, zip, chapterPath, foreground, 0);
                 }
                 catch
                 {
@@ -177,8 +177,8 @@ namespace NiceExplorer.Services
                         // Image paths inside a chapter are relative to that chapter's folder, not
                         // to the OPF folder.
                         string dir = chapterPath.Contains('/') ? chapterPath[..chapterPath.LastIndexOf('/')] : "";
-                        var auto = NiceExplorer.Services.EpubFlow.Image(zip, EpubPackage.ResolveEntry(dir, src));
-                        if (auto != null) blocks.Add(new BlockUIContainer(auto) { TextAlignment = TextAlignment.Center });
+                        var img = Image(zip, EpubPackage.ResolveEntry(dir, src));
+                        if (img != null) blocks.Add(new BlockUIContainer(img) { TextAlignment = TextAlignment.Center });
                     }
                     continue;
                 }
@@ -314,7 +314,7 @@ namespace NiceExplorer.Services
                 if (src != null)
                 {
                     string dir = chapterPath.Contains('/') ? chapterPath[..chapterPath.LastIndexOf('/')] : "";
-                    var im = NiceExplorer.Services.EpubFlow.Image(zip, EpubPackage.ResolveEntry(dir, src), 200);
+                    var im = Image(zip, EpubPackage.ResolveEntry(dir, src), 200);
                     if (im != null) into.Add(new InlineUIContainer(im));
                 }
                 return;

@@ -113,7 +113,7 @@ public static class ExifTools
             // Tokens in parentheses, such as the decimal that Format adds after a rational, are
             // discarded so the displayed text can be saved back.
             string[] parts = text.Split(new[] { ' ', ',', ';', '\t', '\n', '\r' }, System.StringSplitOptions.RemoveEmptyEntries)
-                                 .Select(x => x.Contains('(') ? x : x).Where(x => !x.StartsWith("(") && !x.EndsWith(")")).ToArray();
+                                 .Where(x => !x.StartsWith("(") && !x.EndsWith(")")).ToArray();
             if (parts.Length == 0) { error = "Scrivi un valore."; return false; }
             object value;
             switch (v.DataType)

@@ -63,7 +63,7 @@ public static class GifMaker {
             cs += 100.0 / fps;
             int d = Math.Max(2, (int)Math.Round(cs) - prev);
             prev += d;
-            var g = ((ImageFrame)gif.Frames[i]).Metadata.GetGifMetadata();
+            var g = gif.Frames[i].Metadata.GetGifMetadata();
             g.FrameDelay = d;
             // Every frame is a full opaque image, so nothing needs restoring between frames.
             g.DisposalMethod = GifDisposalMethod.NotDispose;

@@ -199,19 +199,19 @@ public static class Inpaint
                     // covers an empty range.
                     int ya = (int)y0, yb = Math.Min(sh - 1, (int)Math.Ceiling(y1) - 1);
                     int xa = (int)x0, xb = Math.Min(sw - 1, (int)Math.Ceiling(x1) - 1);
-                    long b = 0, g = 0, rr = 0;
+                    long b = 0, g = 0, r = 0;
                     int n = 0;
                     for (int sy = ya; sy <= yb; sy++)
                         for (int sx = xa; sx <= xb; sx++)
                         {
                             int p = (sy * sw + sx) * 4;
-                            b += src[p]; g += src[p + 1]; rr += src[p + 2];
+                            b += src[p]; g += src[p + 1]; r += src[p + 2];
                             n++;
                         }
                     if (n == 0) n = 1;
                     dst[o] = (byte)(b / n);
                     dst[o + 1] = (byte)(g / n);
-                    dst[o + 2] = (byte)(rr / n);
+                    dst[o + 2] = (byte)(r / n);
                     dst[o + 3] = 255;
                 }
                 else
