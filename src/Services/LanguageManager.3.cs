@@ -145,7 +145,7 @@ public static partial class LanguageManager
     ["Converti immagini in blocco"] = new("Batch convert images","Convertir des images par lot","Bilder stapelweise konvertieren","Convertir imágenes por lotes","Converter imagens em lote"),
     };
 
-    private sealed class Pattern { public string[] Templates; public Regex[] Rx; public int Literal; }
+    private sealed class Pattern { public string[] Templates; public Regex[] Rx; public int LiteralLength; }
     private static readonly List<Pattern> Patterns = new();
     private static readonly Dictionary<string, string> Cache = new(StringComparer.Ordinal);
     private static readonly string[] LangOrder = { "it", "en", "fr", "de", "es", "pt" };

@@ -7,7 +7,7 @@ public static partial class LanguageManager
     /// A key with "{0}" is a pattern; the other keys are the texts exactly as the code shows them.
     /// A status line "phrase: detail" needs only its phrase, written with the colon ("Errore:").
     /// </remarks>
-    private static IEnumerable<string[]> ExtraTexts() => new[]
+    private static IEnumerable<string[]> WindowTexts() => new[]
     {
         // MainWindow
         X("Nessuna unità disponibile.", "No drives available.", "Aucun lecteur disponible.", "Keine Laufwerke verfügbar.", "No hay unidades disponibles.", "Nenhuma unidade disponível."),

@@ -3,7 +3,7 @@ namespace NiceExplorer.Services;
 public static partial class LanguageManager
 {
     /// <summary>Rows (it, en, fr, de, es, pt) for the tool dialogs and the services' messages.</summary>
-    private static IEnumerable<string[]> ExtraTexts2() => new[]
+    private static IEnumerable<string[]> DialogTexts() => new[]
     {
         // BalloonStyleDialog
         X("Nuovo stile di fumetto", "New balloon style", "Nouveau style de bulle", "Neuer Sprechblasenstil", "Nuevo estilo de bocadillo", "Novo estilo de balão"),
@@ -905,7 +905,7 @@ public static partial class LanguageManager
         X("Trascrizione annullata.", "Transcription cancelled.", "Transcription annulée.", "Transkription abgebrochen.", "Transcripción cancelada.", "Transcrição cancelada."),
         X("Non riuscita:", "Failed:", "Échec :", "Fehlgeschlagen:", "Fallida:", "Falhou:"),
         X("Trascrizione non riuscita:", "Transcription failed:", "Échec de la transcription :", "Transkription fehlgeschlagen:", "Error en la transcripción:", "Falha na transcrição:"),
-        // services that landed with the dialogs
+        // more services' messages
         X("I file per ridurre il rumore non sono stati scaricati.", "The files to reduce the noise have not been downloaded.", "Les fichiers pour réduire le bruit n'ont pas été téléchargés.", "Die Dateien zur Rauschminderung wurden nicht heruntergeladen.", "Los archivos para reducir el ruido no se han descargado.", "Os arquivos para reduzir o ruído não foram baixados."),
         X("I file per l'ingrandimento non sono stati scaricati.", "The files for upscaling have not been downloaded.", "Les fichiers pour l'agrandissement n'ont pas été téléchargés.", "Die Dateien für die Vergrößerung wurden nicht heruntergeladen.", "Los archivos para la ampliación no se han descargado.", "Os arquivos para a ampliação não foram baixados."),
         X("Nella pagina non ho trovato immagini.", "I found no images in the page.", "Je n'ai trouvé aucune image dans la page.", "Auf der Seite habe ich keine Bilder gefunden.", "No he encontrado imágenes en la página.", "Não encontrei imagens na página."),

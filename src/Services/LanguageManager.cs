@@ -34,7 +34,7 @@ public static partial class LanguageManager
         }
 
         extraLoaded = true;
-        foreach (var row in ExtraTexts().Concat(ExtraTexts2()))
+        foreach (var row in WindowTexts().Concat(DialogTexts()))
         {
             // Rows without exactly six columns are skipped, since each language index reads one
             // column.
@@ -65,9 +65,9 @@ public static partial class LanguageManager
                     p.Rx[li] = new Regex(pattern.ToString(), RegexOptions.Singleline | RegexOptions.CultureInvariant);
                 }
 
-                // Literal is the length of the first template without its placeholders; "Copied
+                // LiteralLength is the length of the first template without its placeholders; "Copied
                 // {0} files" gives 13.
-                p.Literal = Regex.Replace(row[0], @"\{\d\}", "").Length;
+                p.LiteralLength = Regex.Replace(row[0], @"\{\d\}", "").Length;
                 Patterns.Add(p);
             }
             else
@@ -79,7 +79,7 @@ public static partial class LanguageManager
 
         // Patterns with the most literal text are tried first, so a specific phrase wins over a
         // looser one whose lazy groups could swallow the same string.
-        Patterns.Sort((x, y) => y.Literal.CompareTo(x.Literal));
+        Patterns.Sort((x, y) => y.LiteralLength.CompareTo(x.LiteralLength));
     }
 
     /// <summary>The configured mode (<see cref="System"/> or one of <see cref="Supported"/>).</summary>

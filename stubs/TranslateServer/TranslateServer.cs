@@ -71,9 +71,9 @@ public sealed class TranslateServer : IDisposable
         Interlocked.Increment(ref requests);
         string body = target.StartsWith("/get") ? Answer(q["q"] ?? "", q["langpair"] ?? "") : "";
         var bytes = Encoding.UTF8.GetBytes(body);
-        var head = body.Length > 0 ? "200 OK" : "404 Not Found";
+        var status = body.Length > 0 ? "200 OK" : "404 Not Found";
         await stream.WriteAsync(Encoding.ASCII.GetBytes(
-            $"HTTP/1.1 {head}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n"));
+            $"HTTP/1.1 {status}\r\nContent-Type: application/json; charset=utf-8\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n"));
         await stream.WriteAsync(bytes);
     }
 

@@ -8,7 +8,7 @@ namespace NiceExplorer.Tests;
 [CollectionDefinition("Language", DisableParallelization = true)]
 public class LanguageCollection { }
 
-/// <summary>LanguageManager.T through the ExtraTexts tables. SetMode would save the settings and
+/// <summary>LanguageManager.T through the text tables. SetMode would save the settings and
 /// refresh the WPF windows, so the language is chosen by setting the private mode field (and
 /// dropping the cache of the previous language) as SetMode does before its refresh.</summary>
 [Collection("Language")]

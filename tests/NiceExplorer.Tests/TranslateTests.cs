@@ -37,7 +37,7 @@ public class TranslateTests : IDisposable
         Assert.All(pieces, p => Assert.True(System.Text.Encoding.UTF8.GetByteCount(p) <= ImageTranslate.MaxQueryBytes));
         Assert.All(pieces, p => Assert.EndsWith(".", p));
         // A single run of text with no spaces is still cut to fit.
-        Assert.All(ImageTranslate.Chunks(new string('字', 400)), p => Assert.True(System.Text.Encoding.UTF8.GetByteCount(p) <= 500));
+        Assert.All(ImageTranslate.Chunks(new string('字', 400)), p => Assert.True(System.Text.Encoding.UTF8.GetByteCount(p) <= ImageTranslate.MaxQueryBytes));
 
         var res = await ImageTranslate.TranslateTextsAsync(new[] { text }, "it", "de");
         Assert.Equal(string.Join(" ", Enumerable.Repeat("Der hund isst heute.", 60)), res[0]);
