@@ -136,8 +136,7 @@ public static class LocalFileSystem
         IEnumerator<System.IO.FileSystemInfo> en;
         try
         {
-            var dirInfo = new DirectoryInfo(path);
-            en = dirInfo.EnumerateFileSystemInfos().GetEnumerator();
+            en = new DirectoryInfo(path).EnumerateFileSystemInfos().GetEnumerator();
         }
         catch
         {

@@ -18,12 +18,12 @@ public sealed class MinThumbConverter : IMultiValueConverter
     public object Convert(object[] v, Type targetType, object parameter, CultureInfo culture)
     {
         // If any binding is missing or of the wrong type, this returns 0.
-        if (v.Length < 6 || v[0] is not double d || v[1] is not double barra || v[2] is not double cls
-            || v[3] is not double barraFrame || v[4] is not double stessaLunghezza
+        if (v.Length < 6 || v[0] is not double d || v[1] is not double massimo || v[2] is not double minimo
+            || v[3] is not double altezza || v[4] is not double larghezza
             || v[5] is not Orientation asse)
             return 0.0;
-        double frame = barra - cls;
-        double dim = asse == Orientation.Vertical ? barraFrame : stessaLunghezza;
+        double frame = massimo - minimo;
+        double dim = asse == Orientation.Vertical ? altezza : larghezza;
         // The size is passed through when inputs are unusable or the track is too short to hold
         // MinLength.
         if (double.IsNaN(d) || d <= 0 || frame <= 0 || dim <= MinLength + 1)

@@ -504,7 +504,7 @@ public static class Mp4Muxer
       outFs.Write(ftyp);
       outFs.Write(moovBytes);
 
-      var wide = new byte[16];
+      var wide = new byte[mdatHeader];
       // Size field 1 selects the 64-bit size that follows, which includes the 16-byte header
       // itself.
       W32(wide, 0, 1); Encoding.ASCII.GetBytes("mdat").CopyTo(wide, 4);

@@ -89,7 +89,7 @@ public static class Mp4Trimmer {
         // Cancellation stops the render; errors from Cancel are swallowed.
         using var _ = ct.Register(() => {
             try {
-                ((global::Windows.Foundation.IAsyncInfo)op).Cancel();
+                op.Cancel();
             } catch { }
         });
         // Progress is held at 99 until the render has finished.

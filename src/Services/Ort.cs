@@ -137,11 +137,11 @@ internal static class Ort
                 finally { Fn<ReleaseD>(100)(opts); }
                 Check(Fn<GetCountD>(30)(sess, out var inc));
                 Check(Fn<GetCountD>(31)(sess, out var outc));
-                var in2 = new IntPtr[(int)inc];
-                var out2 = new IntPtr[(int)outc];
-                for (int i = 0; i < (int)inc; i++) Check(Fn<GetNameD>(36)(sess, (UIntPtr)i, alloc, out in2[i]));
-                for (int i = 0; i < (int)outc; i++) Check(Fn<GetNameD>(37)(sess, (UIntPtr)i, alloc, out out2[i]));
-                sessions[modelPath] = s = (sess, in2, out2);
+                var inputNames = new IntPtr[(int)inc];
+                var outputNames = new IntPtr[(int)outc];
+                for (int i = 0; i < (int)inc; i++) Check(Fn<GetNameD>(36)(sess, (UIntPtr)i, alloc, out inputNames[i]));
+                for (int i = 0; i < (int)outc; i++) Check(Fn<GetNameD>(37)(sess, (UIntPtr)i, alloc, out outputNames[i]));
+                sessions[modelPath] = s = (sess, inputNames, outputNames);
             }
             // The input array stays pinned until the tensor is released in finally.
             var handle = GCHandle.Alloc(input, GCHandleType.Pinned);

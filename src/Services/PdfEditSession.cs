@@ -571,12 +571,12 @@ public sealed class PdfEditSession : IDisposable
             if (mode == 3) ordered = ordered.OrderBy(x => x.idx).ToList();
             else if (mode == 0) ordered = ordered.OrderByDescending(x => x.idx).ToList();
 
-            bool undone = false;
+            bool snapshotTaken = false;
             foreach (var (o, _) in ordered)
             {
                 // Only one undo snapshot is taken for the whole group, and only if at least one
                 // object was found on the page.
-                if (!undone) { PushUndo(); undone = true; }
+                if (!snapshotTaken) { PushUndo(); snapshotTaken = true; }
                 ReorderCore(o, mode);
             }
             Touched();

@@ -12,7 +12,7 @@ public sealed class PdfObj
     /// </summary>
     internal nint Handle;
 
-    public int Kind;                 // PDFIUM_OBJ_TEXT or PDFIUM_OBJ_PATH
+    public int Kind;                 // FPDF_PAGEOBJ_TEXT (1), FPDF_PAGEOBJ_PATH (2) or FPDF_PAGEOBJ_IMAGE (3)
     public double L, B, R, T;        // bounding box, PDF points, y up
     public string? Text;             // text kind: the whole (possibly multi-line) object text
     public double FontSize;          // text kind: font size in points

@@ -92,8 +92,7 @@ public static class PreviewService
     /// </summary>
     public static async Task<BitmapSource?> GenerateQuickPreviewAsync(string path, int maxPixels, CancellationToken ct)
     {
-        var kind = KindFor(path);
-        if (kind != PreviewKind.Image) return null;
+        if (KindFor(path) != PreviewKind.Image) return null;
         // The token only stops the task before it starts; a decode already running is not
         // interrupted.
         return await Task.Run(() => { try { return FromImageFile(path, maxPixels).Image; } catch { return null; } }, ct);
@@ -181,8 +180,8 @@ public static class PreviewService
         bmp.Freeze();
         // Orientation is applied after decoding, so PixelWidth and PixelHeight reflect the rotated
         // image, which may swap width and height relative to the file.
-        BitmapSource mat = ImageOrientation.Apply(bmp, ImageOrientation.ReadOrientation(path));
-        return new PreviewResult { Image = mat, PixelWidth = mat.PixelWidth, PixelHeight = mat.PixelHeight };
+        BitmapSource oriented = ImageOrientation.Apply(bmp, ImageOrientation.ReadOrientation(path));
+        return new PreviewResult { Image = oriented, PixelWidth = oriented.PixelWidth, PixelHeight = oriented.PixelHeight };
     }
 
     private static PreviewResult FromPdf(string path, int maxPixels) => FromPdfPage(path, 0, maxPixels);

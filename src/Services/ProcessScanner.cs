@@ -155,30 +155,30 @@ public static class ProcessScanner {
 		// apply to it.
 		if (sigs.TryGetValue(p.Path, out var sg)) { p.SigStatus = sg.status; p.Signer = sg.signer; }
 
-		void dmp(int pts, string why) { p.Score += pts; p.Reasons.Add(why); }
+		void AddReason(int pts, string why) { p.Score += pts; p.Reasons.Add(why); }
 
 		if (p.Path.Length == 0) {
 			// percorso irraggiungibile: tipico dei programmi protetti (antivirus) e, se chi analizza non
 			// e' amministratore, dei processi di sistema. Lieve indizio solo se il nome non e' di sistema.
-			if (!SystemNames.Contains(stem)) dmp(1, "non si riesce a leggere dove si trova il file");
+			if (!SystemNames.Contains(stem)) AddReason(1, "non si riesce a leggere dove si trova il file");
 		}
-		else if (!File.Exists(p.Path)) dmp(4, "il file non esiste piu' sul disco (il programma e' in memoria ma il file e' sparito)");
+		else if (!File.Exists(p.Path)) AddReason(4, "il file non esiste piu' sul disco (il programma e' in memoria ma il file e' sparito)");
 		else {
 			// A valid signature subtracts 3, which can push the score below zero and offset other
 			// hints.
 			if (p.SigStatus == "Valid") p.Score -= 3;
-			else if (p.SigStatus == "NotSigned") dmp(2, "senza firma digitale");
-			else if (p.SigStatus.Length > 0) dmp(4, $"firma digitale non valida ({p.SigStatus})");
+			else if (p.SigStatus == "NotSigned") AddReason(2, "senza firma digitale");
+			else if (p.SigStatus.Length > 0) AddReason(4, $"firma digitale non valida ({p.SigStatus})");
 
 			var pl = p.Path.ToLowerInvariant();
 			// Only the first matching folder class counts. Temp and public folders outrank
 			// Downloads, which outranks AppData.
 			if (pl.Contains(@"\appdata\local\temp\") || pl.Contains(@"\windows\temp\") ||
 				pl.Contains(@"\$recycle.bin\") || pl.Contains(@"\users\public\"))
-				dmp(3, "parte da una cartella temporanea o pubblica");
-			else if (pl.Contains(@"\downloads\")) dmp(2, "parte dalla cartella Download");
+				AddReason(3, "parte da una cartella temporanea o pubblica");
+			else if (pl.Contains(@"\downloads\")) AddReason(2, "parte dalla cartella Download");
 			else if ((pl.Contains(@"\appdata\") || pl.Contains(@"\programdata\")) && p.SigStatus != "Valid")
-				dmp(1, "senza firma valida e in AppData/ProgramData");
+				AddReason(1, "senza firma valida e in AppData/ProgramData");
 		}
 
 		// nome di un processo di Windows ma da una parte strana, oppure nome che gli assomiglia
@@ -188,7 +188,7 @@ public static class ProcessScanner {
 			bool legit = stem == "explorer"
 				? String.Equals(p.Path, Path.Combine(Win, "explorer.exe"), StringComparison.OrdinalIgnoreCase)
 				: Under(p.Path, Path.Combine(Win, "System32"), Path.Combine(Win, "SysWOW64")).Length > 0;
-			if (!legit) dmp(5, $"ha il nome di un processo di Windows ({name}) ma parte da un'altra cartella");
+			if (!legit) AddReason(5, $"ha il nome di un processo di Windows ({name}) ma parte da un'altra cartella");
 		}
 		// assomiglia a un nome di sistema ma non lo e': una sola lettera cambiata, aggiunta o tolta
 		else if (stem.Length >= 5 && !SystemNames.Contains(stem)) {
@@ -197,23 +197,23 @@ public static class ProcessScanner {
 			bool Close(string s) {
 				if (s.Length < 5) return false;
 				var d = Lev(stem, s);
-				return d >= 1 && d <= 1;
+				return d == 1;
 			}
 
 			var hit = SystemNames.FirstOrDefault(Close);
-			if (hit != null) dmp(4, $"il nome somiglia a quello di un processo di Windows ({hit})");
+			if (hit != null) AddReason(4, $"il nome somiglia a quello di un processo di Windows ({hit})");
 		}
 
 		// This is a substring test, so the name list matches anywhere inside the stem.
-		if (MinerOrTool.Any(m => stem.Contains(m))) dmp(5, "nome tipico di un programma di mining di criptovalute o di un attacco");
+		if (MinerOrTool.Any(m => stem.Contains(m))) AddReason(5, "nome tipico di un programma di mining di criptovalute o di un attacco");
 
 		// interpreti di comandi: comandi sospetti oppure lanciati da un programma di Office
 		if (ScriptHosts.Contains(stem)) {
 			if (BadCommand.IsMatch(p.CommandLine))
-				dmp(4, "comando tipico dei malware (codifica nascosta, scarico da internet o finestra nascosta)");
+				AddReason(4, "comando tipico dei malware (codifica nascosta, scarico da internet o finestra nascosta)");
 			// The parent is compared by its lower-case stem, so "WINWORD.EXE" matches "winword".
 			if (OfficeParents.Contains(Path.GetFileNameWithoutExtension(p.ParentName).ToLowerInvariant()))
-				dmp(4, $"lanciato da {p.ParentName} (i documenti Office non dovrebbero aprire script)");
+				AddReason(4, $"lanciato da {p.ParentName} (i documenti Office non dovrebbero aprire script)");
 		}
 	}
 

@@ -84,7 +84,7 @@ public static class PsdCompositeReader {
 		for (var ch = 0; ch < totalChannels; ch++) {
 			for (var p = 0; p < w * h; p++) {
 				var v = br.ReadBytes(bps);
-				if (ch < usedChannels) channels[ch][p] = bps == 2 ? v[0] /* byte alto */ : v[0];
+				if (ch < usedChannels) channels[ch][p] = v[0]; // a 16 bit resta il byte alto
 			}
 		}
 		return channels;

@@ -40,9 +40,9 @@ public static class PsdThumbnail {
 		BinaryReaderBigEndianExt.ReadUInt16BE(br); // modo colore
 
 		// 4-byte tells the length of the Color Mode Data section of the file
-		var cmdLen = br.ReadUInt32BE();
+		var colorModeLen = br.ReadUInt32BE();
 		// Skips the color mode data, so the next read is the resources section length.
-		fs.Seek(cmdLen, SeekOrigin.Current);
+		fs.Seek(colorModeLen, SeekOrigin.Current);
 
 		/*
 		Bytes 0..3:   the number of bytes to follow in this section

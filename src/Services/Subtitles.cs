@@ -88,8 +88,7 @@ namespace NiceExplorer.Services
                 {
                     // Codes that are not cultures, such as "forced", throw and fall through to the
                     // upper-case code, so "film.forced.srt" is labelled "FORCED".
-                    var ci = CultureInfo.GetCultureInfo(code);
-                    string native = ci.NativeName;
+                    string native = CultureInfo.GetCultureInfo(code).NativeName;
                     // Only the first letter is raised, because some native names start lower-case.
                     if (native.Length > 0) return char.ToUpper(native[0]) + native[1..];
                 }

@@ -144,10 +144,10 @@ public static class SystemInfo
             long slotTot = L(arr, "MemoryDevices");
             // MaxCapacityEx and MaxCapacity are in KB, hence the × 1024 before Fmt.
             long maxKb = L(arr, "MaxCapacityEx") > 0 ? L(arr, "MaxCapacityEx") : L(arr, "MaxCapacity");
-            bool yaLaptop = ram.Any(m => L(m, "FormFactor") == 12); // 12 = SO-DIMM
+            bool hasSoDimm = ram.Any(m => L(m, "FormFactor") == 12); // 12 = SO-DIMM
             // An SO-DIMM machine whose BIOS claims more than 4 slots is treated as reporting
             // generic values; Hints repeats this same test for its slot advice.
-            laptopRam = slotTot > 0 && yaLaptop && slotTot > 4;
+            laptopRam = slotTot > 0 && hasSoDimm && slotTot > 4;
             if (laptopRam)
                 // Nei portatili il BIOS dichiara spesso valori generici, non quelli reali del modello.
                 ramSec.Lines.Add(new InfoLine("Slot", $"{ram.Count} modulo/i installato/i. Il BIOS dichiara {slotTot} slot e " +
@@ -171,10 +171,10 @@ public static class SystemInfo
             string fattore = L(r, "FormFactor") == 12 ? "SO-DIMM" : "DIMM";
             // Module size in whole GB, at least 4; the suggested kit is double that. A 8 GB first
             // module gives "16 GB"; a 2 GB one gives "8 GB".
-            long oneGb = Math.Max(4, (long)(L(r, "Capacity") >> 30));
+            long moduleGb = Math.Max(4, L(r, "Capacity") >> 30);
             string q = $"RAM {tipo} {(mhz > 0 ? mhz + "MHz" : "")} {fattore}".Replace("  ", " ").Trim();
             ramSec.Links.Add(($"Cerca su Amazon: {q}", Amazon(q)));
-            ramSec.Links.Add(($"Cerca su Amazon: {q} {oneGb * 2} GB", Amazon(q + " " + oneGb * 2 + "GB")));
+            ramSec.Links.Add(($"Cerca su Amazon: {q} {moduleGb * 2} GB", Amazon(q + " " + moduleGb * 2 + "GB")));
             if (cs is not null)
                 ramSec.Links.Add(($"Quanta RAM regge il mio modello?", Web((S(cs, "Manufacturer") + " " + S(cs, "Model")).Trim() + " maximum RAM upgrade memory specifications")));
             if (cs is not null)
@@ -335,11 +335,11 @@ public static class SystemInfo
             var cur = Wmi("BatteryFullChargedCapacity", @"root\WMI").FirstOrDefault();
             var des = Wmi("BatteryStaticData", @"root\WMI").FirstOrDefault();
             long full = cur is not null ? L(cur, "FullChargedCapacity") : 0;
-            long plan = des is not null ? L(des, "DesignedCapacity") : 0;
+            long designed = des is not null ? L(des, "DesignedCapacity") : 0;
             // Below 70% of design capacity means replace; the figure is integer percent, so 6900
             // of 10000 prints 69%.
-            if (full > 0 && plan > 0 && full < plan * 0.7) h.Add($"Batteria: tiene solo il {full * 100 / plan}% della capacita' originale: conviene sostituirla.");
-            else if (full > 0 && plan > 0) h.Add($"Batteria: in buono stato, tiene il {Math.Min(100, full * 100 / plan)}% della capacita' originale.");
+            if (full > 0 && designed > 0 && full < designed * 0.7) h.Add($"Batteria: tiene solo il {full * 100 / designed}% della capacita' originale: conviene sostituirla.");
+            else if (full > 0 && designed > 0) h.Add($"Batteria: in buono stato, tiene il {Math.Min(100, full * 100 / designed)}% della capacita' originale.");
         }
         catch { }
         try
@@ -575,10 +575,10 @@ public static class SystemInfo
                     var luidNames = LuidNames();
                     int gi = 1;
                     // Se il registro non da' il nome e c'e' un solo adattatore, si usa l'elenco WMI.
-                    bool haveLuidNames = byLuid.Count == 1 && adapterNames.Length >= 1;
+                    bool useWmiName = byLuid.Count == 1 && adapterNames.Length >= 1;
                     foreach (var kv in byLuid.OrderBy(k => k.Key))
                     {
-                        string name = luidNames.TryGetValue(kv.Key, out var known) ? known : haveLuidNames ? adapterNames.FirstOrDefault(n => !n.Contains("Basic", StringComparison.OrdinalIgnoreCase)) ?? adapterNames[0] : $"Scheda video {gi}";
+                        string name = luidNames.TryGetValue(kv.Key, out var known) ? known : useWmiName ? adapterNames.FirstOrDefault(n => !n.Contains("Basic", StringComparison.OrdinalIgnoreCase)) ?? adapterNames[0] : $"Scheda video {gi}";
                         // The display-only basic render device is dropped from the list; gi is not
                         // advanced for it, so numbering of the others stays contiguous.
                         if (name.Contains("Basic Render", StringComparison.OrdinalIgnoreCase)) continue;

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using System.IO.Compression;
-using LibraryDownloader = System.Net.Http.HttpClient;
 
 namespace NiceExplorer.Services;
 
@@ -104,7 +103,7 @@ public static class TesseractOcr
     public static async Task EnsureAsync(string code, IProgress<string> progress, CancellationToken ct)
     {
         Directory.CreateDirectory(DataDir);
-        using var http = new LibraryDownloader { Timeout = Timeout.InfiniteTimeSpan };
+        using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("NiceExplorer/1.0");
 
         // The engine: a single verified nuget package
@@ -159,7 +158,7 @@ public static class TesseractOcr
     }
 
     /// <summary>Downloads <paramref name="url"/> into <paramref name="target"/>; on failure the partial file is deleted.</summary>
-    private static async Task DownloadAsync(LibraryDownloader http, string url, string target, CancellationToken ct)
+    private static async Task DownloadAsync(HttpClient http, string url, string target, CancellationToken ct)
     {
         try
         {
@@ -192,8 +191,7 @@ public static class TesseractOcr
         lock (resolverLock)
         {
             if (resolverSet) return;
-            var lep = Path.Combine(Dir, LeptDll);
-            _ = NativeLibrary.Load(lep);
+            _ = NativeLibrary.Load(Path.Combine(Dir, LeptDll));
             var tess = NativeLibrary.Load(Path.Combine(Dir, TessDll));
             NativeLibrary.SetDllImportResolver(typeof(TesseractOcr).Assembly, (name, _, _) => name == Lib ? tess : IntPtr.Zero);
             resolverSet = true;

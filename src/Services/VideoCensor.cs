@@ -8,7 +8,6 @@ using Windows.Storage;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Formats.Png;
 using SixLabors.ImageSharp.PixelFormats;
-using ISizeRect = SixLabors.ImageSharp.Rectangle;
 using SixLabors.ImageSharp.Processing;
 
 namespace NiceExplorer.Services
@@ -17,7 +16,7 @@ namespace NiceExplorer.Services
     {
         public const int MaxOverlays = 4000;
 
-        public static ISizeRect PixelRect(CensorBox b, int w, int h)
+        public static Rectangle PixelRect(CensorBox b, int w, int h)
         {
             // Pixel rectangles are at least 2x2 and clamped inside the frame: x and y stop at
             // w-2/h-2, so width and height always have room for 2.
@@ -27,7 +26,7 @@ namespace NiceExplorer.Services
             // 50.
             var rw = Math.Clamp((int)Math.Round(b.W * w), 2, w - x);
             var rh = Math.Clamp((int)Math.Round(b.H * h), 2, h - y);
-            return new ISizeRect(x, y, rw, rh);
+            return new Rectangle(x, y, rw, rh);
         }
 
         private static readonly object imgLock = new();
@@ -39,7 +38,7 @@ namespace NiceExplorer.Services
             var key = path + "|" + w + "x" + h + "|" + File.GetLastWriteTimeUtc(path).Ticks;
             lock (imgLock)
             {
-                if (scaledCache.TryGetValue(key, out var ok)) return ok;
+                if (scaledCache.TryGetValue(key, out var cached)) return cached;
                 // Once more than 8 entries exist the whole cache is dropped; images are returned
                 // shared, so callers clone before changing them.
                 try { var im = Image.Load<Rgba32>(path); im.Mutate(c => c.Resize(w, h)); if (scaledCache.Count > 8) scaledCache.Clear(); scaledCache[key] = im; return im; }

@@ -49,10 +49,10 @@ public static class VideoMerger
         StorageFolder folder;
         var source0 = files[0];
         // prima serve un file vero da dare a MediaClip.CreateFromFileAsync e all'encoder
-        var tmp = await WebcamRec.LocalizeAsync(files, progress, ct);
+        var localCopies = await WebcamRec.LocalizeAsync(files, progress, ct);
         try
         {
-            files = tmp.Files;
+            files = localCopies.Files;
 
         var first = await StorageFile.GetFileFromPathAsync(files[0]);
         var clip = await MediaClip.CreateFromFileAsync(first);
@@ -128,6 +128,6 @@ public static class VideoMerger
         progress(100, "Salvato");
         return outFile.Path;
         }
-        finally { tmp.Dispose(); }
+        finally { localCopies.Dispose(); }
     }
 }

@@ -79,11 +79,11 @@ public static class Weather
                         + $"{cur.GetProperty("temperature_2m").GetDouble():0.#} gradi (percepiti {cur.GetProperty("apparent_temperature").GetDouble():0.#}), "
                         + $"vento {cur.GetProperty("wind_speed_10m").GetDouble():0} km/h, precipitazioni {cur.GetProperty("precipitation").GetDouble():0.#} mm.");
             var dates = daily.GetProperty("time");
-            var give = new[] { "Oggi", "Domani", "Dopodomani", "Fra tre giorni" };
+            var dayLabels = new[] { "Oggi", "Domani", "Dopodomani", "Fra tre giorni" };
             // Fewer returned days shorten the list. The limit of 4 keeps the index inside the
             // labels.
             for (int i = 0; i < Math.Min(4, dates.GetArrayLength()); i++)
-                sb.AppendLine($"{give[i]} ({dates[i].GetString()}): {Describe(daily.GetProperty("weather_code")[i].GetInt32())}, "
+                sb.AppendLine($"{dayLabels[i]} ({dates[i].GetString()}): {Describe(daily.GetProperty("weather_code")[i].GetInt32())}, "
                             + $"minima {daily.GetProperty("temperature_2m_min")[i].GetDouble():0.#} e massima {daily.GetProperty("temperature_2m_max")[i].GetDouble():0.#} gradi"
                             + (daily.GetProperty("precipitation_probability_max")[i].ValueKind == JsonValueKind.Number
                                 ? $", probabilita' di pioggia {daily.GetProperty("precipitation_probability_max")[i].GetInt32()}%" : "")

@@ -287,14 +287,14 @@ public static class WhisperTranscriber
         // at the same time.
         lock (loadGate)
         {
-            var ext = FindExtractionDir();
+            var extractionDir = FindExtractionDir();
             var saved = AppContext.BaseDirectory;
             try
             {
                 // The base directory is redirected only when whisper.dll isn't next to the program
                 // and an extraction folder containing it was found.
-                if (ext != null && !File.Exists(Path.Combine(saved, "runtimes", "win-x64", "whisper.dll")))
-                    AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", ext + Path.DirectorySeparatorChar);
+                if (extractionDir != null && !File.Exists(Path.Combine(saved, "runtimes", "win-x64", "whisper.dll")))
+                    AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", extractionDir + Path.DirectorySeparatorChar);
                 return WhisperFactory.FromPath(ModelPath);
             }
             finally

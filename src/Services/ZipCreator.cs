@@ -59,9 +59,8 @@ public static class ZipCreator
             }
             else if (File.Exists(src))
             {
-                var fi = new FileInfo(src);
                 // A selected single file always sits at the zip root under its bare name.
-                list.Add((src, Path.GetFileName(src), fi.Length));
+                list.Add((src, Path.GetFileName(src), new FileInfo(src).Length));
             }
         }
         return list;
