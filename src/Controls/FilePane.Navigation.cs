@@ -443,6 +443,7 @@ public partial class FilePane : UserControl
         bool restoreScroll = pendingScrollRestore || (IsFtpMode && string.Equals(path, CurrentPath, StringComparison.OrdinalIgnoreCase));
         pendingScrollRestore = false;
         var left = cameFrom; cameFrom = null;   // da dove venivo: verra' cercata nella nuova lista per centrarci sopra
+        bool wasFtp = IsFtpMode; var oldFtp = Ftp;   // restored if the listing fails, since the items and path stay
         IsFtpMode = true; Ftp = session; UpdateTint();
         sizeCts?.Cancel(); navCts?.Cancel();
         // A new token per navigation; cancelling the previous one makes an older, slower listing
@@ -480,7 +481,7 @@ public partial class FilePane : UserControl
             else ScrollListToTop();
         }
         catch (OperationCanceledException) { }
-        catch (Exception ex) { StatusText.Text = "Errore FTP: " + ex.Message; StatusMessage?.Invoke("Errore FTP: " + ex.Message); }
+        catch (Exception ex) { IsFtpMode = wasFtp; Ftp = oldFtp; StatusText.Text = "Errore FTP: " + ex.Message; StatusMessage?.Invoke("Errore FTP: " + ex.Message); }
         finally { BusyOverlay.Visibility = Visibility.Collapsed; }
         UpdateTint();
         PathOrTitleChanged?.Invoke(this);
